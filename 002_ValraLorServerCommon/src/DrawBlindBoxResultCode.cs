@@ -1,0 +1,10 @@
+namespace ValraLor.ServerCommon;
+
+public enum DrawBlindBoxResultCode
+{
+    Success,
+    PoolDisabled,
+    PoolExhausted,
+    InsufficientBlindBoxKeys,
+    InvalidDrawCount,
+}

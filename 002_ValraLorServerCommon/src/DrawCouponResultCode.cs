@@ -1,0 +1,10 @@
+namespace ValraLor.ServerCommon;
+
+public enum DrawCouponResultCode
+{
+    Success,
+    PoolDisabled,
+    PoolExhausted,
+    InsufficientCouponKeys,
+    InvalidDrawCount,
+}

@@ -1,0 +1,7 @@
+namespace ValraLor.ServerCommon;
+
+public enum SmsScene
+{
+    Register = 1,
+    ResetPassword = 2
+}
