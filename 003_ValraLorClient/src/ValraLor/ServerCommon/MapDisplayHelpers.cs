@@ -18,6 +18,12 @@ public sealed record WarcraftRuntimeProfileReportDto(
 
 public sealed record RoomKickDto(int RoomId, string? Message);
 
+public enum WarcraftRuntimeFileRole
+{
+    Core,
+    PlatformMpq,
+}
+
 public sealed record WarcraftRuntimeFileProfile(
     string FileName,
     long Length,
