@@ -10,6 +10,10 @@ public sealed class ClientUpdateFileException(
     string message, string operation, string filePath, Exception innerException)
     : IOException(message, innerException)
 {
+    /// <summary>以“操作失败：路径”作为消息。</summary>
+    public ClientUpdateFileException(string operation, string filePath, Exception innerException)
+        : this(operation + "失败：" + filePath, operation, filePath, innerException) { }
+
     /// <summary>出错操作类型。</summary>
     public string Operation { get; } = operation;
 

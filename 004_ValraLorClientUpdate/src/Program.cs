@@ -239,4 +239,70 @@ internal static class UpdaterStaging {
         }
     }
 }
+
+internal static class Program {
+    /// <summary>
+    /// "--stage installDir version baseUrl" downloads, checks and installs a release; "--recover-stage
+    /// installDir" finishes or rolls back an unfinished install. The copy in the install folder only hands
+    /// the job to a temporary copy of itself, so the install can replace the updater's own files. The
+    /// platform exited to be updated, so it is started again once the job has succeeded.
+    /// </summary>
+    internal static async Task<int> Main(string[] args) {
+        using var diagnostics = new UpdateDiagnostics();
+        string stage = "启动更新器", version = "";
+        try {
+            if (args is not (["--stage", _, _, _] or ["--recover-stage", _])) throw new InvalidOperationException("更新器启动参数无效");
+            string installDir = args[1];
+            if (args.Length == 4) version = args[2];
+            using FileStream? temporaryLock = UpdaterStaging.AcquireTemporaryLock();
+            if (temporaryLock is null) { StartTemporaryCopy(installDir, args, diagnostics.Write); return 0; }
+            stage = "锁定安装目录";
+            var transaction = new UpdateTransaction(installDir, diagnostics.Write);
+            using FileStream updateLock = transaction.AcquireLock();
+            if (args.Length == 2) { stage = "恢复未完成的更新"; transaction.Recover(); }
+            else {
+                using var http = new HttpClient();
+                stage = "获取更新发布信息";
+                var package = await UpdateDownload.ReadJsonAsync<ClientUpdatePackage>(http, args[3] + ClientUpdatePackage.ManifestName(version), CancellationToken.None);
+                package.Validate(version);
+                stage = "下载更新包";
+                string packagePath = transaction.PackagePath(package);
+                if (!await transaction.HasVerifiedPackageAsync(package, CancellationToken.None))
+                    await UpdateDownload.DownloadAsync(http, args[3] + ClientUpdatePackage.PackageName(version), packagePath, package, null, diagnostics.Write, CancellationToken.None);
+                string work = transaction.CreateWorkDirectory();
+                try {
+                    stage = "解压更新包"; await package.ExtractAsync(packagePath, work, null, CancellationToken.None);
+                    stage = "安装更新"; transaction.Install(work, package);
+                } finally { transaction.CleanupDirectory(work); }
+                // A package that failed to install stays cached for the next attempt.
+                transaction.CleanupPackage(packagePath);
+            }
+            diagnostics.Write("update-completed");
+            stage = "启动平台";
+            // The platform is a Windows program; elsewhere only the install folder is updated.
+            if (OperatingSystem.IsWindows()) Process.Start(new ProcessStartInfo(Path.Combine(installDir, ClientUpdatePackage.ClientExecutable)) { WorkingDirectory = installDir, UseShellExecute = false })?.Dispose();
+            return 0;
+        } catch (Exception ex) {
+            Console.Error.WriteLine(diagnostics.Failure(stage, version, ex));
+            return 1;
+        }
+    }
+    /// <summary>
+    /// Copies the running updater to a new GUID folder under %TEMP%\8hPlatform\Updater, marks it as a
+    /// temporary copy and starts it with the same arguments.
+    /// </summary>
+    private static void StartTemporaryCopy(string installDir, string[] args, Action<string> log) {
+        string root = Path.Combine(Path.GetTempPath(), "8hPlatform", "Updater"), directory = Path.Combine(root, Guid.NewGuid().ToString("N"));
+        UpdaterStaging.CleanupOldTemporaryDirectories(root, log);
+        Directory.CreateDirectory(directory);
+        string executable = Path.Combine(directory, Path.GetFileName(Environment.ProcessPath!));
+        File.Copy(Environment.ProcessPath!, executable);
+        UpdaterStaging.CopyRuntimeFiles(installDir, directory);
+        File.WriteAllText(Path.Combine(directory, UpdaterStaging.TemporaryMarker), "");
+        var startInfo = new ProcessStartInfo(executable) { WorkingDirectory = directory, UseShellExecute = false };
+        foreach (string arg in args) startInfo.ArgumentList.Add(arg);
+        using var _ = Process.Start(startInfo) ?? throw new IOException("临时更新器未能启动");
+        log("temp-updater-started path=" + directory);
+    }
+}
 }
