@@ -15,10 +15,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Models;
-using ValraLor.Client.Services.GameMode;
 using ValraLor.Client.Services.Overlay;
 using ValraLor.Client.Services.GameplayHud;
-using ValraLor.Client.Services.RoomWindow;
 using ValraLor.Networking;
 using ValraLor.ServerCommon;
 using ValraLor.Client.ViewModels;
@@ -26,7 +24,7 @@ using Prism.Events;
 using Prism.Services.Dialogs;
 using Prism.Ioc;
 using FreeSql;
-using static ValraLor.Client.ClientResourceHelper;
+using static ValraLor.Client.Utils.ClientResourceHelper;
 
 namespace ValraLor.Client.Utils;
 public static partial class DataManage
@@ -544,7 +542,8 @@ public static partial class DataManage
         PendingGameSessionEvents.TryRemove(session.SessionId, out _);
     }
 
-    public static bool EndCurrentGameSessionLocally(GameSessionRef session, string reason, bool recordDiagnostic = true)
+    public static bool EndCurrentGameSessionLocally(GameSessionRef session, string reason, bool recordDiagnostic = true,
+        bool preserveNativeHook = false)
     {
         // The method returns false when the session is no longer current, so a late call never
         // tears down a newer session.
@@ -570,7 +569,10 @@ public static partial class DataManage
 
         // Teardown runs in this order: network, overlay and HUD, process, session state, and
         // finally the room window.
-        StopHookNetwork(session);
+        if (!preserveNativeHook)
+        {
+            StopHookNetwork(session);
+        }
         StopGamePresentationFailOpen(session, reason);
         KillTrackedWar3Process(
             pid,
@@ -715,5 +717,252 @@ public static partial class DataManage
             ClientDebugLog.WriteError("client-game-session-resume-failed", ex);
             return false;
         }
+    }
+
+    /// <summary>
+    /// Signature of the War3Forward feedback callback; the argument points at a length-prefixed
+    /// UTF-16 text.
+    /// </summary>
+    public delegate void CallbackDelegate(nint message);
+
+    public static ClientUser User = null!;
+    public static HubConnection Hub = null!;
+    public static Setting Setting = null!;
+    private static List<Map> maps = null!;
+    public static List<Map> Maps => maps;
+
+    /// <summary>
+    /// Read once from platform.ini in the install folder; see ReadBaseUrl.
+    /// </summary>
+    public static string baseUrl = ReadBaseUrl(AppContext.BaseDirectory);
+
+    /// <summary>
+    /// Shared HTTP client. Requests to the platform host go through DNS recovery once it is on.
+    /// </summary>
+    public static readonly HttpClient WC = new(PlatformDnsRecovery.Current.WrapHandler(new SocketsHttpHandler
+    {
+        UseProxy = false,
+        AutomaticDecompression = System.Net.DecompressionMethods.All
+    }))
+    {
+        Timeout = TimeSpan.FromSeconds(30)
+    };
+
+    public static string CurrentAppVersion => typeof(DataManage).Assembly.GetName().Version?.ToString() ?? "0.0.0.0";
+
+    private static readonly CancellationTokenSource appShutdownCts = new();
+    private static int appShutdownStarted;
+    private static int suppressHubClosedPrompt;
+    private static int authenticationRejectedExitStarted;
+    private static int gameHubReconnectRunning;
+
+    /// <summary>
+    /// path is relative to baseUrl. The login token, once there is one, goes as a bearer token.
+    /// </summary>
+    public static Task<HttpResponseMessage> GetAsync(string path)
+    {
+        return WC.SendAsync(CreatePlatformRequest(HttpMethod.Get, path, null));
+    }
+
+    public static Task<HttpResponseMessage> PostAsync(string path, object body)
+    {
+        return WC.SendAsync(CreatePlatformRequest(HttpMethod.Post, path,
+            JsonContent.Create(body, body?.GetType() ?? typeof(object))));
+    }
+
+    /// <summary>
+    /// The one call allowed to switch on DNS recovery when the platform host does not resolve.
+    /// </summary>
+    public static Task<HttpResponseMessage> GetLoginStateAsync(string path)
+    {
+        return PlatformDnsRecovery.Current.GetLoginStateAsync(WC, new Uri(baseUrl + path));
+    }
+
+    private static HttpRequestMessage CreatePlatformRequest(HttpMethod method, string path, HttpContent content)
+    {
+        var request = new HttpRequestMessage(method, new Uri(baseUrl + path)) { Content = content };
+        if (!string.IsNullOrEmpty(User?.jwt))
+        {
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", User.jwt);
+        }
+        return request;
+    }
+
+    /// <summary>
+    /// Reads the stored setting row again, so a value saved by another platform instance on the
+    /// same install is seen. Falls back to the in-memory setting when the row is missing.
+    /// </summary>
+    public static Setting ReadSharedSetting()
+    {
+        return ContainerLocator.Container.Resolve<IFreeSql>().Select<Setting>().Where(x => x.id == 0).First() ?? Setting;
+    }
+
+    public static Task<RechargeOptionsDto> GetRechargeOptionsAsync()
+    {
+        return ReadClientResultAsync(GetAsync("ClientRecharge/GetRechargeOptions"),
+            message => new RechargeOptionsDto { success = false, message = message });
+    }
+
+    public static Task<RechargeCreateResultDto> CreateRechargeOrderAsync(RechargeCreateRequestDto request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        return ReadClientResultAsync(PostAsync("ClientRecharge/CreateOrder", request),
+            message => new RechargeCreateResultDto { success = false, message = message });
+    }
+
+    public static Task<RechargeOrderStatusDto> GetRechargeOrderStatusAsync(string orderId)
+    {
+        return ReadClientResultAsync(GetAsync("ClientRecharge/GetOrderStatus?orderId=" + Uri.EscapeDataString(orderId ?? string.Empty)),
+            message => new RechargeOrderStatusDto { success = false, message = message, orderId = orderId ?? string.Empty });
+    }
+
+    public static async Task CloseRechargeOrderAsync(string orderId)
+    {
+        using var response = await PostAsync("ClientRecharge/CloseOrder", new { orderId });
+        response.EnsureSuccessStatusCode();
+    }
+
+    public static Task<PromotionRecordsDto> GetPromotionRecordsAsync(int invitePage, int rebatePage, int withdrawPage, int pageSize)
+    {
+        return ReadClientResultAsync(
+            GetAsync($"ClientRecharge/GetPromotionRecords?invitePage={invitePage}&rebatePage={rebatePage}&withdrawPage={withdrawPage}&pageSize={pageSize}"),
+            message => new PromotionRecordsDto { success = false, message = message });
+    }
+
+    /// <summary>
+    /// Null when the map has no KK id or the server knows no version for it.
+    /// </summary>
+    public static async Task<string> GetLatestKkMapVersionAsync(string kkMapId)
+    {
+        if (string.IsNullOrWhiteSpace(kkMapId))
+        {
+            return null;
+        }
+
+        using var response = await GetAsync("ClientApi/GetLatestKkMapVersion?kkMapId=" + Uri.EscapeDataString(kkMapId.Trim()));
+        if (!response.IsSuccessStatusCode)
+        {
+            return null;
+        }
+
+        var version = (await response.Content.ReadAsStringAsync()).Trim();
+        return version.Length == 0 ? null : version;
+    }
+
+    /// <summary>
+    /// Same rule as the withdraw call: a 5xx status throws, any other failure returns the body text
+    /// as the message.
+    /// </summary>
+    private static async Task<T> ReadClientResultAsync<T>(Task<HttpResponseMessage> sending, Func<string, T> failure)
+    {
+        using var response = await sending;
+        if ((int)response.StatusCode >= 500)
+        {
+            response.EnsureSuccessStatusCode();
+        }
+
+        if (!response.IsSuccessStatusCode)
+        {
+            return failure(await response.Content.ReadAsStringAsync());
+        }
+
+        return await response.Content.ReadFromJsonAsync<T>() ?? failure("响应为空");
+    }
+
+    /// <summary>
+    /// Runs once. Shutdown starts with the hub prompt muted, then the user is told to sign in again
+    /// and the application closes.
+    /// </summary>
+    public static void ExitAfterAuthenticationRejected()
+    {
+        if (Interlocked.Exchange(ref authenticationRejectedExitStarted, 1) != 0)
+        {
+            return;
+        }
+
+        BeginAppShutdown(suppressHubClosedPrompt: true);
+        System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+        {
+            MyDialogViewModel.SuppressMapUpdateNoticesAndCloseActive();
+            Prism.Ioc.ContainerLocator.Container.Resolve<IDialogService>().ShowDialog("MyDialog", new DialogParameters
+            {
+                {"title", "登录失效"},
+                {"data", "登录状态已失效，请重新登录平台"},
+                {"autoClose",true},
+                {"bs",new Tuple<string>("我知道了")}
+            }, _ => System.Windows.Application.Current.Shutdown());
+        }));
+    }
+
+    /// <summary>
+    /// Only one loop runs at a time. It keeps restarting the hub, waiting 2 s and doubling up to
+    /// 30 s, until a game session resumes or settles, or the application shuts down.
+    /// </summary>
+    private static async Task ReconnectGameHubUntilAvailableAsync()
+    {
+        if (Interlocked.Exchange(ref gameHubReconnectRunning, 1) != 0)
+        {
+            return;
+        }
+
+        try
+        {
+            var delay = TimeSpan.FromSeconds(2);
+            while (!AllowAppShutdown)
+            {
+                var hub = Hub;
+                try
+                {
+                    if (hub.State == HubConnectionState.Disconnected)
+                    {
+                        await hub.StartAsync(AppShutdownToken);
+                    }
+                    if (hub.State == HubConnectionState.Connected && await ResumeCurrentGameSessionAsync())
+                    {
+                        return;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (AllowAppShutdown)
+                    {
+                        return;
+                    }
+                    if (IsAuthenticationRejected(ex))
+                    {
+                        ExitAfterAuthenticationRejected();
+                        return;
+                    }
+                    ClientDebugLog.WriteError("client-platform-hub-game-reconnect-failed", ex);
+                }
+
+                try
+                {
+                    await Task.Delay(delay, AppShutdownToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+                delay = TimeSpan.FromSeconds(Math.Min(delay.TotalSeconds * 2, 30));
+            }
+        }
+        finally
+        {
+            Volatile.Write(ref gameHubReconnectRunning, 0);
+        }
+    }
+
+    private static void ReportForceExitStage(string stage)
+    {
+        var session = CurrentGameSession;
+        ClientDebugLog.WriteGameProcessEvent(
+            "client-force-exit-stage",
+            session?.SessionId ?? Guid.Empty,
+            session?.RoomId ?? 0,
+            0,
+            User?.uid ?? 0,
+            session != null ? GetCurrentGameProcessId(session) : 0,
+            stage);
     }
 }
