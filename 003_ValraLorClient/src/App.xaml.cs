@@ -1,5 +1,3 @@
-using ValraLor.Client.Model;
-using DryIoc;
 using FreeSql;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client.Services.GameplayHud;
@@ -8,10 +6,7 @@ using ValraLor.Client.Services.Tray;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Utils;
 using ValraLor.Client.ViewModels;
-using ValraLor.Client.ViewModels.Test;
 using ValraLor.Client.Views;
-using ValraLor.Client.Views.Test;
-using ValraLor.Client.Views.Update;
 using Prism.Ioc;
 using Prism.DryIoc;
 using System;

@@ -1,5 +1,3 @@
-using ValraLor.Shared.Aggregates.Assets;
-using ValraLor.Shared.Aggregates.Economy;
 
 namespace ValraLor.Client.Models;
 

@@ -1,4 +1,3 @@
-using ValraLor.Shared.Models;
 using Prism.Events;
 using System;
 using System.Collections.Concurrent;

@@ -1,6 +1,4 @@
-using ValraLor.PlatformData.Services;
 using ValraLor.Shared;
-using ValraLor.Shared.Models;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using ValraLor.Client.Diagnostics;
-using ValraLor.IceStars;
 using ValraLor.Shared;
 using Microsoft.AspNetCore.SignalR.Client;
 

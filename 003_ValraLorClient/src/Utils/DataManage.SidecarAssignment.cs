@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Models;
-using ValraLor.Client.Services.Connection;
 using ValraLor.ServerCommon;
 using Prism.Events;
 using Prism.Ioc;

@@ -15,10 +15,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Models;
-using ValraLor.Client.Services.GameMode;
 using ValraLor.Client.Services.Overlay;
 using ValraLor.Client.Services.GameplayHud;
-using ValraLor.Client.Services.RoomWindow;
 using ValraLor.Networking;
 using ValraLor.ServerCommon;
 using ValraLor.Client.ViewModels;
@@ -26,7 +24,7 @@ using Prism.Events;
 using Prism.Services.Dialogs;
 using Prism.Ioc;
 using FreeSql;
-using static ValraLor.Client.ClientResourceHelper;
+using static ValraLor.Client.Utils.ClientResourceHelper;
 
 namespace ValraLor.Client.Utils;
 public static partial class DataManage

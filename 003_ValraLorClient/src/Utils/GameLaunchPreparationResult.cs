@@ -1,5 +1,4 @@
 using ValraLor.ServerCommon;
-using ValraLor.Client.Views.Pages;
 
 namespace ValraLor.Client.Utils;
 

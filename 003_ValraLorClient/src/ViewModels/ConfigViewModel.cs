@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Windows;
-using ValraLor.Client.Enums;
 using ValraLor.Client.Models;
 using ValraLor.Client.Services;
 using ValraLor.Client.Utils;

@@ -1,7 +1,6 @@
 using ValraLor.Client.Models;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Utils;
-using ValraLor.Client.Views.Dialogs;
 using Microsoft.AspNetCore.SignalR.Client;
 using Prism.Commands;
 using Prism.Mvvm;

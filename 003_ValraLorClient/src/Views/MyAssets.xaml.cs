@@ -1,4 +1,3 @@
-using ValraLor.Client.Services.DialogServices;
 using ValraLor.Client.ViewModels;
 using System.Windows;
 using System.Windows.Controls;

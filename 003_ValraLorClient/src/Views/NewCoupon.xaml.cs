@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows.Input;
-using ValraLor.Client.Services.DialogServices;
 using System.Text.RegularExpressions;
 
 namespace ValraLor.Client.Views
