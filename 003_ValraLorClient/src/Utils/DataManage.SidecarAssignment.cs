@@ -6,6 +6,8 @@ using ValraLor.Client.Models;
 using ValraLor.ServerCommon;
 using Prism.Events;
 using Prism.Ioc;
+using GameRoom = ValraLor.Client.Models.GameRoom;
+using Player = ValraLor.Client.Models.Player;
 
 namespace ValraLor.Client.Utils;
 

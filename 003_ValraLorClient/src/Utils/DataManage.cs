@@ -24,6 +24,16 @@ using Prism.Events;
 using Prism.Services.Dialogs;
 using Prism.Ioc;
 using FreeSql;
+using AgentWithdrawApplyRequestDto = ValraLor.Client.Models.AgentWithdrawApplyRequestDto;
+using AgentWithdrawApplyResultDto = ValraLor.Client.Models.AgentWithdrawApplyResultDto;
+using ClientFeesDto = ValraLor.Client.Models.ClientFeesDto;
+using ClientUser = ValraLor.Client.Models.ClientUser;
+using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
+using RenameCheckResultDto = ValraLor.Client.Models.RenameCheckResultDto;
+using RenameExecuteResultDto = ValraLor.Client.Models.RenameExecuteResultDto;
+using VipMonthlyRebateApplyResultDto = ValraLor.Client.Models.VipMonthlyRebateApplyResultDto;
+using VipPurchaseRequestDto = ValraLor.Client.Models.VipPurchaseRequestDto;
+using VipPurchaseResultDto = ValraLor.Client.Models.VipPurchaseResultDto;
 using static ValraLor.Client.Utils.ClientResourceHelper;
 
 namespace ValraLor.Client.Utils;

@@ -9,6 +9,8 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.AspNetCore.SignalR.Client;
 using Prism.Events;
+using FriendMessage = ValraLor.Client.Models.FriendMessage;
+using GameRoom = ValraLor.Client.Models.GameRoom;
 
 namespace ValraLor.Client.Utils;
 

@@ -5,6 +5,7 @@ using ValraLor.Client.Services.GameplayHud;
 using ValraLor.Client.Utils;
 using ValraLor.ServerCommon;
 using Prism.Mvvm;
+using PlatformConfig = ValraLor.Client.Models.PlatformConfig;
 
 namespace ValraLor.Client.ViewModels;
 

@@ -27,6 +27,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using ClientUser = ValraLor.Client.Models.ClientUser;
+using ClientUserDto = ValraLor.Client.Models.ClientUserDto;
+using ClientUserStatus = ValraLor.Client.Models.ClientUserStatus;
+using FriendMessage = ValraLor.Client.Models.FriendMessage;
+using GameRoom = ValraLor.Client.Models.GameRoom;
+using MapHistory = ValraLor.Client.Models.MapHistory;
+using Player = ValraLor.Client.Models.Player;
+using UserGroup = ValraLor.Client.Models.UserGroup;
 
 namespace ValraLor.Client.ViewModels {
     public class MainWindowViewModel : BindableBase {

@@ -13,6 +13,8 @@ using Notification.Wpf;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.ServerCommon;
 using System.Collections.ObjectModel;
+using GameRoom = ValraLor.Client.Models.GameRoom;
+using Map = ValraLor.Client.Models.Map;
 
 namespace ValraLor.Client.ViewModels;
 

@@ -23,6 +23,9 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
+using ClientUser = ValraLor.Client.Models.ClientUser;
+using GameRoom = ValraLor.Client.Models.GameRoom;
+using Player = ValraLor.Client.Models.Player;
 using ButtonResult = Prism.Services.Dialogs.ButtonResult;
 using DialogResult = Prism.Services.Dialogs.DialogResult;
 

@@ -21,6 +21,7 @@ using ValraLor.ServerCommon;
 using ValraLor.Client.Views;
 
 using System.Windows;
+using PlatformConfig = ValraLor.Client.Models.PlatformConfig;
 namespace ValraLor.Client.ViewModels
 {
     class SetViewModel : BindableBase, IDialogAware

@@ -16,6 +16,10 @@ using System.Diagnostics;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
+using Store = ValraLor.Client.Models.Store;
+using StoreDto = ValraLor.Client.Models.StoreDto;
+using StoreGiftTargetDto = ValraLor.Client.Models.StoreGiftTargetDto;
+using StoreSnapshotDto = ValraLor.Client.Models.StoreSnapshotDto;
 
 
 namespace ValraLor.Client.ViewModels

@@ -25,6 +25,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Collections.Generic;
+using ClientUser = ValraLor.Client.Models.ClientUser;
+using UserGroup = ValraLor.Client.Models.UserGroup;
 
 namespace ValraLor.Client.Views
 {

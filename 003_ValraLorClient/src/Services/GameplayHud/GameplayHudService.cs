@@ -16,6 +16,7 @@ using ValraLor.Client.Utils;
 using ValraLor.Client.ViewModels;
 using ValraLor.Client.Views;
 using ValraLor.ServerCommon;
+using PlatformConfig = ValraLor.Client.Models.PlatformConfig;
 
 namespace ValraLor.Client.Services.GameplayHud;
 
