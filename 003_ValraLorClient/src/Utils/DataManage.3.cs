@@ -30,6 +30,7 @@ using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Models;
 using ValraLor.Client.Services.Overlay;
 using ValraLor.ServerCommon;
+using Prism.DryIoc;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Mvvm;

@@ -1,7 +1,6 @@
 using ValraLor.Client.Controls;
 using ValraLor.Client.Utils;
 using ValraLor.Client.ViewModels;
-using ValraLor.Client.Controls.PopupEx;
 using ValraLor.ServerCommon;
 using Notification.Wpf;
 using Prism.Ioc;
@@ -26,6 +25,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Collections.Generic;
+using ClientUser = ValraLor.Client.Models.ClientUser;
+using UserGroup = ValraLor.Client.Models.UserGroup;
 
 namespace ValraLor.Client.Views
 {
