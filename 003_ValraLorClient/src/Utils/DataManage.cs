@@ -28,8 +28,19 @@ using AgentWithdrawApplyRequestDto = ValraLor.Client.Models.AgentWithdrawApplyRe
 using AgentWithdrawApplyResultDto = ValraLor.Client.Models.AgentWithdrawApplyResultDto;
 using ClientFeesDto = ValraLor.Client.Models.ClientFeesDto;
 using ClientUser = ValraLor.Client.Models.ClientUser;
+using ConnectServerNodeDto = ValraLor.Client.Models.ConnectServerNodeDto;
+using ConnectServerNodeProbeDto = ValraLor.Client.Models.ConnectServerNodeProbeDto;
+using ForceExitKind = ValraLor.Client.Models.ForceExitKind;
 using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
+using Map = ValraLor.Client.Models.Map;
+using PromotionRecordsDto = ValraLor.Client.Models.PromotionRecordsDto;
+using RechargeCreateRequestDto = ValraLor.Client.Models.RechargeCreateRequestDto;
+using RechargeCreateResultDto = ValraLor.Client.Models.RechargeCreateResultDto;
+using RechargeOptionsDto = ValraLor.Client.Models.RechargeOptionsDto;
+using RechargeOrderStatusDto = ValraLor.Client.Models.RechargeOrderStatusDto;
+using RenameCheckRequestDto = ValraLor.Client.Models.RenameCheckRequestDto;
 using RenameCheckResultDto = ValraLor.Client.Models.RenameCheckResultDto;
+using RenameExecuteRequestDto = ValraLor.Client.Models.RenameExecuteRequestDto;
 using RenameExecuteResultDto = ValraLor.Client.Models.RenameExecuteResultDto;
 using VipMonthlyRebateApplyResultDto = ValraLor.Client.Models.VipMonthlyRebateApplyResultDto;
 using VipPurchaseRequestDto = ValraLor.Client.Models.VipPurchaseRequestDto;
@@ -684,9 +695,9 @@ public static partial class DataManage
                 "ResumeGameSession",
                 session,
                 timeout.Token);
-            // If the server reports Completed or Closed, the session is closed on both sides and
+            // If the server reports Ended or Aborted, the session is closed on both sides and
             // resuming counts as done.
-            if (resume?.Phase is GameSessionPhase.Completed or GameSessionPhase.Closed
+            if (resume?.Phase is GameSessionPhase.Ended or GameSessionPhase.Aborted
                 && IsCurrentGameSession(session))
             {
                 MarkGameSessionServerClosed(session);
@@ -716,7 +727,8 @@ public static partial class DataManage
                         player.Value.Milestone,
                         player.Value.Health,
                         player.Value.Progress,
-                        player.Value.FailureReason));
+                        player.Value.FailureReason,
+                        0));
             }
 
             // The resume counts as successful only if the connection is still up after the replay.
