@@ -70,24 +70,37 @@ public static partial class DataManage
             return false;
         }
 
+        // The whole chain is searched for the most telling cause, because HttpClient wraps a DNS
+        // failure or a timeout in exceptions of its own.
+        if (FindInChain(exception, current =>
+                current is SocketException { SocketErrorCode: SocketError.HostNotFound or SocketError.TryAgain or SocketError.NoRecovery }
+                || current is HttpRequestException { HttpRequestError: HttpRequestError.NameResolutionError }))
+        {
+            message = "无法解析平台服务器地址，请检查网络或 DNS 设置后重试";
+            return true;
+        }
+
+        if (FindInChain(exception, current => current is TimeoutException))
+        {
+            message = "连接平台服务器超时，请检查网络后重试";
+            return true;
+        }
+
+        if (FindInChain(exception, current => current is SocketException or HttpRequestException or IOException))
+        {
+            message = "无法连接平台服务器，请检查网络后重试\r\n长时间未恢复请联系客服";
+            return true;
+        }
+
+        return false;
+    }
+
+    private static bool FindInChain(Exception exception, Func<Exception, bool> match)
+    {
         for (var current = exception; current != null; current = current.InnerException)
         {
-            if (current is SocketException { SocketErrorCode: SocketError.HostNotFound or SocketError.TryAgain or SocketError.NoRecovery }
-                || current is HttpRequestException { HttpRequestError: HttpRequestError.NameResolutionError })
+            if (match(current))
             {
-                message = "无法解析平台服务器地址，请检查网络或 DNS 设置后重试";
-                return true;
-            }
-
-            if (current is TimeoutException || current is TaskCanceledException { InnerException: TimeoutException })
-            {
-                message = "连接平台服务器超时，请检查网络后重试";
-                return true;
-            }
-
-            if (current is SocketException || current is HttpRequestException || current is IOException)
-            {
-                message = "无法连接平台服务器，请检查网络后重试\r\n长时间未恢复请联系客服";
                 return true;
             }
         }
@@ -101,15 +114,8 @@ public static partial class DataManage
     /// </summary>
     public static bool IsAuthenticationRejected(Exception? reason)
     {
-        for (var current = reason; current != null; current = current.InnerException)
-        {
-            if (current is HttpRequestException { StatusCode: HttpStatusCode.Unauthorized })
-            {
-                return true;
-            }
-        }
-
-        return false;
+        return reason != null
+            && FindInChain(reason, current => current is HttpRequestException { StatusCode: HttpStatusCode.Unauthorized });
     }
 
     /// <summary>
