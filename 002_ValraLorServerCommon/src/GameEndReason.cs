@@ -24,4 +24,6 @@ public enum GameEndReason
     ClientEncodingProtocolMismatch = 19,
     AccountBanned = 20,
     LoginReplaced = 21,
+    ArchiveProtocolFailed = 22,
+    ArchiveIntegrityFailed = 23,
 }

@@ -26,6 +26,7 @@ public enum GameSessionEventKind
     MapValidationFailed = 19,
     LoadingProgress = 20,
     GameplayEntered = 21,
+    ArchiveRecoveryFailed = 22,
 }
 
 public enum GameSessionEventSource
@@ -34,6 +35,7 @@ public enum GameSessionEventSource
     ServerArchive = 2,
     ServerConnect = 3,
     MainServer = 4,
+    Plugin = 5,
 }
 
 public enum GameSessionPhase

@@ -54,9 +54,9 @@ namespace Prism.Regions
 
     public interface IRegionNavigationJournalEntry
     {
-        Uri Uri { get; }
+        Uri Uri { get; set; }
 
-        NavigationParameters? Parameters { get; }
+        NavigationParameters? Parameters { get; set; }
     }
 
     public interface IRegionNavigationJournal
@@ -353,7 +353,18 @@ namespace Prism.Regions
         }
     }
 
-    internal sealed record RegionNavigationJournalEntry(Uri Uri, NavigationParameters? Parameters) : IRegionNavigationJournalEntry;
+    internal sealed class RegionNavigationJournalEntry : IRegionNavigationJournalEntry
+    {
+        public RegionNavigationJournalEntry(Uri uri, NavigationParameters? parameters)
+        {
+            Uri = uri;
+            Parameters = parameters;
+        }
+
+        public Uri Uri { get; set; }
+
+        public NavigationParameters? Parameters { get; set; }
+    }
 
     internal sealed class RegionNavigationJournal : IRegionNavigationJournal
     {

@@ -135,6 +135,7 @@ namespace ValraLor.Client.Models
         数量,
         经验,
         存档,
+        道具,
     }
 
     public enum VipAcquireMethod

@@ -34,6 +34,12 @@ using RenameExecuteResultDto = ValraLor.Client.Models.RenameExecuteResultDto;
 using VipMonthlyRebateApplyResultDto = ValraLor.Client.Models.VipMonthlyRebateApplyResultDto;
 using VipPurchaseRequestDto = ValraLor.Client.Models.VipPurchaseRequestDto;
 using VipPurchaseResultDto = ValraLor.Client.Models.VipPurchaseResultDto;
+using ConnectServerNodeDto = ValraLor.Client.Models.ConnectServerNodeDto;
+using ConnectServerNodeProbeDto = ValraLor.Client.Models.ConnectServerNodeProbeDto;
+using ForceExitKind = ValraLor.Client.Models.ForceExitKind;
+using Map = ValraLor.Client.Models.Map;
+using RenameCheckRequestDto = ValraLor.Client.Models.RenameCheckRequestDto;
+using RenameExecuteRequestDto = ValraLor.Client.Models.RenameExecuteRequestDto;
 using static ValraLor.Client.Utils.ClientResourceHelper;
 
 namespace ValraLor.Client.Utils;
@@ -680,9 +686,9 @@ public static partial class DataManage
                 "ResumeGameSession",
                 session,
                 timeout.Token);
-            // If the server reports Completed or Closed, the session is closed on both sides and
+            // If the server reports Ended or Aborted, the session is closed on both sides and
             // resuming counts as done.
-            if (resume?.Phase is GameSessionPhase.Completed or GameSessionPhase.Closed
+            if (resume?.Phase is GameSessionPhase.Ended or GameSessionPhase.Aborted
                 && IsCurrentGameSession(session))
             {
                 MarkGameSessionServerClosed(session);

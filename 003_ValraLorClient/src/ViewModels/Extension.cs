@@ -7,10 +7,10 @@ public static class Extension
     public static IEnumerable<ClientUser> ORDER(this IEnumerable<ClientUser> r)
     {
         // OrderBy on a bool puts false first, so uid -10000 leads, then 未添加, then 在线, then
-        // statuses above 下线; ties keep input order.
+        // statuses above 离线; ties keep input order.
         return r.OrderBy(x => x.uid != -10000)
                 .ThenBy(x => x.status != ClientUserStatus.未添加)
                 .ThenBy(x => x.status != ClientUserStatus.在线)
-                .ThenBy(x => x.status <= ClientUserStatus.下线);
+                .ThenBy(x => x.status <= ClientUserStatus.离线);
     }
 }

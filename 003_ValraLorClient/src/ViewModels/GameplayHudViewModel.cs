@@ -6,6 +6,10 @@ using ValraLor.Client.Utils;
 using ValraLor.ServerCommon;
 using Prism.Mvvm;
 using PlatformConfig = ValraLor.Client.Models.PlatformConfig;
+using CustomKey = ValraLor.Client.Models.CustomKey;
+using KeyConfig = ValraLor.Client.Models.KeyConfig;
+using NormalKey = ValraLor.Client.Models.NormalKey;
+using QuickChat = ValraLor.Client.Models.QuickChat;
 
 namespace ValraLor.Client.ViewModels;
 

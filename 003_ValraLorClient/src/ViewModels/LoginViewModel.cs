@@ -21,6 +21,7 @@ using System.Windows;
 using System.Windows.Threading;
 using ValraLor.Client.Diagnostics;
 using ValraLor.ServerCommon;
+using ClientUser = ValraLor.Client.Models.ClientUser;
 
 
 namespace ValraLor.Client.ViewModels

@@ -35,6 +35,14 @@ using GameRoom = ValraLor.Client.Models.GameRoom;
 using MapHistory = ValraLor.Client.Models.MapHistory;
 using Player = ValraLor.Client.Models.Player;
 using UserGroup = ValraLor.Client.Models.UserGroup;
+using ContactBootstrapDto = ValraLor.Client.Models.ContactBootstrapDto;
+using ContactOverviewDto = ValraLor.Client.Models.ContactOverviewDto;
+using ContactSummaryDto = ValraLor.Client.Models.ContactSummaryDto;
+using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
+using MapUpdateFeedbackSubmitResultDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitResultDto;
+using MapUpdateFeedbackType = ValraLor.Client.Models.MapUpdateFeedbackType;
+using RoomSlot = ValraLor.Client.Models.RoomSlot;
+using VipOverviewDto = ValraLor.Client.Models.VipOverviewDto;
 
 namespace ValraLor.Client.ViewModels {
     public class MainWindowViewModel : BindableBase {
@@ -170,7 +178,7 @@ namespace ValraLor.Client.ViewModels {
         /// 管理员 is counted as VIP, so its expiry also drives the badge and the reminder.
         /// </summary>
         private static bool IsVipGroup(UserGroup group)
-            => group is UserGroup.普通VIP or UserGroup.超级VIP or UserGroup.大魔王VIP or UserGroup.管理员;
+            => group is UserGroup.vip1 or UserGroup.vip2 or UserGroup.vip3 or UserGroup.mz;
 
         /// <summary>
         /// Expiry state is re-evaluated on user changes, on the timer, on app activation and on

@@ -15,6 +15,11 @@ using ValraLor.ServerCommon;
 using System.Collections.ObjectModel;
 using GameRoom = ValraLor.Client.Models.GameRoom;
 using Map = ValraLor.Client.Models.Map;
+using MapDetailInitDto = ValraLor.Client.Models.MapDetailInitDto;
+using MapUpdateFeedbackSubmitDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitDto;
+using MapUpdateFeedbackSubmitResultDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitResultDto;
+using MapUpdateFeedbackType = ValraLor.Client.Models.MapUpdateFeedbackType;
+using SignResult = ValraLor.Client.Models.SignResult;
 
 namespace ValraLor.Client.ViewModels;
 

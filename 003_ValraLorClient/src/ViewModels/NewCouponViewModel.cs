@@ -476,7 +476,7 @@ namespace ValraLor.Client.ViewModels
                             // A won card with value 999 gets data set to int.MaxValue. That makes
                             // UpdateTargetReward, which only takes cards with data <= 0, drop it
                             // from the pity target.
-                            if (reward.type == StoreItemType.卡片 && reward.value == 999)
+                            if (reward.type == StoreItemType.时间 && reward.value == 999)
                             {
                                 reward.data = int.MaxValue;
                                 needRefreshWeight = true;
@@ -992,7 +992,7 @@ namespace ValraLor.Client.ViewModels
             // wins, and on a tie the first in pool order is kept. If there are none, the target is
             // null.
             var cards = Coupons
-                .Where(x => x.type == StoreItemType.卡片 && x.data <= 0)
+                .Where(x => x.type == StoreItemType.时间 && x.data <= 0)
                 .ToList();
 
             if (cards.Any())

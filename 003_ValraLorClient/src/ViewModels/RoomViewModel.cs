@@ -28,6 +28,8 @@ using GameRoom = ValraLor.Client.Models.GameRoom;
 using Player = ValraLor.Client.Models.Player;
 using ButtonResult = Prism.Services.Dialogs.ButtonResult;
 using DialogResult = Prism.Services.Dialogs.DialogResult;
+using PlayerStatus = ValraLor.Client.Models.PlayerStatus;
+using UserGroup = ValraLor.Client.Models.UserGroup;
 
 namespace ValraLor.Client.ViewModels;
 
@@ -855,7 +857,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
                               player.nickName,
                               ClientResourceHelper.ResolveCachedAvatarPath(player.avatarMd5),
                               player.group.DisplayName(),
-                              player.group is UserGroup.普通 or UserGroup.会员 or UserGroup.管理 or UserGroup.运营
+                              player.group is UserGroup.普通 or UserGroup.vip1 or UserGroup.vip2 or UserGroup.vip3 or UserGroup.mz
                                   ? player.group.ImgLo()
                                   : string.Empty,
                               MapLevelHelper.ResolveLevel(player.exp),
@@ -1861,7 +1863,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
                 var overlayContext = BuildGameOverlayLaunchContext(
                     launchRequest.Width,
                     launchRequest.Height,
-                    launchRequest.WindowMode == War3WindowMode.Desktop
+                    launchRequest.WindowMode == GameWindowMode.BorderlessFullscreen
                     || launchRequest.AltEnterEnabled);
                 var currentUser = DataManage.User;
                 if (currentUser is null)
@@ -2263,7 +2265,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
         if (!CanChangeRoomPosition)
             return;
         if (((FrameworkElement)o).DataContext is Player { uid: 0 } p &&
-            (p.slot is { mapKind: GameHostMapKind.Melee, kind: GameHostSlotKind.Open }))
+            (p.slot is { mapKind: GameHostSlotKind.Player, kind: GameHostSlotKind.Empty }))
         {
             _ = DataManage.Hub.SendAsync("ChangeRoomPosition", p.slot.index);
         }

@@ -22,6 +22,10 @@ using ValraLor.Client.Views;
 
 using System.Windows;
 using PlatformConfig = ValraLor.Client.Models.PlatformConfig;
+using CustomKey = ValraLor.Client.Models.CustomKey;
+using KeyConfig = ValraLor.Client.Models.KeyConfig;
+using NormalKey = ValraLor.Client.Models.NormalKey;
+using QuickChat = ValraLor.Client.Models.QuickChat;
 namespace ValraLor.Client.ViewModels
 {
     class SetViewModel : BindableBase, IDialogAware

@@ -20,6 +20,13 @@ using Store = ValraLor.Client.Models.Store;
 using StoreDto = ValraLor.Client.Models.StoreDto;
 using StoreGiftTargetDto = ValraLor.Client.Models.StoreGiftTargetDto;
 using StoreSnapshotDto = ValraLor.Client.Models.StoreSnapshotDto;
+using BuyQuotedRequestDto = ValraLor.Client.Models.BuyQuotedRequestDto;
+using ClientUser = ValraLor.Client.Models.ClientUser;
+using GiftStoreRequestDto = ValraLor.Client.Models.GiftStoreRequestDto;
+using GiftStoreResultDto = ValraLor.Client.Models.GiftStoreResultDto;
+using Map = ValraLor.Client.Models.Map;
+using StoreItemType = ValraLor.Client.Models.StoreItemType;
+using UserGroup = ValraLor.Client.Models.UserGroup;
 
 
 namespace ValraLor.Client.ViewModels
@@ -764,7 +771,7 @@ namespace ValraLor.Client.ViewModels
             DateTime serverNow = hasStoreSnapshot ? discountServerTime + discountClock.Elapsed : DateTime.Now;
             return user != null
                 && (user.groupExpired == null || user.groupExpired > serverNow)
-                && user.group is UserGroup.游戏会员 or UserGroup.爱心捐助者 or UserGroup.社区捐助者 or UserGroup.管理;
+                && user.group is UserGroup.vip1 or UserGroup.vip2 or UserGroup.vip3 or UserGroup.mz;
         }
 
         private async Task ShowVipFreePurchaseConfirmationAsync(Store store)

@@ -27,6 +27,7 @@ using System.Linq;
 using System.Collections.Generic;
 using ClientUser = ValraLor.Client.Models.ClientUser;
 using UserGroup = ValraLor.Client.Models.UserGroup;
+using Player = ValraLor.Client.Models.Player;
 
 namespace ValraLor.Client.Views
 {
@@ -1717,7 +1718,7 @@ namespace ValraLor.Client.Views
 
             if (row.DataContext is not Player player ||
                 player.uid != 0 ||
-                player.slot is not { mapKind: Shared.GameMapKind.Room, kind: Shared.RoomSlotKind.Open })
+                player.slot is not { mapKind: GameHostSlotKind.Player, kind: GameHostSlotKind.Empty })
             {
                 return;
             }

@@ -1433,7 +1433,7 @@ public sealed class GameplayHudService : IGameplayHudService, IDisposable
                 // Both handlers see every settings or key-config completion. Each ignores
                 // sequences it does not own.
                 if (message.Arg3 is (int)GameHudMessageType.ApplySettings
-                    or (int)GameHudMessageType.ApplyKeyConfiguration)
+                    or (int)GameHudMessageType.ApplyKeyConfig)
                 {
                     HandlePanelApplyCompletion(message);
                     HandleRuntimeSettingsCompletion(message);
@@ -1456,7 +1456,7 @@ public sealed class GameplayHudService : IGameplayHudService, IDisposable
         uint completedSequence = unchecked((uint)message.Arg0);
         bool settings = message.Arg3 == (int)GameHudMessageType.ApplySettings
             && completedSequence == pending.SettingsCommandSequence;
-        bool keyConfiguration = message.Arg3 == (int)GameHudMessageType.ApplyKeyConfiguration
+        bool keyConfiguration = message.Arg3 == (int)GameHudMessageType.ApplyKeyConfig
             && completedSequence == pending.KeyConfigCommandSequence;
         if (!settings && !keyConfiguration)
         {

@@ -477,7 +477,7 @@ namespace ValraLor.Client.Services.Overlay
             // with Uid 0. Other players only update their own rows above.
             if (state.Uid != 0 && state.Uid != _localUid) return;
 
-            if (state.Health is PlayerHealth.Dropped or PlayerHealth.TimedOut)
+            if (state.Health is PlayerHealth.Exited or PlayerHealth.Invalid)
             {
                 CloseCore();
                 return;
