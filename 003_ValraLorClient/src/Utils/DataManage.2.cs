@@ -20,7 +20,7 @@ public static partial class DataManage
     /// <summary>
     /// 单个端点的延迟探测结果
     /// </summary>
-    private readonly record struct ConnectEndpointProbeResult(int LatencyMs, string Outcome);
+    private readonly record struct ConnectEndpointProbeResult(int LatencyMs, long Score);
 
     /// <summary>
     /// 获取机器信息失败时的错误码与消息

@@ -718,7 +718,8 @@ public static partial class DataManage
                         player.Value.Milestone,
                         player.Value.Health,
                         player.Value.Progress,
-                        player.Value.FailureReason));
+                        player.Value.FailureReason,
+                        0));
             }
 
             // The resume counts as successful only if the connection is still up after the replay.

@@ -44,9 +44,7 @@ public sealed class GameOverlayPlayerViewModel : BindableBase
         AvatarPath = player.AvatarPath ?? string.Empty;
         Avatar = PlatformAvatarImages.Get(
             player.PlatformAvatar,
-            player.AvatarMd5,
-            sourceMissing: false,
-            dimIfMissing: true);
+            player.AvatarMd5);
         GroupIconPath = string.IsNullOrWhiteSpace(player.GroupIconPath)
             ? null
             : player.GroupIconPath;

@@ -296,7 +296,7 @@ namespace ValraLor.Client.ViewModels {
             }
 
             _ = RunStartupTaskAsync("runtime-resources",
-                () => RoomEntryGuard.PrepareRuntimeResourcesAfterLoginAsync(dialogService),
+                () => RoomEntryGuard.PrepareRuntimeResourcesAfterLoginAsync(dialogService, false),
                 TimeSpan.FromMilliseconds(100));
         }
 
@@ -1101,7 +1101,7 @@ namespace ValraLor.Client.ViewModels {
                                 try {
                                     var result = await DataManage.Hub.InvokeAsync<MapUpdateFeedbackSubmitResultDto>(
                                         "SubmitMapUpdateFeedback",
-                                        new MapUpdateFeedbackSubmitPayload(0, string.Empty, string.Empty, feedbackResult.Parameters.GetValue<string>("reason"), MapUpdateFeedbackType.Suggestion));
+                                        new Models.MapUpdateFeedbackSubmitDto { reason = feedbackResult.Parameters.GetValue<string>("reason"), feedbackType = MapUpdateFeedbackType.Suggestion });
                                     if (!result.success) {
                                         dialogService.ShowDialog("MyDialog", new DialogParameters {
                                             { "data", result.message },

@@ -9,6 +9,7 @@ using Prism.Services.Dialogs;
 using System.Net.Http;
 using System.Windows.Media.Imaging;
 using ValraLor.Client.Models;
+using ValraLor.Client.Helpers;
 using Notification.Wpf;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.ServerCommon;
@@ -417,7 +418,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
                         try
                         {
                             var submitResult = await DataManage.Hub.InvokeAsync<MapUpdateFeedbackSubmitResultDto>("SubmitMapUpdateFeedback",
-                                new MapUpdateFeedbackSubmitDto(Map.mapId, Map.name, result.Parameters.GetValue<string>("version"), result.Parameters.GetValue<string>("reason"), MapUpdateFeedbackType.MapUpdate));
+                                new MapUpdateFeedbackSubmitDto { mapId = Map.mapId, mapName = Map.name, version = result.Parameters.GetValue<string>("version"), reason = result.Parameters.GetValue<string>("reason"), feedbackType = MapUpdateFeedbackType.MapUpdate });
                             if (!submitResult.success)
                             {
                                 dialogService.ShowDialog("MyDialog", new DialogParameters

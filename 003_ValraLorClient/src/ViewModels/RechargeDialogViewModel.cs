@@ -1100,7 +1100,7 @@ namespace ValraLor.Client.ViewModels
 
         private void ShowMessage(string title, string content, bool autoClose, int autoCloseSeconds = 3)
         {
-            dialogService.ShowDialog(nameof(MyDialog), new DialogParameters
+            dialogService.ShowDialog(nameof(Views.MyDialog), new DialogParameters
             {
                 { "title", title },
                 { "data", content },

@@ -12,6 +12,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client.Diagnostics;
+using ValraLor.Client.Helpers;
 using ValraLor.Client.Models;
 using ValraLor.Client.Services.GameplayHud;
 using ValraLor.Client.Services.Overlay;
@@ -1264,9 +1265,10 @@ internal class RoomViewModel : BindableBase, IDialogAware
             GameSessionEventKind.ProcessExited,
             GameSessionEventSource.Client,
             DataManage.User.uid,
-            Timestamp: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            ObservedAt: DateTimeOffset.UtcNow,
-            EndReason: reason,
+            RosterUids: null!,
+            Sequence: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            OccurredAt: DateTimeOffset.UtcNow,
+            FailureReason: reason,
             FailureDetail: failureDetail));
         switch (deliveryOutcome)
         {
@@ -1352,8 +1354,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
         try
         {
             CancelGameStartTransition(failure.Session);
-            DataManage.EndCurrentGameSessionLocally(failure.Session, failure.FailureDetail,
-                preserveNativeHook: true);
+            DataManage.EndCurrentGameSessionLocally(failure.Session, failure.FailureDetail);
             MarkCurrentPlayerReturned();
             await ReportGameExitAsync(failure.Session, GameEndReason.LaunchFailed,
                 "LocalGameNetworkInitializationFailed:" + failure.FailureDetail);
@@ -1514,8 +1515,9 @@ internal class RoomViewModel : BindableBase, IDialogAware
             GameSessionEventKind.ProcessObserved,
             GameSessionEventSource.Client,
             DataManage.User.uid,
-            Timestamp: observedAt.ToUnixTimeMilliseconds(),
-            ObservedAt: observedAt));
+            RosterUids: null!,
+            Sequence: observedAt.ToUnixTimeMilliseconds(),
+            OccurredAt: observedAt));
     }
 
     private async Task HandleGameStartSafelyAsync(Tuple<byte[], string, int, string, int> launchData)

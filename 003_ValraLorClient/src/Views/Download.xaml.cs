@@ -66,7 +66,7 @@ namespace ValraLor.Client.Views
                             : (mwWorkspace != null && mwWorkspace.ActualWidth >= 720 ? mwWorkspace : (FrameworkElement?)null);
 
                         DialogWindowPositionHelper.ApplyResponsiveDialogBounds(
-                            window, this, 875, 650, 720, 480, parent: parent);
+                            window, this, 875, 650, 720, 480, positioningElement: parent);
                     }
                 }
             }

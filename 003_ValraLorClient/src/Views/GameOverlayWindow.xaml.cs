@@ -171,7 +171,7 @@ public partial class GameOverlayWindow : Window
         var currentLastError = Marshal.GetLastPInvokeError();
         if (current == 0 && currentLastError != 0)
         {
-            ClientDebugLog.WriteError("client-game-overlay-window-style-read-failed", error: "native-call-failed");
+            ClientDebugLog.WriteError("client-game-overlay-window-style-read-failed", state: "native-call-failed");
             Close();
             return;
         }
@@ -184,7 +184,7 @@ public partial class GameOverlayWindow : Window
         var lastError = Marshal.GetLastPInvokeError();
         if (previous == 0 && lastError != 0)
         {
-            ClientDebugLog.WriteError("client-game-overlay-window-style-apply-failed", error: "native-call-failed");
+            ClientDebugLog.WriteError("client-game-overlay-window-style-apply-failed", state: "native-call-failed");
             Close();
             return;
         }
@@ -194,7 +194,7 @@ public partial class GameOverlayWindow : Window
         if ((GameOverlayNativeMethods.GetWindowLong32(handle, GameOverlayNativeMethods.GwlExStyle)
             & GameOverlayNativeMethods.WsExLayered) != 0)
         {
-            ClientDebugLog.WriteError("client-game-overlay-window-layered-unexpected", error: "fail-open");
+            ClientDebugLog.WriteError("client-game-overlay-window-layered-unexpected", state: "fail-open");
             Close();
             return;
         }
@@ -222,7 +222,7 @@ public partial class GameOverlayWindow : Window
                 | SwpFrameChanged))
         {
             // A failed z-order change is only logged, and the window stays open.
-            ClientDebugLog.WriteError("client-game-overlay-window-zorder-failed", error: "native-call-failed");
+            ClientDebugLog.WriteError("client-game-overlay-window-zorder-failed", state: "native-call-failed");
         }
     }
 

@@ -315,7 +315,7 @@ namespace ValraLor.Client.Views
             {
                 if (message == IntPtr.Zero)
                 {
-                    ClientDebugLog.WriteError("client-war3forward-callback-invalid", reason: "empty-message");
+                    ClientDebugLog.WriteError("client-war3forward-callback-invalid", state: "empty-message");
                     return;
                 }
 
@@ -324,14 +324,14 @@ namespace ValraLor.Client.Views
                 // offset 4, and 4094 caps the read at 8188 bytes.
                 if (length <= 0 || length > 4094)
                 {
-                    ClientDebugLog.WriteError("client-war3forward-callback-invalid", reason: "invalid-length");
+                    ClientDebugLog.WriteError("client-war3forward-callback-invalid", state: "invalid-length");
                     return;
                 }
 
                 var feedback = Marshal.PtrToStringUni(IntPtr.Add(message, 4), length);
                 if (string.IsNullOrWhiteSpace(feedback))
                 {
-                    ClientDebugLog.WriteError("client-war3forward-callback-invalid", reason: "empty-text");
+                    ClientDebugLog.WriteError("client-war3forward-callback-invalid", state: "empty-text");
                     return;
                 }
 

@@ -28,8 +28,8 @@ namespace ValraLor.Client.Views
                         this,
                         preferredWidth: 740,
                         preferredHeight: 540,
-                        minimumWidth: 640,
-                        minimumHeight: 440);
+                        minWidth: 640,
+                        minHeight: 440);
                     // Activating the host window lets the keyboard focus below take effect.
                     ownerWindow.Activate();
                 }

@@ -75,7 +75,7 @@ namespace ValraLor.Client.Views
                 600,
                 640,
                 480,
-                anchorLayout: anchorLayout);
+                positioningElement: anchorLayout);
             DialogWindowPositionHelper.CenterOnPlatformAndFollow(window, false, anchorLayout);
 
             window.Closed -= MapVerWindow_Closed;

@@ -31,8 +31,7 @@ namespace ValraLor.Client.Views
                         900,
                         700,
                         720,
-                        480,
-                        preferKeepSize: true);
+                        480);
                 }
             };
             this.Unloaded += (s, e) =>

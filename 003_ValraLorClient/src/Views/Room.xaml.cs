@@ -245,7 +245,7 @@ namespace ValraLor.Client.Views
             if (!preparingInitialRoom && (roomHostWindow is not { IsLoaded: true, IsVisible: true, WindowState: WindowState.Normal } || !IsLoaded)) return;
             DialogWindowPositionHelper.ApplyResponsiveDialogBounds(roomHostWindow, this,
                 DefaultRoomWidth, DefaultRoomHeight, 760, 520, 8, true,
-                platformWindow: roomPlatformWindow, platformCenter: RoomPlatformCenter());
+                positioningWindow: roomPlatformWindow, center: RoomPlatformCenter());
             // Caps the maximum size at the default room size so the window cannot stay at skin
             // dimensions.
             roomHostWindow.MaxWidth = Math.Min(roomHostWindow.MaxWidth, DefaultRoomWidth);
@@ -1089,8 +1089,8 @@ namespace ValraLor.Client.Views
             var platformWidth = DisplayedSkinId == "lanpo" ? DefaultRoomWidth : FullRoomSkinWidth;
             var topMargin = headerRatio > 0 ? Math.Max(50, platformWidth * headerRatio) : 140;
             DialogWindowPositionHelper.ApplyResponsiveDialogBounds(skinWindow, this,
-                FullRoomSkinWidth, FullRoomSkinHeight, 760, 520, 8, true, platformWindow: roomPlatformWindow,
-                platformCenter: RoomPlatformCenter());
+                FullRoomSkinWidth, FullRoomSkinHeight, 760, 520, 8, true, positioningWindow: roomPlatformWindow,
+                center: RoomPlatformCenter());
             var frameMargin = new Thickness(80, topMargin, 80, DisplayedSkinId == "huxiao" ? 24 : 40);
             skinFrameHasMotionSpace = true;
             RoomSurface.Margin = frameMargin;
@@ -1134,8 +1134,8 @@ namespace ValraLor.Client.Views
             if (ownsWindow && (preparingInitialRoom || skinWindow is { IsVisible: true, WindowState: WindowState.Normal }))
             {
                 DialogWindowPositionHelper.ApplyResponsiveDialogBounds(skinWindow!, this,
-                    DefaultRoomWidth, DefaultRoomHeight, 760, 520, 8, true, platformWindow: skinWindow,
-                    platformCenter: windowCenter);
+                    DefaultRoomWidth, DefaultRoomHeight, 760, 520, 8, true, positioningWindow: skinWindow,
+                    center: windowCenter);
                 skinWindow!.MaxWidth = Math.Min(skinWindow.MaxWidth, DefaultRoomWidth);
                 skinWindow.MaxHeight = Math.Min(skinWindow.MaxHeight, DefaultRoomHeight);
                 RoomSurface.MinWidth = Math.Min(RoomSurface.MinWidth, Width);

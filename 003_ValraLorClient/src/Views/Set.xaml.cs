@@ -65,8 +65,8 @@ public partial class Set : UserControl
                 preferredHeight: 650,
                 minWidth: 720,
                 minHeight: 480,
-                margin: 8,
-                boundsElement: boundsElement);
+                screenMargin: 8,
+                positioningElement: boundsElement);
         }
     }
 

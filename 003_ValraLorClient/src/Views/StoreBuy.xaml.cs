@@ -23,8 +23,8 @@ public partial class StoreBuy : UserControl
             DialogWindowPositionHelper.ApplyResponsiveDialogBounds(
                 window,
                 this,
-                defaultWidth: 552,
-                defaultHeight: 632,
+                preferredWidth: 552,
+                preferredHeight: 632,
                 minWidth: 532,
                 minHeight: 492);
         }
