@@ -9,12 +9,18 @@ using Prism.Services.Dialogs;
 using System.Net.Http;
 using System.Windows.Media.Imaging;
 using ValraLor.Client.Models;
+using ValraLor.Client.Helpers;
 using Notification.Wpf;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.ServerCommon;
 using System.Collections.ObjectModel;
 using GameRoom = ValraLor.Client.Models.GameRoom;
 using Map = ValraLor.Client.Models.Map;
+using MapDetailInitDto = ValraLor.Client.Models.MapDetailInitDto;
+using MapUpdateFeedbackSubmitDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitDto;
+using MapUpdateFeedbackSubmitResultDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitResultDto;
+using MapUpdateFeedbackType = ValraLor.Client.Models.MapUpdateFeedbackType;
+using SignResult = ValraLor.Client.Models.SignResult;
 
 namespace ValraLor.Client.ViewModels;
 
@@ -412,7 +418,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
                         try
                         {
                             var submitResult = await DataManage.Hub.InvokeAsync<MapUpdateFeedbackSubmitResultDto>("SubmitMapUpdateFeedback",
-                                new MapUpdateFeedbackSubmitDto(Map.mapId, Map.name, result.Parameters.GetValue<string>("version"), result.Parameters.GetValue<string>("reason"), MapUpdateFeedbackType.MapUpdate));
+                                new MapUpdateFeedbackSubmitDto { mapId = Map.mapId, mapName = Map.name, version = result.Parameters.GetValue<string>("version"), reason = result.Parameters.GetValue<string>("reason"), feedbackType = MapUpdateFeedbackType.MapUpdate });
                             if (!submitResult.success)
                             {
                                 dialogService.ShowDialog("MyDialog", new DialogParameters
