@@ -45,12 +45,6 @@ using RenameExecuteResultDto = ValraLor.Client.Models.RenameExecuteResultDto;
 using VipMonthlyRebateApplyResultDto = ValraLor.Client.Models.VipMonthlyRebateApplyResultDto;
 using VipPurchaseRequestDto = ValraLor.Client.Models.VipPurchaseRequestDto;
 using VipPurchaseResultDto = ValraLor.Client.Models.VipPurchaseResultDto;
-using ConnectServerNodeDto = ValraLor.Client.Models.ConnectServerNodeDto;
-using ConnectServerNodeProbeDto = ValraLor.Client.Models.ConnectServerNodeProbeDto;
-using ForceExitKind = ValraLor.Client.Models.ForceExitKind;
-using Map = ValraLor.Client.Models.Map;
-using RenameCheckRequestDto = ValraLor.Client.Models.RenameCheckRequestDto;
-using RenameExecuteRequestDto = ValraLor.Client.Models.RenameExecuteRequestDto;
 using static ValraLor.Client.Utils.ClientResourceHelper;
 
 namespace ValraLor.Client.Utils;
