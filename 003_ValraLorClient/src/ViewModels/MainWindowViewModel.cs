@@ -27,6 +27,22 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using ClientUser = ValraLor.Client.Models.ClientUser;
+using ClientUserDto = ValraLor.Client.Models.ClientUserDto;
+using ClientUserStatus = ValraLor.Client.Models.ClientUserStatus;
+using FriendMessage = ValraLor.Client.Models.FriendMessage;
+using GameRoom = ValraLor.Client.Models.GameRoom;
+using MapHistory = ValraLor.Client.Models.MapHistory;
+using Player = ValraLor.Client.Models.Player;
+using UserGroup = ValraLor.Client.Models.UserGroup;
+using ContactBootstrapDto = ValraLor.Client.Models.ContactBootstrapDto;
+using ContactOverviewDto = ValraLor.Client.Models.ContactOverviewDto;
+using ContactSummaryDto = ValraLor.Client.Models.ContactSummaryDto;
+using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
+using MapUpdateFeedbackSubmitResultDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitResultDto;
+using MapUpdateFeedbackType = ValraLor.Client.Models.MapUpdateFeedbackType;
+using RoomSlot = ValraLor.Client.Models.RoomSlot;
+using VipOverviewDto = ValraLor.Client.Models.VipOverviewDto;
 
 namespace ValraLor.Client.ViewModels {
     public class MainWindowViewModel : BindableBase {
@@ -162,7 +178,7 @@ namespace ValraLor.Client.ViewModels {
         /// 管理员 is counted as VIP, so its expiry also drives the badge and the reminder.
         /// </summary>
         private static bool IsVipGroup(UserGroup group)
-            => group is UserGroup.普通VIP or UserGroup.超级VIP or UserGroup.大魔王VIP or UserGroup.管理员;
+            => group is UserGroup.vip1 or UserGroup.vip2 or UserGroup.vip3 or UserGroup.mz;
 
         /// <summary>
         /// Expiry state is re-evaluated on user changes, on the timer, on app activation and on
@@ -280,7 +296,7 @@ namespace ValraLor.Client.ViewModels {
             }
 
             _ = RunStartupTaskAsync("runtime-resources",
-                () => RoomEntryGuard.PrepareRuntimeResourcesAfterLoginAsync(dialogService),
+                () => RoomEntryGuard.PrepareRuntimeResourcesAfterLoginAsync(dialogService, false),
                 TimeSpan.FromMilliseconds(100));
         }
 
@@ -1085,7 +1101,7 @@ namespace ValraLor.Client.ViewModels {
                                 try {
                                     var result = await DataManage.Hub.InvokeAsync<MapUpdateFeedbackSubmitResultDto>(
                                         "SubmitMapUpdateFeedback",
-                                        new MapUpdateFeedbackSubmitPayload(0, string.Empty, string.Empty, feedbackResult.Parameters.GetValue<string>("reason"), MapUpdateFeedbackType.Suggestion));
+                                        new Models.MapUpdateFeedbackSubmitDto { reason = feedbackResult.Parameters.GetValue<string>("reason"), feedbackType = MapUpdateFeedbackType.Suggestion });
                                     if (!result.success) {
                                         dialogService.ShowDialog("MyDialog", new DialogParameters {
                                             { "data", result.message },

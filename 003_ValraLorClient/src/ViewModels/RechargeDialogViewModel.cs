@@ -1,7 +1,6 @@
 using ValraLor.Client.Models;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Utils;
-using ValraLor.Client.Views.Dialogs;
 using Microsoft.AspNetCore.SignalR.Client;
 using Prism.Commands;
 using Prism.Mvvm;
@@ -1101,7 +1100,7 @@ namespace ValraLor.Client.ViewModels
 
         private void ShowMessage(string title, string content, bool autoClose, int autoCloseSeconds = 3)
         {
-            dialogService.ShowDialog(nameof(MyDialog), new DialogParameters
+            dialogService.ShowDialog(nameof(Views.MyDialog), new DialogParameters
             {
                 { "title", title },
                 { "data", content },

@@ -12,6 +12,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client.Diagnostics;
+using ValraLor.Client.Helpers;
 using ValraLor.Client.Models;
 using ValraLor.Client.Services.GameplayHud;
 using ValraLor.Client.Services.Overlay;
@@ -23,8 +24,13 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
+using ClientUser = ValraLor.Client.Models.ClientUser;
+using GameRoom = ValraLor.Client.Models.GameRoom;
+using Player = ValraLor.Client.Models.Player;
 using ButtonResult = Prism.Services.Dialogs.ButtonResult;
 using DialogResult = Prism.Services.Dialogs.DialogResult;
+using PlayerStatus = ValraLor.Client.Models.PlayerStatus;
+using UserGroup = ValraLor.Client.Models.UserGroup;
 
 namespace ValraLor.Client.ViewModels;
 
@@ -852,7 +858,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
                               player.nickName,
                               ClientResourceHelper.ResolveCachedAvatarPath(player.avatarMd5),
                               player.group.DisplayName(),
-                              player.group is UserGroup.普通 or UserGroup.会员 or UserGroup.管理 or UserGroup.运营
+                              player.group is UserGroup.普通 or UserGroup.vip1 or UserGroup.vip2 or UserGroup.vip3 or UserGroup.mz
                                   ? player.group.ImgLo()
                                   : string.Empty,
                               MapLevelHelper.ResolveLevel(player.exp),
@@ -1259,9 +1265,10 @@ internal class RoomViewModel : BindableBase, IDialogAware
             GameSessionEventKind.ProcessExited,
             GameSessionEventSource.Client,
             DataManage.User.uid,
-            Timestamp: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            ObservedAt: DateTimeOffset.UtcNow,
-            EndReason: reason,
+            RosterUids: null!,
+            Sequence: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            OccurredAt: DateTimeOffset.UtcNow,
+            FailureReason: reason,
             FailureDetail: failureDetail));
         switch (deliveryOutcome)
         {
@@ -1347,8 +1354,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
         try
         {
             CancelGameStartTransition(failure.Session);
-            DataManage.EndCurrentGameSessionLocally(failure.Session, failure.FailureDetail,
-                preserveNativeHook: true);
+            DataManage.EndCurrentGameSessionLocally(failure.Session, failure.FailureDetail);
             MarkCurrentPlayerReturned();
             await ReportGameExitAsync(failure.Session, GameEndReason.LaunchFailed,
                 "LocalGameNetworkInitializationFailed:" + failure.FailureDetail);
@@ -1509,8 +1515,9 @@ internal class RoomViewModel : BindableBase, IDialogAware
             GameSessionEventKind.ProcessObserved,
             GameSessionEventSource.Client,
             DataManage.User.uid,
-            Timestamp: observedAt.ToUnixTimeMilliseconds(),
-            ObservedAt: observedAt));
+            RosterUids: null!,
+            Sequence: observedAt.ToUnixTimeMilliseconds(),
+            OccurredAt: observedAt));
     }
 
     private async Task HandleGameStartSafelyAsync(Tuple<byte[], string, int, string, int> launchData)
@@ -1858,7 +1865,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
                 var overlayContext = BuildGameOverlayLaunchContext(
                     launchRequest.Width,
                     launchRequest.Height,
-                    launchRequest.WindowMode == War3WindowMode.Desktop
+                    launchRequest.WindowMode == GameWindowMode.BorderlessFullscreen
                     || launchRequest.AltEnterEnabled);
                 var currentUser = DataManage.User;
                 if (currentUser is null)
@@ -2260,7 +2267,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
         if (!CanChangeRoomPosition)
             return;
         if (((FrameworkElement)o).DataContext is Player { uid: 0 } p &&
-            (p.slot is { mapKind: GameHostMapKind.Melee, kind: GameHostSlotKind.Open }))
+            (p.slot is { mapKind: GameHostSlotKind.Player, kind: GameHostSlotKind.Empty }))
         {
             _ = DataManage.Hub.SendAsync("ChangeRoomPosition", p.slot.index);
         }
