@@ -181,6 +181,29 @@ internal static class ClientDebugLog
     }
 
     /// <summary>
+    /// Writes one evidence event of a game session; the data is JSON-encoded into one field.
+    /// </summary>
+    internal static void WriteEvidenceEvent(
+        string code,
+        Guid sessionId,
+        int roomId,
+        int mapId,
+        int uid,
+        int gamePid,
+        IReadOnlyDictionary<string, object?>? data = null)
+    {
+        try
+        {
+            AppendFaultLine($"{BuildPrefix("INFO", code)} " +
+                $"session={sessionId:D} room={roomId} map={mapId} uid={uid} gamePid={gamePid} " +
+                $"data={JsonSerializer.Serialize(data ?? new Dictionary<string, object?>())}");
+        }
+        catch
+        {
+        }
+    }
+
+    /// <summary>
     /// Because of ConditionalAttribute, calls compile only where the calling code defines
     /// SELVARIO_CLIENT_VERBOSE_DIAGNOSTICS. Otherwise the call and its argument evaluation are
     /// removed.

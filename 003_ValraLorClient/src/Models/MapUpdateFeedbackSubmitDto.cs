@@ -4,6 +4,19 @@ namespace ValraLor.Client.Models;
 
 public sealed class MapUpdateFeedbackSubmitDto
 {
+    public MapUpdateFeedbackSubmitDto()
+    {
+    }
+
+    public MapUpdateFeedbackSubmitDto(int mapId, string mapName, string version, string reason, MapUpdateFeedbackType feedbackType)
+    {
+        this.mapId = mapId;
+        this.mapName = mapName;
+        this.version = version;
+        this.reason = reason;
+        this.feedbackType = feedbackType;
+    }
+
     public int mapId { get; set; }
 
     public string mapName { get; set; } = string.Empty;

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using ValraLor.Client.Models;
 
 namespace ValraLor.Client.ViewModels;
@@ -12,5 +13,11 @@ public static class Extension
                 .ThenBy(x => x.status != ClientUserStatus.未添加)
                 .ThenBy(x => x.status != ClientUserStatus.在线)
                 .ThenBy(x => x.status <= ClientUserStatus.下线);
+    }
+
+    public static void AddRange<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
+    {
+        foreach (var item in items)
+            collection.Add(item);
     }
 }

@@ -34,7 +34,7 @@ namespace ValraLor.Client.ViewModels {
         public PlatformAvatarDto PlatformAvatar => DataManage.User.platformAvatar;
         public string AvatarMd5 => DataManage.User.avatarMd5;
         private const string VipExpiredReminderId = "vip-expired";
-        private const string SystemMessageReminderPrefix = "system-message-";
+        internal const string SystemMessageReminderPrefix = "system-message-";
         private const int RelayEndpointRefreshSampleCount = 4;
         private int avatarRevision;
         public int AvatarRevision {
@@ -1085,7 +1085,7 @@ namespace ValraLor.Client.ViewModels {
                                 try {
                                     var result = await DataManage.Hub.InvokeAsync<MapUpdateFeedbackSubmitResultDto>(
                                         "SubmitMapUpdateFeedback",
-                                        new MapUpdateFeedbackSubmitPayload(0, string.Empty, string.Empty, feedbackResult.Parameters.GetValue<string>("reason"), MapUpdateFeedbackType.Suggestion));
+                                        new MapUpdateFeedbackSubmitDto(0, string.Empty, string.Empty, feedbackResult.Parameters.GetValue<string>("reason"), MapUpdateFeedbackType.Suggestion));
                                     if (!result.success) {
                                         dialogService.ShowDialog("MyDialog", new DialogParameters {
                                             { "data", result.message },

@@ -112,7 +112,7 @@ namespace ValraLor.Client.ViewModels
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            MainWindowViewModel.Current?.Reminders.Where(x => x.Id.StartsWith(MainWindowViewModel.SystemMessageReminderIdPrefix)).Select(x => x.Id).ToList().ForEach(x => MainWindowViewModel.RemoveReminderById(x));
+                            MainWindowViewModel.Current?.Reminders.Where(x => x.Id.StartsWith(MainWindowViewModel.SystemMessageReminderPrefix)).Select(x => x.Id).ToList().ForEach(x => MainWindowViewModel.RemoveReminderById(x));
                         });
                     }
                     RaisePropertyChanged(nameof(CurrentUser));

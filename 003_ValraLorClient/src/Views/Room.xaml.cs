@@ -1,7 +1,6 @@
 using ValraLor.Client.Controls;
 using ValraLor.Client.Utils;
 using ValraLor.Client.ViewModels;
-using ValraLor.Client.Controls.PopupEx;
 using ValraLor.ServerCommon;
 using Notification.Wpf;
 using Prism.Ioc;
