@@ -15,10 +15,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Models;
-using ValraLor.Client.Services.GameMode;
 using ValraLor.Client.Services.Overlay;
 using ValraLor.Client.Services.GameplayHud;
-using ValraLor.Client.Services.RoomWindow;
 using ValraLor.Networking;
 using ValraLor.ServerCommon;
 using ValraLor.Client.ViewModels;
@@ -26,7 +24,23 @@ using Prism.Events;
 using Prism.Services.Dialogs;
 using Prism.Ioc;
 using FreeSql;
-using static ValraLor.Client.ClientResourceHelper;
+using AgentWithdrawApplyRequestDto = ValraLor.Client.Models.AgentWithdrawApplyRequestDto;
+using AgentWithdrawApplyResultDto = ValraLor.Client.Models.AgentWithdrawApplyResultDto;
+using ClientFeesDto = ValraLor.Client.Models.ClientFeesDto;
+using ClientUser = ValraLor.Client.Models.ClientUser;
+using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
+using RenameCheckResultDto = ValraLor.Client.Models.RenameCheckResultDto;
+using RenameExecuteResultDto = ValraLor.Client.Models.RenameExecuteResultDto;
+using VipMonthlyRebateApplyResultDto = ValraLor.Client.Models.VipMonthlyRebateApplyResultDto;
+using VipPurchaseRequestDto = ValraLor.Client.Models.VipPurchaseRequestDto;
+using VipPurchaseResultDto = ValraLor.Client.Models.VipPurchaseResultDto;
+using ConnectServerNodeDto = ValraLor.Client.Models.ConnectServerNodeDto;
+using ConnectServerNodeProbeDto = ValraLor.Client.Models.ConnectServerNodeProbeDto;
+using ForceExitKind = ValraLor.Client.Models.ForceExitKind;
+using Map = ValraLor.Client.Models.Map;
+using RenameCheckRequestDto = ValraLor.Client.Models.RenameCheckRequestDto;
+using RenameExecuteRequestDto = ValraLor.Client.Models.RenameExecuteRequestDto;
+using static ValraLor.Client.Utils.ClientResourceHelper;
 
 namespace ValraLor.Client.Utils;
 public static partial class DataManage
@@ -672,9 +686,9 @@ public static partial class DataManage
                 "ResumeGameSession",
                 session,
                 timeout.Token);
-            // If the server reports Completed or Closed, the session is closed on both sides and
+            // If the server reports Ended or Aborted, the session is closed on both sides and
             // resuming counts as done.
-            if (resume?.Phase is GameSessionPhase.Completed or GameSessionPhase.Closed
+            if (resume?.Phase is GameSessionPhase.Ended or GameSessionPhase.Aborted
                 && IsCurrentGameSession(session))
             {
                 MarkGameSessionServerClosed(session);
