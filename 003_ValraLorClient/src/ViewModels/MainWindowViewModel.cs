@@ -39,6 +39,7 @@ using ContactBootstrapDto = ValraLor.Client.Models.ContactBootstrapDto;
 using ContactOverviewDto = ValraLor.Client.Models.ContactOverviewDto;
 using ContactSummaryDto = ValraLor.Client.Models.ContactSummaryDto;
 using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
+using MapUpdateFeedbackSubmitDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitDto;
 using MapUpdateFeedbackSubmitResultDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitResultDto;
 using MapUpdateFeedbackType = ValraLor.Client.Models.MapUpdateFeedbackType;
 using RoomSlot = ValraLor.Client.Models.RoomSlot;
