@@ -39,7 +39,6 @@ using ContactBootstrapDto = ValraLor.Client.Models.ContactBootstrapDto;
 using ContactOverviewDto = ValraLor.Client.Models.ContactOverviewDto;
 using ContactSummaryDto = ValraLor.Client.Models.ContactSummaryDto;
 using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
-using MapUpdateFeedbackSubmitDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitDto;
 using MapUpdateFeedbackSubmitResultDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitResultDto;
 using MapUpdateFeedbackType = ValraLor.Client.Models.MapUpdateFeedbackType;
 using RoomSlot = ValraLor.Client.Models.RoomSlot;
@@ -297,7 +296,7 @@ namespace ValraLor.Client.ViewModels {
             }
 
             _ = RunStartupTaskAsync("runtime-resources",
-                () => RoomEntryGuard.PrepareRuntimeResourcesAfterLoginAsync(dialogService),
+                () => RoomEntryGuard.PrepareRuntimeResourcesAfterLoginAsync(dialogService, false),
                 TimeSpan.FromMilliseconds(100));
         }
 
@@ -1102,7 +1101,7 @@ namespace ValraLor.Client.ViewModels {
                                 try {
                                     var result = await DataManage.Hub.InvokeAsync<MapUpdateFeedbackSubmitResultDto>(
                                         "SubmitMapUpdateFeedback",
-                                        new MapUpdateFeedbackSubmitDto(0, string.Empty, string.Empty, feedbackResult.Parameters.GetValue<string>("reason"), MapUpdateFeedbackType.Suggestion));
+                                        new Models.MapUpdateFeedbackSubmitDto { reason = feedbackResult.Parameters.GetValue<string>("reason"), feedbackType = MapUpdateFeedbackType.Suggestion });
                                     if (!result.success) {
                                         dialogService.ShowDialog("MyDialog", new DialogParameters {
                                             { "data", result.message },
@@ -1433,7 +1432,7 @@ namespace ValraLor.Client.ViewModels {
                     Application.Current.MainWindow.Show();
                     Application.Current.MainWindow.Activate();
 
-                    MyDialogViewModel.UpdateRestoreDialog(title, message, showFolderButton: true);
+                    MyDialogViewModel.UpdateRestoreDialog(title, message, completed: true);
                 });
             });
 
