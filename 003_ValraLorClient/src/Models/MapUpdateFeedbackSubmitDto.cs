@@ -1,4 +1,3 @@
-using ValraLor.Shared.Aggregates.MapUpdateFeedback;
 
 namespace ValraLor.Client.Models;
 
