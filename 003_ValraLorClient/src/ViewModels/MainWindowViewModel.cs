@@ -50,7 +50,7 @@ namespace ValraLor.Client.ViewModels {
         public PlatformAvatarDto PlatformAvatar => DataManage.User.platformAvatar;
         public string AvatarMd5 => DataManage.User.avatarMd5;
         private const string VipExpiredReminderId = "vip-expired";
-        private const string SystemMessageReminderPrefix = "system-message-";
+        internal const string SystemMessageReminderPrefix = "system-message-";
         private const int RelayEndpointRefreshSampleCount = 4;
         private int avatarRevision;
         public int AvatarRevision {
@@ -1432,7 +1432,7 @@ namespace ValraLor.Client.ViewModels {
                     Application.Current.MainWindow.Show();
                     Application.Current.MainWindow.Activate();
 
-                    MyDialogViewModel.UpdateRestoreDialog(title, message, showFolderButton: true);
+                    MyDialogViewModel.UpdateRestoreDialog(title, message, completed: true);
                 });
             });
 
