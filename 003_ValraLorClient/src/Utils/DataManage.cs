@@ -568,7 +568,7 @@ public static partial class DataManage
         }
 
         var pid = GetCurrentGameProcessId(session);
-        ClientDebugLog.UpdateGameEvidence(session.SessionId, pid, reason: reason);
+        ClientDebugLog.UpdateGameEvidence(session.SessionId, pid, endRequest: reason);
         if (recordDiagnostic)
         {
             ClientDebugLog.WriteGameProcessEvent(

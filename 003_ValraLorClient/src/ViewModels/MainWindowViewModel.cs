@@ -1432,7 +1432,7 @@ namespace ValraLor.Client.ViewModels {
                     Application.Current.MainWindow.Show();
                     Application.Current.MainWindow.Activate();
 
-                    MyDialogViewModel.UpdateRestoreDialog(title, message, showFolderButton: true);
+                    MyDialogViewModel.UpdateRestoreDialog(title, message, completed: true);
                 });
             });
 

@@ -82,8 +82,8 @@ namespace ValraLor.Client.Views
             // FillBehavior.Stop keeps the animation from holding Y at its end value. The Completed
             // handler sets the final state itself.
             DoubleAnimation currentMoveAnimation = new(
-                from: 0,
-                to: -AnnouncementViewport.ActualHeight,
+                fromValue: 0,
+                toValue: -AnnouncementViewport.ActualHeight,
                 duration: AnnouncementAnimationDuration)
             {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
@@ -92,8 +92,8 @@ namespace ValraLor.Client.Views
             };
 
             DoubleAnimation nextMoveAnimation = new(
-                from: AnnouncementViewport.ActualHeight,
-                to: 0,
+                fromValue: AnnouncementViewport.ActualHeight,
+                toValue: 0,
                 duration: AnnouncementAnimationDuration)
             {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
