@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client;
 using ValraLor.Client.Diagnostics;
-using ValraLor.Client.Models;
 using ValraLor.Client.Services.Overlay;
 using ValraLor.Client.Services.GameplayHud;
 using ValraLor.Networking;
@@ -24,25 +23,10 @@ using Prism.Events;
 using Prism.Services.Dialogs;
 using Prism.Ioc;
 using FreeSql;
-using AgentWithdrawApplyRequestDto = ValraLor.Client.Models.AgentWithdrawApplyRequestDto;
-using AgentWithdrawApplyResultDto = ValraLor.Client.Models.AgentWithdrawApplyResultDto;
-using ClientFeesDto = ValraLor.Client.Models.ClientFeesDto;
-using ClientUser = ValraLor.Client.Models.ClientUser;
-using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
-using RenameCheckResultDto = ValraLor.Client.Models.RenameCheckResultDto;
-using RenameExecuteResultDto = ValraLor.Client.Models.RenameExecuteResultDto;
-using VipMonthlyRebateApplyResultDto = ValraLor.Client.Models.VipMonthlyRebateApplyResultDto;
-using VipPurchaseRequestDto = ValraLor.Client.Models.VipPurchaseRequestDto;
-using VipPurchaseResultDto = ValraLor.Client.Models.VipPurchaseResultDto;
-using ConnectServerNodeDto = ValraLor.Client.Models.ConnectServerNodeDto;
-using ConnectServerNodeProbeDto = ValraLor.Client.Models.ConnectServerNodeProbeDto;
-using ForceExitKind = ValraLor.Client.Models.ForceExitKind;
-using Map = ValraLor.Client.Models.Map;
-using RenameCheckRequestDto = ValraLor.Client.Models.RenameCheckRequestDto;
-using RenameExecuteRequestDto = ValraLor.Client.Models.RenameExecuteRequestDto;
 using static ValraLor.Client.Utils.ClientResourceHelper;
 
 namespace ValraLor.Client.Utils;
+using ValraLor.Client.Models;
 public static partial class DataManage
 {
     internal static event Action AppShutdownStarted;

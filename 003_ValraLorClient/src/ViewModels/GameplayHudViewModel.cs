@@ -1,17 +1,12 @@
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
-using ValraLor.Client.Models;
 using ValraLor.Client.Services.GameplayHud;
 using ValraLor.Client.Utils;
 using ValraLor.ServerCommon;
 using Prism.Mvvm;
-using PlatformConfig = ValraLor.Client.Models.PlatformConfig;
-using CustomKey = ValraLor.Client.Models.CustomKey;
-using KeyConfig = ValraLor.Client.Models.KeyConfig;
-using NormalKey = ValraLor.Client.Models.NormalKey;
-using QuickChat = ValraLor.Client.Models.QuickChat;
 
 namespace ValraLor.Client.ViewModels;
+using ValraLor.Client.Models;
 
 public sealed class GameplayHudViewModel : BindableBase
 {

@@ -3,7 +3,6 @@ using FreeSql;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Win32;
 using ValraLor.Client.Diagnostics;
-using ValraLor.Client.Models;
 using ValraLor.Client.Utils;
 using ValraLor.Client.Services.Games;
 using ValraLor.Client.Views;
@@ -27,24 +26,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using ClientUser = ValraLor.Client.Models.ClientUser;
-using ClientUserDto = ValraLor.Client.Models.ClientUserDto;
-using ClientUserStatus = ValraLor.Client.Models.ClientUserStatus;
-using FriendMessage = ValraLor.Client.Models.FriendMessage;
-using GameRoom = ValraLor.Client.Models.GameRoom;
-using MapHistory = ValraLor.Client.Models.MapHistory;
-using Player = ValraLor.Client.Models.Player;
-using UserGroup = ValraLor.Client.Models.UserGroup;
-using ContactBootstrapDto = ValraLor.Client.Models.ContactBootstrapDto;
-using ContactOverviewDto = ValraLor.Client.Models.ContactOverviewDto;
-using ContactSummaryDto = ValraLor.Client.Models.ContactSummaryDto;
-using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
-using MapUpdateFeedbackSubmitResultDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitResultDto;
-using MapUpdateFeedbackType = ValraLor.Client.Models.MapUpdateFeedbackType;
-using RoomSlot = ValraLor.Client.Models.RoomSlot;
-using VipOverviewDto = ValraLor.Client.Models.VipOverviewDto;
 
 namespace ValraLor.Client.ViewModels {
+    using ValraLor.Client.Models;
     public class MainWindowViewModel : BindableBase {
         public static MainWindowViewModel Current { get; private set; }
         public PlatformAvatarDto PlatformAvatar => DataManage.User.platformAvatar;

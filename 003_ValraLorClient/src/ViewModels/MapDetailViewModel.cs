@@ -8,21 +8,14 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using System.Net.Http;
 using System.Windows.Media.Imaging;
-using ValraLor.Client.Models;
 using ValraLor.Client.Helpers;
 using Notification.Wpf;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.ServerCommon;
 using System.Collections.ObjectModel;
-using GameRoom = ValraLor.Client.Models.GameRoom;
-using Map = ValraLor.Client.Models.Map;
-using MapDetailInitDto = ValraLor.Client.Models.MapDetailInitDto;
-using MapUpdateFeedbackSubmitDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitDto;
-using MapUpdateFeedbackSubmitResultDto = ValraLor.Client.Models.MapUpdateFeedbackSubmitResultDto;
-using MapUpdateFeedbackType = ValraLor.Client.Models.MapUpdateFeedbackType;
-using SignResult = ValraLor.Client.Models.SignResult;
 
 namespace ValraLor.Client.ViewModels;
+using ValraLor.Client.Models;
 
 /// <summary>
 /// Detail page for one map. Loads detail data and carousel images, and drives sign-in, favourites,

@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Helpers;
-using ValraLor.Client.Models;
 using ValraLor.Client.Services.GameplayHud;
 using ValraLor.Client.Services.Overlay;
 using ValraLor.Client.Utils;
@@ -24,15 +23,11 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using ClientUser = ValraLor.Client.Models.ClientUser;
-using GameRoom = ValraLor.Client.Models.GameRoom;
-using Player = ValraLor.Client.Models.Player;
 using ButtonResult = Prism.Services.Dialogs.ButtonResult;
 using DialogResult = Prism.Services.Dialogs.DialogResult;
-using PlayerStatus = ValraLor.Client.Models.PlayerStatus;
-using UserGroup = ValraLor.Client.Models.UserGroup;
 
 namespace ValraLor.Client.ViewModels;
+using ValraLor.Client.Models;
 
 internal class RoomViewModel : BindableBase, IDialogAware
 {

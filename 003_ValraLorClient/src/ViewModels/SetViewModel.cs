@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ValraLor.Client.Diagnostics;
-using ValraLor.Client.Models;
 using ValraLor.Client.Utils;
 using Microsoft.Win32;
 using Prism.Commands;
@@ -21,13 +20,9 @@ using ValraLor.ServerCommon;
 using ValraLor.Client.Views;
 
 using System.Windows;
-using PlatformConfig = ValraLor.Client.Models.PlatformConfig;
-using CustomKey = ValraLor.Client.Models.CustomKey;
-using KeyConfig = ValraLor.Client.Models.KeyConfig;
-using NormalKey = ValraLor.Client.Models.NormalKey;
-using QuickChat = ValraLor.Client.Models.QuickChat;
 namespace ValraLor.Client.ViewModels
 {
+    using ValraLor.Client.Models;
     class SetViewModel : BindableBase, IDialogAware
     {
         /// <summary>

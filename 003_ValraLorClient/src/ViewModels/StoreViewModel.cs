@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client.Diagnostics;
-using ValraLor.Client.Models;
 using ValraLor.Client.Utils;
 using ValraLor.Client.Views;
 using ValraLor.ServerCommon;
@@ -16,21 +15,11 @@ using System.Diagnostics;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using Store = ValraLor.Client.Models.Store;
-using StoreDto = ValraLor.Client.Models.StoreDto;
-using StoreGiftTargetDto = ValraLor.Client.Models.StoreGiftTargetDto;
-using StoreSnapshotDto = ValraLor.Client.Models.StoreSnapshotDto;
-using BuyQuotedRequestDto = ValraLor.Client.Models.BuyQuotedRequestDto;
-using ClientUser = ValraLor.Client.Models.ClientUser;
-using GiftStoreRequestDto = ValraLor.Client.Models.GiftStoreRequestDto;
-using GiftStoreResultDto = ValraLor.Client.Models.GiftStoreResultDto;
-using Map = ValraLor.Client.Models.Map;
-using StoreItemType = ValraLor.Client.Models.StoreItemType;
-using UserGroup = ValraLor.Client.Models.UserGroup;
 
 
 namespace ValraLor.Client.ViewModels
 {
+    using ValraLor.Client.Models;
     class StoreViewModel : BaseGameViewModel, INavigationAware
     {
         private const string AllCategory = "全部道具";

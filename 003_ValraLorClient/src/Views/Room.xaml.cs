@@ -18,19 +18,16 @@ using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using ValraLor.Client.Models;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Shared;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Collections.Generic;
-using ClientUser = ValraLor.Client.Models.ClientUser;
-using UserGroup = ValraLor.Client.Models.UserGroup;
-using Player = ValraLor.Client.Models.Player;
 
 namespace ValraLor.Client.Views
 {
+    using ValraLor.Client.Models;
     /// <summary>
     /// Room.xaml的交互逻辑
     /// </summary>
