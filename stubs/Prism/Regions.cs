@@ -155,10 +155,16 @@ namespace Prism.Regions
             return this;
         }
 
-        public void RequestNavigate(string regionName, string source) => Regions[regionName].RequestNavigate(source);
+        public void RequestNavigate(string regionName, string source) => RequestNavigate(regionName, source, null!);
 
+        /// <summary>A region that does not exist yet makes this a no-op.</summary>
         public void RequestNavigate(string regionName, string source, NavigationParameters navigationParameters)
-            => Regions[regionName].RequestNavigate(source, navigationParameters);
+        {
+            if (regions.ContainsRegionWithName(regionName))
+            {
+                regions[regionName].RequestNavigate(new Uri(source, UriKind.RelativeOrAbsolute), navigationParameters);
+            }
+        }
 
         internal static object CreateView(Type viewType)
         {
@@ -297,7 +303,18 @@ namespace Prism.Regions
 
         public IRegionNavigationJournal Journal => journal;
 
-        public void RequestNavigate(Uri target, NavigationParameters? navigationParameters) => Navigate(target, navigationParameters, true);
+        /// <summary>A failed navigation is traced, not thrown.</summary>
+        public void RequestNavigate(Uri target, NavigationParameters? navigationParameters)
+        {
+            try
+            {
+                Navigate(target, navigationParameters, true);
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.TraceError($"Navigation of region {Region.Name} to {target} failed: {ex}");
+            }
+        }
 
         /// <summary>
         /// Tells the active views they are left, reuses a view of the target that accepts the
