@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client;
 using ValraLor.Client.Diagnostics;
-using ValraLor.Client.Models;
 using ValraLor.Client.Services.Overlay;
 using ValraLor.Client.Services.GameplayHud;
 using ValraLor.Networking;
@@ -24,30 +23,10 @@ using Prism.Events;
 using Prism.Services.Dialogs;
 using Prism.Ioc;
 using FreeSql;
-using AgentWithdrawApplyRequestDto = ValraLor.Client.Models.AgentWithdrawApplyRequestDto;
-using AgentWithdrawApplyResultDto = ValraLor.Client.Models.AgentWithdrawApplyResultDto;
-using ClientFeesDto = ValraLor.Client.Models.ClientFeesDto;
-using ClientUser = ValraLor.Client.Models.ClientUser;
-using ConnectServerNodeDto = ValraLor.Client.Models.ConnectServerNodeDto;
-using ConnectServerNodeProbeDto = ValraLor.Client.Models.ConnectServerNodeProbeDto;
-using ForceExitKind = ValraLor.Client.Models.ForceExitKind;
-using ForceExitNotification = ValraLor.Client.Models.ForceExitNotification;
-using Map = ValraLor.Client.Models.Map;
-using PromotionRecordsDto = ValraLor.Client.Models.PromotionRecordsDto;
-using RechargeCreateRequestDto = ValraLor.Client.Models.RechargeCreateRequestDto;
-using RechargeCreateResultDto = ValraLor.Client.Models.RechargeCreateResultDto;
-using RechargeOptionsDto = ValraLor.Client.Models.RechargeOptionsDto;
-using RechargeOrderStatusDto = ValraLor.Client.Models.RechargeOrderStatusDto;
-using RenameCheckRequestDto = ValraLor.Client.Models.RenameCheckRequestDto;
-using RenameCheckResultDto = ValraLor.Client.Models.RenameCheckResultDto;
-using RenameExecuteRequestDto = ValraLor.Client.Models.RenameExecuteRequestDto;
-using RenameExecuteResultDto = ValraLor.Client.Models.RenameExecuteResultDto;
-using VipMonthlyRebateApplyResultDto = ValraLor.Client.Models.VipMonthlyRebateApplyResultDto;
-using VipPurchaseRequestDto = ValraLor.Client.Models.VipPurchaseRequestDto;
-using VipPurchaseResultDto = ValraLor.Client.Models.VipPurchaseResultDto;
 using static ValraLor.Client.Utils.ClientResourceHelper;
 
 namespace ValraLor.Client.Utils;
+using ValraLor.Client.Models;
 public static partial class DataManage
 {
     internal static event Action AppShutdownStarted;
@@ -574,7 +553,7 @@ public static partial class DataManage
         }
 
         var pid = GetCurrentGameProcessId(session);
-        ClientDebugLog.UpdateGameEvidence(session.SessionId, pid, reason: reason);
+        ClientDebugLog.UpdateGameEvidence(session.SessionId, pid, endRequest: reason);
         if (recordDiagnostic)
         {
             ClientDebugLog.WriteGameProcessEvent(
