@@ -3,8 +3,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using ValraLor.Enums;
-using ValraLor.ServerCommon.Database.Entities;
 
 namespace ValraLor.ServerConnect;
 

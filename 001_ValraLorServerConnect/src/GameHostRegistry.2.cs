@@ -400,7 +400,7 @@ internal static class GameHostRegistry
     public static IReadOnlyList<GameHostExpirationWork> AbortAllForShutdown()
     {
         var work = new List<GameHostExpirationWork>();
-        var sidecar = ConnectNodeIdentity.Kind == ConnectServerNodeKind.Player;
+        var sidecar = ConnectNodeIdentity.Kind == ConnectServerNodeKind.PlayerSidecar;
         var sidecarReason = sidecar
             ? GameEndReason.OperatorRequested
             : GameEndReason.ServiceShutdown;

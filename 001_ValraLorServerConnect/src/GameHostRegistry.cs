@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using ValraLor.Enums;
 using ValraLor.ServerCommon;
-using ValraLor.ServerCommon.Database.Entities;
-using ValraLor.ServerCommon.Logging;
 
 namespace ValraLor.ServerConnect;
 

@@ -152,7 +152,7 @@ public sealed class GameHostSchedulerService(
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
         ParentProcessMonitorService.SetShutdownStage("scheduler_loop", "none");
-        if (ConnectNodeIdentity.Kind == ConnectServerNodeKind.Sidecar)
+        if (ConnectNodeIdentity.Kind == ConnectServerNodeKind.PlayerSidecar)
         {
             GameSessionDiagnostics.Record(
                 "sidecar_stopping",
@@ -420,7 +420,7 @@ public sealed class GameHostSchedulerService(
         var state = schedule.Session.GetClockState();
         if (state != GameHostClockState.Ready)
         {
-            if (state == GameHostClockState.Inactive)
+            if (state == GameHostClockState.Paused)
             {
                 // Inactive clears ClockWasReady, so the next Ready state waits one full interval
                 // before the first tick.

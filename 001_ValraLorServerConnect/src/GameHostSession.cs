@@ -192,7 +192,7 @@ public sealed partial class GameHostSession
         // Only human slots with a positive uid become players. If a uid appears in several slots,
         // the first one in slot-index order wins.
         _uidSlot = _slots
-            .Where(x => x.kind == GameHostSlotKind.Human && x.uid > 0)
+            .Where(x => x.kind == GameHostSlotKind.Player && x.uid > 0)
             .GroupBy(x => x.uid)
             .ToDictionary(x => x.Key, x => x.First());
         // With exactly one human the tick is 25 ms, lag detection is skipped, and keepalives
@@ -282,7 +282,7 @@ public sealed partial class GameHostSession
                 || _transportRecoveringUids.Count > 0
                 || _laggingUids.Count > 0)
                 return GameHostClockState.Paused;
-            return _inflightActionBatch is null ? GameHostClockState.Idle : GameHostClockState.WaitingForCommit;
+            return _inflightActionBatch is null ? GameHostClockState.Ready : GameHostClockState.DispatchPending;
         }
     }
 
@@ -888,7 +888,7 @@ public sealed partial class GameHostSession
             W3gsChatToHost => HandleChatToHostLocked(sourceUid, w3gsFrame),
             W3gsLeaveGame => HandlePlayerTerminationLocked(sourceUid, 0,
                     "w3gs_leave_0x21", GameEndReason.PlayerLeave).WithFacts(
-                    new GameHostEventFact(GameSessionEventKind.PlayerLeft, sourceUid,
+                    new GameHostEventFact(GameSessionEventKind.PlayerLeave, sourceUid,
                         TerminalReason: GameEndReason.PlayerLeave)),
             _ => GameHostHandleResult.HandledNoOutput($"server_host_w3gs_ignored_0x{packetType:X2}"),
         };
@@ -972,7 +972,7 @@ public sealed partial class GameHostSession
         _war3VersionByUid.TryAdd(sourceUid, DefaultWar3Version);
         _joinedUids.Add(sourceUid);
         // Only the first join moves Standby to Joining; later joins leave the phase as it is.
-        if (_phase == GameHostPhase.Standby)
+        if (_phase == GameHostPhase.Advertising)
         {
             _phase = GameHostPhase.Joining;
         }
@@ -993,7 +993,7 @@ public sealed partial class GameHostSession
                     ZeroIpBytes(), ZeroIpBytes())));
 
         foreach (var peerSlot in _slots.Where(x =>
-                     x.kind == GameHostSlotKind.Human && x.uid > 0 && x.uid != sourceUid
+                     x.kind == GameHostSlotKind.Player && x.uid > 0 && x.uid != sourceUid
                      && _joinedUids.Contains(x.uid)))
         {
             frames.Add(BuildOutboundFrame(sourceUid, targetSlot, BuildPlayerInfoPayload(peerSlot)));
@@ -1120,7 +1120,7 @@ public sealed partial class GameHostSession
             return result.WithFacts(new GameHostEventFact(GameSessionEventKind.PlayerLoaded, sourceUid));
         return result.WithFacts(
             new GameHostEventFact(GameSessionEventKind.PlayerLoaded, sourceUid),
-            new GameHostEventFact(GameSessionEventKind.GameLoaded, sourceUid));
+            new GameHostEventFact(GameSessionEventKind.ServerRosterAllLoaded, sourceUid));
     }
 
     private GameHostHandleResult HandleOutgoingActionLocked(int sourceUid, GameHostSlot sourceSlot, ReadOnlySpan<byte> payload)
@@ -1501,7 +1501,7 @@ public sealed partial class GameHostSession
         {
             if (slot.kind == GameHostSlotKind.Empty)
                 openSlots++;
-            else if (slot.kind == GameHostSlotKind.Human && slot.uid > 0
+            else if (slot.kind == GameHostSlotKind.Player && slot.uid > 0
                      && !_joinedUids.Contains(slot.uid) && !_leftUids.Contains(slot.uid))
                 openSlots++;
         }
@@ -1679,12 +1679,12 @@ public sealed partial class GameHostSession
 
     private GameNetworkQualityState GetNetworkQualityStateLocked(int uid, int sampleAgeMs, int sampleCount)
     {
-        if (_transportRecoveringUids.Contains(uid)) return GameNetworkQualityState.Recovering;
-        if (_laggingUids.Contains(uid)) return GameNetworkQualityState.Lagging;
-        if (!_joinedUids.Contains(uid) || _leftUids.Contains(uid)) return GameNetworkQualityState.Disconnected;
-        if (sampleCount == 0) return GameNetworkQualityState.Unknown;
+        if (_transportRecoveringUids.Contains(uid)) return GameNetworkQualityState.TransportRecovering;
+        if (_laggingUids.Contains(uid)) return GameNetworkQualityState.GameLagging;
+        if (!_joinedUids.Contains(uid) || _leftUids.Contains(uid)) return GameNetworkQualityState.Unavailable;
+        if (sampleCount == 0) return GameNetworkQualityState.Sampling;
         // Stable requires the newest successful ping to be no older than the ping timeout.
-        return sampleAgeMs <= _options.PingTimeoutMs ? GameNetworkQualityState.Stable : GameNetworkQualityState.Stale;
+        return sampleAgeMs <= _options.PingTimeoutMs ? GameNetworkQualityState.Ready : GameNetworkQualityState.Stale;
     }
 
     private GameHostOutboundFrame BuildPingFrameLocked(int targetUid, GameHostSlot slot, long now)
@@ -2082,7 +2082,7 @@ public sealed partial class GameHostSession
     {
         // Humans use their assigned protocol id. Any other slot uses its slot index + 1, clamped
         // to 1–254.
-        return slot.kind == GameHostSlotKind.Human && slot.uid > 0
+        return slot.kind == GameHostSlotKind.Player && slot.uid > 0
                && _uidProtocolPlayerId.TryGetValue(slot.uid, out var playerId)
             ? playerId
             : (byte)Math.Clamp(slot.war3SlotIndex + 1, 1, 254);
@@ -2280,16 +2280,16 @@ public sealed partial class GameHostSession
         var offset = 1;
         foreach (var slot in _slots)
         {
-            slotInfo[offset++] = slot.kind == GameHostSlotKind.Human ? ProtocolPlayerId(slot) : (byte)0;
+            slotInfo[offset++] = slot.kind == GameHostSlotKind.Player ? ProtocolPlayerId(slot) : (byte)0;
             slotInfo[offset++] = slot.kind switch
             {
-                GameHostSlotKind.Human => _mapReadyUids.Contains(slot.uid) ? (byte)100 : (byte)255,
+                GameHostSlotKind.Player => _mapReadyUids.Contains(slot.uid) ? (byte)100 : (byte)255,
                 GameHostSlotKind.Computer => (byte)100,
                 _ => (byte)255,
             };
             slotInfo[offset++] = slot.kind switch
             {
-                GameHostSlotKind.Human or GameHostSlotKind.Computer => 2,
+                GameHostSlotKind.Player or GameHostSlotKind.Computer => 2,
                 GameHostSlotKind.Closed => 1,
                 _ => 0,
             };
@@ -2624,7 +2624,7 @@ public sealed partial class GameHostSession
                 handicap = 100,
                 uid = x.Value,
                 displayName = $"P{x.Key + 1}",
-                kind = GameHostSlotKind.Human,
+                kind = GameHostSlotKind.Player,
             })
             .ToList();
     }

@@ -10,7 +10,8 @@ public enum PackageType : byte {
     客给主数据 = 3,
     Ping = 6,
     连接信息 = 7,
-    EndpointProbe = 9
+    EndpointProbe = 9,
+    TransportV2 = 8
 }
 
 public enum GameHostPhase {
@@ -21,7 +22,8 @@ public enum GameHostPhase {
     Loading,
     Running,
     Aborted,
-    Invalidated
+    Invalidated,
+    GameEnded
 }
 
 internal enum GameHostClockState {

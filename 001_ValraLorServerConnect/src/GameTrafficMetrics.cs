@@ -21,7 +21,7 @@ internal static class GameTrafficMetrics
     /// <summary>
     /// Checked on every call, so every public method does nothing on nodes that are not Game nodes.
     /// </summary>
-    private static bool Enabled => ConnectNodeIdentity.Kind == ConnectServerNodeKind.Game;
+    private static bool Enabled => ConnectNodeIdentity.Kind == ConnectServerNodeKind.Shared;
 
     public static void Configure(ILoggerFactory loggerFactory)
     {

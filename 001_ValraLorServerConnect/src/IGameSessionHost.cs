@@ -1,14 +1,5 @@
 namespace ValraLor.ServerConnect;
 
-public enum GameHostControlCommandKind
-{
-    Pause,
-    Resume,
-    Settlement,
-    Cancel,
-    FatalFailure
-}
-
 /// <summary>
 /// Record equality compares Data by reference, so frames with identical bytes in separate arrays
 /// are unequal.
@@ -36,7 +27,7 @@ public sealed record GameHostControlCommand(
 public sealed record GameHostEventFact(
     ValraLor.ServerCommon.GameSessionEventKind Kind,
     int Uid,
-    ValraLor.ServerCommon.GameEndReason? FailureReason = null,
+    ValraLor.ServerCommon.GameEndReason? TerminalReason = null,
     int? Progress = null);
 
 public sealed record GameHostActionBatch(

@@ -31,7 +31,7 @@ namespace ValraLor.ServerConnect
             await _tcpService.SetupAsync(new TouchSocketConfig()
                 .SetNoDelay(true)
                 .SetListenIPHosts(ListenEndpoint)
-                .SetReuseAddress(ConnectNodeIdentity.Kind != ConnectServerNodeKind.Root)
+                .SetReuseAddress(ConnectNodeIdentity.Kind != ConnectServerNodeKind.Shared)
                 .SetSingleStreamDataHandlingAdapter(() => new MyCustomDataHandlingAdapter())
                 .ConfigurePlugins((a =>
                 {

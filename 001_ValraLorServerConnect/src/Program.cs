@@ -50,7 +50,7 @@ internal static class Program
         builder.Logging.AddFilter<ConsoleLoggerProvider>((_, level) => level >= LogLevel.Information);
         builder.Logging.AddFilter<ConsoleLoggerProvider>("ValraLor.ServerConnect.Startup", LogLevel.Information);
         builder.Logging.AddFilter<ConsoleLoggerProvider>("ValraLor.ServerConnect.GameTraffic", LogLevel.Information);
-        if (ConnectNodeIdentity.Kind == ConnectServerNodeKind.Local)
+        if (ConnectNodeIdentity.Kind == ConnectServerNodeKind.PlayerSidecar)
         {
             builder.Logging.AddProvider(new SidecarDiagnosticLoggerProvider());
             builder.Logging.AddFilter<ConsoleLoggerProvider>("ValraLor.SessionDiagnostics", LogLevel.Information);
@@ -74,7 +74,7 @@ internal static class Program
         // Local nodes log diagnostics through the host factory, which carries the sidecar
         // provider. Other kinds get a separate factory whose console queue holds up to 1024
         // entries.
-        var startupLoggerFactory = ConnectNodeIdentity.Kind == ConnectServerNodeKind.Local
+        var startupLoggerFactory = ConnectNodeIdentity.Kind == ConnectServerNodeKind.PlayerSidecar
             ? null
             : LoggerFactory.Create(logging =>
             {
@@ -254,7 +254,7 @@ internal sealed class ServerConnectHostedService : IHostedService, IDisposable
             {
                 // Only Local nodes get the 5 s bound on TCP stop. Other kinds wait as long as the
                 // host token allows.
-                var sidecarStopCancellation = ConnectNodeIdentity.Kind == ConnectServerNodeKind.Local
+                var sidecarStopCancellation = ConnectNodeIdentity.Kind == ConnectServerNodeKind.PlayerSidecar
                     ? CancellationTokenSource.CreateLinkedTokenSource(cancellationToken)
                     : null;
                 try
@@ -268,7 +268,7 @@ internal sealed class ServerConnectHostedService : IHostedService, IDisposable
                     sidecarStopCancellation?.Dispose();
                 }
             }
-            catch (OperationCanceledException) when (ConnectNodeIdentity.Kind == ConnectServerNodeKind.Local &&
+            catch (OperationCanceledException) when (ConnectNodeIdentity.Kind == ConnectServerNodeKind.PlayerSidecar &&
                                                      !cancellationToken.IsCancellationRequested)
             {
                 _logger.LogWarning(

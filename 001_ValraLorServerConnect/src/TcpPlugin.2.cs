@@ -283,7 +283,7 @@ namespace ValraLor.ServerConnect
                 {
                     GameHostControlClient.Report(
                         user,
-                        GameSessionEventKind.SessionResumed,
+                        GameSessionEventKind.TransportRecovered,
                         connectTransportEpoch: envelope.ConnectionEpoch);
                 }
 
@@ -361,7 +361,7 @@ namespace ValraLor.ServerConnect
                 RequestClose(client, "transport v2 protocol error");
                 return;
             }
-            if (status != TransportInboundStatus.New)
+            if (status != TransportInboundStatus.Accepted)
             {
                 // The host is marked and a close is requested, but processing continues into the
                 // ack and log checks below.
@@ -430,7 +430,7 @@ namespace ValraLor.ServerConnect
                         // Only legacy types up to RequestToGame are accepted. This relies on
                         // PackageType being ordered by byte value.
                         if (!TransportV2Codec.TryParseLegacyFrame(envelope.Payload, out PackageType legacyPackageType, out ushort legacyIndex) ||
-                            (byte)legacyPackageType > (byte)PackageType.RequestToGame)
+                            (byte)legacyPackageType > (byte)PackageType.客给主数据)
                         {
                             Logger?.LogWarning("transport v2 data rejected uid={Uid} seq={Sequence} reason=invalid_legacy_frame",
                                 user.uid, envelope.Sequence);
@@ -463,7 +463,7 @@ namespace ValraLor.ServerConnect
                             user,
                             opened: control.Kind == TransportControlKind.GameSocketOpened,
                             seat: control.Seat,
-                            pid: control.Generation,
+                            generation: control.Generation,
                             code: control.Code,
                             closeReason: closeReason,
                             reason: control.Reason);
@@ -525,9 +525,8 @@ namespace ValraLor.ServerConnect
                 user.startTimeStamp,
                 user.GameSessionKey,
                 user.uid.ToString(),
-                debugInterval: false,
-                terminalAttempt: true,
-                reserveControlCapacity: false))
+                waitForDelivery: false,
+                prioritizeTransportAck: true))
             {
                 // An ack that cannot be queued ends the connection.
                 RequestClose(client, "transport ack enqueue failed");
@@ -542,7 +541,7 @@ namespace ValraLor.ServerConnect
         {
             switch (packageType)
             {
-                case PackageType.Heartbeat:
+                case PackageType.魔兽信息给所有人:
                     if (user.IsServerHostGame)
                     {
                         GameHostHandleResult heartbeatResult = GameHostRegistry.HandleClientFrame(
@@ -579,8 +578,8 @@ namespace ValraLor.ServerConnect
                     // True only if every forward was queued. With no indexed uids the result is
                     // true.
                     return allQueued;
-                case PackageType.GameData:
-                case PackageType.RequestToGame:
+                case PackageType.客给主请求:
+                case PackageType.客给主数据:
                     if (user.IsServerHostGame)
                     {
                         GameHostHandleResult hostResult = GameHostRegistry.HandleClientFrame(
@@ -592,7 +591,7 @@ namespace ValraLor.ServerConnect
                     }
                     // Game data the host did not handle goes to the owner.
                     return await ForwardOrBufferAsync(user.OwnerIdStr, originData, packageType, user);
-                case PackageType.Forward:
+                case PackageType.主给客数据:
                     // Forward picks its target by the legacy frame index. An unknown index fails
                     // the apply.
                     if (user.IndexUidStr.TryGetValue(index, out string? indexUidStr))
@@ -614,10 +613,10 @@ namespace ValraLor.ServerConnect
             string identity =
                 $"identity uid={user.uid} roomId={user.roomId} startTimeStamp={user.startTimeStamp} gameSessionId={user.GameSessionKey} mode={user.gameHostMode} nativeHost={user.nativeHost} platformOwnerUid={user.platformOwnerUid} localIndex={localIndex}";
             byte[] frame = GameHostSession.BuildServerConnectFrame(
-                PackageType.ServerToConnect,
+                PackageType.连接信息,
                 localIndex,
                 Encoding.UTF8.GetBytes(identity));
-            return ForwardOrBufferAsync(uidStr, frame, PackageType.ServerToConnect, user);
+            return ForwardOrBufferAsync(uidStr, frame, PackageType.连接信息, user);
         }
 
         /// <summary>
@@ -729,7 +728,7 @@ namespace ValraLor.ServerConnect
                 GameHostRegistry.MarkTransportRecovering(user);
                 GameHostControlClient.Report(
                     user,
-                    GameSessionEventKind.SessionDisconnected);
+                    GameSessionEventKind.TransportDisconnected);
                 return Task.CompletedTask;
             }
             return Task.CompletedTask;

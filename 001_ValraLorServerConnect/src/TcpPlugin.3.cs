@@ -593,7 +593,7 @@ public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugi
                 slot.computerType is < 0 or > 2 ||
                 slot.handicap is < 0 or > 100 ||
                 !Enum.IsDefined<GameHostSlotKind>(slot.kind) ||
-                (slot.kind == GameHostSlotKind.Human && slot.uid <= 0) ||
+                (slot.kind == GameHostSlotKind.Player && slot.uid <= 0) ||
                 (slot.kind == GameHostSlotKind.Reserved && slot.uid >= 0) ||
                 (slot.kind is (GameHostSlotKind.Empty or GameHostSlotKind.Computer) &&
                  slot.uid != 0)) ||

@@ -18,9 +18,9 @@ public partial class TcpPlugin : TouchSocket.Core.PluginBase, ITcpReceivedPlugin
     private readonly record struct ForwardBufferOutcome(
         bool Queued,
         int TargetUid,
-        ArchiveUserLocal? TargetUser,
-        ITcpSession? Target,
-        bool ResumeImpossible);
+        ArchiveUserLocal? TargetUser = null,
+        ITcpSession? Target = null,
+        bool ResumeImpossible = false);
 
     private readonly record struct SendContext(
         PackageType PackageType,

@@ -21,7 +21,7 @@ namespace ValraLor.ServerConnect
 {
     public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugin
     {
-        private readonly partial struct OutboundOrderKey : IEquatable<OutboundOrderKey>
+        private readonly partial record struct OutboundOrderKey : IEquatable<OutboundOrderKey>
         {
             public void Deconstruct(out string GameSessionId, out int TargetUid)
             {

@@ -72,7 +72,7 @@ public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugi
                 context.TransportSequence,
                 context.TransportAck,
                 clientCommandId: Guid.Empty,
-                node: ConnectNodeIdentity.NodeId,
+                nodeId: ConnectNodeIdentity.NodeId,
                 detail: detail,
                 startedTimestamp: startedTimestamp,
                 failure: failure,

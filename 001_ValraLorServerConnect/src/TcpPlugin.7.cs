@@ -57,12 +57,12 @@ namespace ValraLor.ServerConnect
             for (var i = 0; i < result.Facts.Count; i++)
             {
                 var fact = result.Facts[i];
-                if (!fact.FailureReason.HasValue)
+                if (!fact.TerminalReason.HasValue)
                 {
                     continue;
                 }
 
-                if (fact.FailureReason.Value is GameEndReason.Normal or GameEndReason.AllPlayersExited)
+                if (fact.TerminalReason.Value is GameEndReason.NormalCompleted or GameEndReason.AllPlayersExited)
                 {
                     continue;
                 }
@@ -72,7 +72,7 @@ namespace ValraLor.ServerConnect
             }
 
             // The result's TerminalReason takes precedence over the reason from the failing fact.
-            var failureReason = result.TerminalReason ?? failureFact?.FailureReason;
+            var failureReason = result.TerminalReason ?? failureFact?.TerminalReason;
 
             // Logs only for terminal or failing results that need diagnostics, throttled per
             // session, uid, reason and fact kind, so each distinct combination is throttled
@@ -293,7 +293,7 @@ namespace ValraLor.ServerConnect
                         if (shouldLog)
                         {
                             var expectedTerminal = terminalDispatch
-                                && (result.TerminalReason is GameEndReason.Normal or GameEndReason.AllPlayersExited);
+                                && (result.TerminalReason is GameEndReason.NormalCompleted or GameEndReason.AllPlayersExited);
                             shouldLog = !expectedTerminal || canAcceptConnection;
                         }
 

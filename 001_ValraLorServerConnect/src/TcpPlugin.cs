@@ -712,7 +712,7 @@ namespace ValraLor.ServerConnect
                 GameEndReason.Unexpected or
                 GameEndReason.MigrationFailed or
                 GameEndReason.MapChanged or
-                GameEndReason.ProtocolViolation or
+                GameEndReason.ProtocolError or
                 GameEndReason.RoomMaintenanceExpired);
 
         private static void AddDispatchFollowUp(

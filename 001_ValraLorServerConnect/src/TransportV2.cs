@@ -130,7 +130,7 @@ internal static class TransportV2Codec
 
         // A kind byte outside HelloOrHelloAck..Acknowledge makes the whole frame invalid.
         var decodedKind = (TransportV2Kind)payloadFrame[5];
-        if (decodedKind is < TransportV2Kind.HelloOrHelloAck or > TransportV2Kind.Acknowledge)
+        if (decodedKind is < TransportV2Kind.Hello or > TransportV2Kind.Ack)
             return false;
 
         kind = decodedKind;
@@ -229,7 +229,7 @@ internal static class TransportV2Codec
             return false;
 
         var kind = (TransportControlKind)payload[0];
-        if (kind is < TransportControlKind.BindRequested or > TransportControlKind.ResetRequested)
+        if (kind is < TransportControlKind.GameSocketOpened or > TransportControlKind.Invalidate)
             return false;
 
         var reasonLength =

@@ -8,4 +8,5 @@ public enum GameHostMode
     [Obsolete("OwnerRelay is unsupported. The value remains only for legacy wire compatibility.", error: true)]
     OwnerRelay = 0,
     ServerHost = 1,
+    ClientOnly,
 }

@@ -6,4 +6,5 @@ public enum GameHostSlotKind
     Player = 1,
     Computer = 2,
     Closed = 3,
+    Reserved,
 }

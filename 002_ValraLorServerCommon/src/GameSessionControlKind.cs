@@ -6,6 +6,10 @@ public enum GameSessionControlKind
     InvalidatePlayer = 2,
     EndSession = 3,
     MarkRunning = 4,
+    Pause,
+    Disband,
+    Shutdown,
+    Destroy,
 }
 
 public enum GameSessionControlTarget

@@ -26,6 +26,12 @@ public enum GameSessionEventKind
     MapValidationFailed = 19,
     LoadingProgress = 20,
     GameplayEntered = 21,
+    PlayerDisconnected,
+    AbortSession,
+    PlayerJoined,
+    GameStartSent,
+    RoomPaused,
+    RoomTerminated,
 }
 
 public enum GameSessionEventSource

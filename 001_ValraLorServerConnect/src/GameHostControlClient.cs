@@ -1,0 +1,2 @@
+namespace ValraLor.ServerConnect;
+public sealed class GameHostControlClient { }
