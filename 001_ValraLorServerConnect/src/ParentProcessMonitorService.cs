@@ -96,7 +96,9 @@ internal sealed class ParentProcessMonitorService(
             // This guards against PID reuse. A different process now holding the PID counts as the
             // parent being gone.
             if (ConnectNodeIdentity.ParentStartFileTime > 0 &&
-                process.StartTime.ToFileTimeUtc() != ConnectNodeIdentity.ParentStartFileTime)
+                // Linux derives a start time from the boot time each process computes, so two
+                // readings of one process differ by milliseconds; a reused PID starts far later.
+                Math.Abs(process.StartTime.ToFileTimeUtc() - ConnectNodeIdentity.ParentStartFileTime) > TimeSpan.TicksPerSecond)
             {
                 state = "parent_identity_changed";
                 return false;

@@ -1,6 +1,7 @@
 // Stand-in for the platform's main server (not part of this code base): builds the web app that
 // hosts the node hub and the endpoint that hands a control command to a node.
 using System.Collections.Concurrent;
+using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.SignalR;
 using ValraLor.ServerCommon;
 
@@ -11,7 +12,9 @@ public static class MainServerStandIn
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.AddSignalR();
+        builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
         builder.Services.AddSingleton<ConnectNodeDirectory>();
         var app = builder.Build();
         app.MapHub<ConnectNodeHub>("/signalrclient");
