@@ -82,7 +82,7 @@ namespace TouchSocket.Sockets
         public async Task<Result> StopAsync(CancellationToken token = default)
         {
             if (ServerState != ServerState.Running)
-                return Result.FromError(TouchSocketResource.ServiceNotRunning);
+                return Result.Success;
             _running?.Cancel();
             foreach (var monitor in _monitors)
                 monitor.Socket.Dispose();
