@@ -7,4 +7,5 @@ public enum GameHostSlotKind
     Computer = 2,
     Closed = 3,
     Unknown = 4,
+    Reserved,
 }

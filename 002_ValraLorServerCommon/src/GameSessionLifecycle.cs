@@ -27,6 +27,12 @@ public enum GameSessionEventKind
     LoadingProgress = 20,
     GameplayEntered = 21,
     ArchiveRecoveryFailed = 22,
+    PlayerDisconnected,
+    AbortSession,
+    PlayerJoined,
+    GameStartSent,
+    RoomPaused,
+    RoomTerminated,
 }
 
 public enum GameSessionEventSource
