@@ -277,8 +277,8 @@ public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugi
                         // false. The sequence has still advanced, so later items are not blocked.
                         if (GameHostRegistry.CanDispatch(item!.Work.User))
                         {
-                            var outcome = await SendGameHostFramesCoreAsync(
-                                item.Work.User, item.Work.Result);
+                            var outcome = await SendGameHostResultAsync(
+                                item.Work.Result, item.Work.User);
                             durable = outcome.Durable;
                             followUps = outcome.FollowUps;
                         }
@@ -427,7 +427,7 @@ public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugi
                     var abortResult = GameHostRegistry.AbortDispatchSession(work.User, reason);
                     if (abortResult.DispatchSequence != null)
                     {
-                        await SendGameHostFramesCoreAsync(work.User, abortResult);
+                        await SendGameHostResultAsync(abortResult, work.User);
                     }
                 }
                 finally
