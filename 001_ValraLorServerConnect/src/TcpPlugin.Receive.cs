@@ -84,8 +84,8 @@ public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugi
     }
 
     /// <summary>
-    /// The token must decode to a usable server-host ArchiveUser for this node whose session still
-    /// takes connections. A refused login closes the connection; a repeated one is ignored.
+    /// The token must decode to a usable server-host ArchiveUser for this node. A refused login
+    /// closes the connection; a repeated one is ignored.
     /// </summary>
     private static void HandleLogin(ITcpSession client, ArchiveUserLocal? current, ReadOnlySpan<byte> body)
     {
@@ -114,14 +114,9 @@ public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugi
             return;
         }
 
+        // A session that no longer takes players still binds here: the hello then gets a
+        // terminal-replay bind, so the player can drain what it missed.
         var user = ArchiveUserLocal.FromArchiveUser(archiveUser);
-        if (!GameHostRegistry.CanAcceptConnection(user))
-        {
-            LogRejectedIdentity(client, "game_session_closed");
-            RequestClose(client, "login rejected");
-            return;
-        }
-
         client.SetUser(user);
         RecordTransportStage("login_accepted", user, detail: $"remote={GetSessionId(client)}");
     }
