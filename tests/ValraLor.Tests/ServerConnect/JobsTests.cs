@@ -89,6 +89,18 @@ public class JobsGameTests
     }
 
     [Fact]
+    public async Task Lan_search_is_answered_with_game_info_for_the_searched_version()
+    {
+        var node = await JobsNode.GetAsync();
+        await using var peer = await ConnectAsync(node.Port);
+        await peer.JoinTransportAsync(JobsNode.NewGame(1)[0]);
+
+        await peer.SendW3gsAsync(Lan, 0x2F, [.. "PX3W"u8, 26, 0, 0, 0, 0, 0, 0, 0]);
+
+        await peer.ExpectAsync(r => r.IsW3gs(0x30) && r.W3gs[8] == 26, "game info for version 26");
+    }
+
+    [Fact]
     public async Task Oversize_action_ends_its_sender()
     {
         var node = await JobsNode.GetAsync();
