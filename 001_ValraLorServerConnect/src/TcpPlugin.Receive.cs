@@ -67,7 +67,8 @@ public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugi
                         break;
                     }
                     // Legacy frames travel inside transport v2 data once a player is logged in.
-                    LogRejectedUnauthenticatedPacket(client, "legacy_frame_outside_transport_v2", message.packageType);
+                    Logger?.LogDebug("connect tcp frame outside transport v2 ignored packageType={PackageType} uid={Uid}",
+                        message.packageType, user.uid);
                     break;
             }
         }

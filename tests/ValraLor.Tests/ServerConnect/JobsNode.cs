@@ -116,7 +116,7 @@ internal sealed class JobsNode
         process.ErrorDataReceived += (_, e) => { lock (node._nodeLog) node._nodeLog.AppendLine(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(); } catch (InvalidOperationException) { } };
 
         var directory = hub.Services.GetRequiredService<ConnectNodeDirectory>();
         for (var waited = 0; !directory.Registrations.ContainsKey(NodeId); waited += 100)
