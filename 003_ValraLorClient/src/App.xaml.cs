@@ -1,19 +1,18 @@
-using ValraLor.Client.Model;
-using DryIoc;
 using FreeSql;
 using Microsoft.AspNetCore.SignalR.Client;
+using ValraLor.Client.Services.Games;
 using ValraLor.Client.Services.GameplayHud;
+using ValraLor.Client.Services.Notifications;
 using ValraLor.Client.Services.Overlay;
+using ValraLor.Client.Services.Platform;
 using ValraLor.Client.Services.Tray;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Utils;
 using ValraLor.Client.ViewModels;
-using ValraLor.Client.ViewModels.Test;
 using ValraLor.Client.Views;
-using ValraLor.Client.Views.Test;
-using ValraLor.Client.Views.Update;
 using Prism.Ioc;
 using Prism.DryIoc;
+using Notification.Wpf;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -73,6 +72,64 @@ namespace ValraLor.Client
             // Kept so OnExit can resolve the services it disposes.
             _shutdownContainer = container;
             return shell;
+        }
+
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            // 本地库 data.db（与更新器保护的 data.db/-wal/-shm 同一文件），相对 OnStartup 设定的程序目录。
+            containerRegistry.RegisterSingleton<IFreeSql>(_ => new FreeSqlBuilder()
+                .UseConnectionString(DataType.Sqlite, "Data Source=data.db")
+                .UseAutoSyncStructure(true)
+                .Build());
+            containerRegistry.RegisterSingleton<ITrayService, TrayService>();
+            containerRegistry.RegisterSingleton<INotificationManager, PlatformNotificationService>();
+            containerRegistry.RegisterSingleton<IPlatformNotificationService>(c => c.Resolve<INotificationManager>());
+            containerRegistry.RegisterSingleton<IGameplayHudService, GameplayHudService>();
+            containerRegistry.RegisterSingleton<IGameOverlayService, GameOverlayService>();
+            containerRegistry.RegisterSingleton<IGameModuleRegistry, DefaultGameModuleRegistry>();
+            containerRegistry.RegisterSingleton<IGameLaunchService, GameLaunchService>();
+            containerRegistry.RegisterSingleton<IHubClientService, HubClientService>();
+            containerRegistry.RegisterSingleton<IMapDownloadService, MapDownloadCoordinator>();
+            containerRegistry.RegisterSingleton<IResourceCacheService, ResourceCacheService>();
+            containerRegistry.RegisterSingleton<ISessionService, SessionService>();
+
+            // ContentRegion
+            containerRegistry.RegisterForNavigation<GameCenter, GameCenterViewModel>("GameCenter");
+            containerRegistry.RegisterForNavigation<MapDetail, MapDetailViewModel>("MapDetail");
+            containerRegistry.RegisterForNavigation<Views.Store, StoreViewModel>("Store");
+            containerRegistry.RegisterForNavigation<NewCoupon, NewCouponViewModel>("NewCoupon");
+            containerRegistry.RegisterForNavigation<MyInfo, MyInfoViewModel>("MyInfo");
+            containerRegistry.RegisterForNavigation<PlatformStore, PlatformStoreViewModel>("PlatformStore");
+            // GameCenterLobbyRegion
+            containerRegistry.RegisterForNavigation<RoomList, RoomListViewModel>("RoomList");
+            // MyGameRegion
+            containerRegistry.RegisterForNavigation<MyGame1, MyGame1ViewModel>("MyGame1");
+            containerRegistry.RegisterForNavigation<MyGame2, MyGame2ViewModel>("MyGame2");
+            containerRegistry.RegisterForNavigation<RechargeRecords, RechargeRecordsViewModel>("RechargeRecords");
+            containerRegistry.RegisterForNavigation<MyAssets, MyAssetsViewModel>("MyAssets");
+            containerRegistry.RegisterForNavigation<Agent, AgentViewModel>("Agent");
+            // SetRegion：路径页沿用设置对话框的 SetViewModel
+            containerRegistry.RegisterForNavigation<SetPath>("SetPath");
+
+            containerRegistry.RegisterDialog<Login, LoginViewModel>("Login");
+            containerRegistry.RegisterDialog<MyDialog, MyDialogViewModel>("MyDialog");
+            containerRegistry.RegisterDialog<CreateRoom, CreateRoomViewModel>("CreateRoom");
+            containerRegistry.RegisterDialog<JoinRoomWithPass, JoinRoomWithPassViewModel>("JoinRoomWithPass");
+            containerRegistry.RegisterDialog<Room, RoomViewModel>("Room");
+            containerRegistry.RegisterDialog<GameStartCountdownDialog, GameStartCountdownDialogViewModel>("GameStartCountdownDialog");
+            containerRegistry.RegisterDialog<MapUpdateFeedbackDialog, MapUpdateFeedbackDialogViewModel>("MapUpdateFeedbackDialog");
+            containerRegistry.RegisterDialog<MapVer, MapVerViewModel>("MapVer");
+            containerRegistry.RegisterDialog<Download, DownloadViewModel>("Download");
+            containerRegistry.RegisterDialog<Set, SetViewModel>("Set");
+            containerRegistry.RegisterDialog<SearchGameDialog, SearchGameDialogViewModel>("SearchGameDialog");
+            containerRegistry.RegisterDialog<MessageWindow, MessageWindowViewModel>("MessageWindow");
+            containerRegistry.RegisterDialog<RenameDialog, RenameDialogViewModel>("RenameDialog");
+            containerRegistry.RegisterDialog<RechargeDialog, RechargeDialogViewModel>("RechargeDialog");
+            containerRegistry.RegisterDialog<StoreBuy, StoreBuyViewModel>("StoreBuy");
+            containerRegistry.RegisterDialog<AgentWithdrawApplyDialog, AgentWithdrawApplyDialogViewModel>("AgentWithdrawApplyDialog");
+            containerRegistry.RegisterDialog<Advertising, AdvertisingViewModel>("Advertising");
+            containerRegistry.RegisterDialogWindow<RoomDialogWindow>("RoomDialogWindow");
+            containerRegistry.RegisterDialogWindow<GameStartCountdownWindow>("GameStartCountdownWindow");
         }
 
         private static bool IsRunAsAdmin()
