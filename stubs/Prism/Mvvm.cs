@@ -8,6 +8,7 @@ using Prism.Ioc;
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Mvvm")]
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Regions")]
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Services.Dialogs")]
+[assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.DryIoc")]
 
 namespace Prism.Mvvm
 {
