@@ -3,10 +3,11 @@ using System;
 using System.Linq;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Client.Models;
-using ValraLor.Client.Services.Connection;
 using ValraLor.ServerCommon;
 using Prism.Events;
 using Prism.Ioc;
+using GameRoom = ValraLor.Client.Models.GameRoom;
+using Player = ValraLor.Client.Models.Player;
 
 namespace ValraLor.Client.Utils;
 

@@ -14,11 +14,8 @@ using System.Windows.Forms;
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client;
 using ValraLor.Client.Diagnostics;
-using ValraLor.Client.Models;
-using ValraLor.Client.Services.GameMode;
 using ValraLor.Client.Services.Overlay;
 using ValraLor.Client.Services.GameplayHud;
-using ValraLor.Client.Services.RoomWindow;
 using ValraLor.Networking;
 using ValraLor.ServerCommon;
 using ValraLor.Client.ViewModels;
@@ -26,9 +23,10 @@ using Prism.Events;
 using Prism.Services.Dialogs;
 using Prism.Ioc;
 using FreeSql;
-using static ValraLor.Client.ClientResourceHelper;
+using static ValraLor.Client.Utils.ClientResourceHelper;
 
 namespace ValraLor.Client.Utils;
+using ValraLor.Client.Models;
 public static partial class DataManage
 {
     internal static event Action AppShutdownStarted;
@@ -554,7 +552,7 @@ public static partial class DataManage
         }
 
         var pid = GetCurrentGameProcessId(session);
-        ClientDebugLog.UpdateGameEvidence(session.SessionId, pid, reason: reason);
+        ClientDebugLog.UpdateGameEvidence(session.SessionId, pid, endRequest: reason);
         if (recordDiagnostic)
         {
             ClientDebugLog.WriteGameProcessEvent(
@@ -672,9 +670,9 @@ public static partial class DataManage
                 "ResumeGameSession",
                 session,
                 timeout.Token);
-            // If the server reports Completed or Closed, the session is closed on both sides and
+            // If the server reports Ended or Aborted, the session is closed on both sides and
             // resuming counts as done.
-            if (resume?.Phase is GameSessionPhase.Completed or GameSessionPhase.Closed
+            if (resume?.Phase is GameSessionPhase.Ended or GameSessionPhase.Aborted
                 && IsCurrentGameSession(session))
             {
                 MarkGameSessionServerClosed(session);
@@ -704,7 +702,8 @@ public static partial class DataManage
                         player.Value.Milestone,
                         player.Value.Health,
                         player.Value.Progress,
-                        player.Value.FailureReason));
+                        player.Value.FailureReason,
+                        0));
             }
 
             // The resume counts as successful only if the connection is still up after the replay.

@@ -1,12 +1,12 @@
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
-using ValraLor.Client.Models;
 using ValraLor.Client.Services.GameplayHud;
 using ValraLor.Client.Utils;
 using ValraLor.ServerCommon;
 using Prism.Mvvm;
 
 namespace ValraLor.Client.ViewModels;
+using ValraLor.Client.Models;
 
 public sealed class GameplayHudViewModel : BindableBase
 {

@@ -3,7 +3,6 @@ using FreeSql;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Win32;
 using ValraLor.Client.Diagnostics;
-using ValraLor.Client.Models;
 using ValraLor.Client.Utils;
 using ValraLor.Client.Services.Games;
 using ValraLor.Client.Views;
@@ -29,6 +28,7 @@ using System.Windows;
 using System.Windows.Threading;
 
 namespace ValraLor.Client.ViewModels {
+    using ValraLor.Client.Models;
     public class MainWindowViewModel : BindableBase {
         public static MainWindowViewModel Current { get; private set; }
         public PlatformAvatarDto PlatformAvatar => DataManage.User.platformAvatar;
@@ -162,7 +162,7 @@ namespace ValraLor.Client.ViewModels {
         /// 管理员 is counted as VIP, so its expiry also drives the badge and the reminder.
         /// </summary>
         private static bool IsVipGroup(UserGroup group)
-            => group is UserGroup.普通VIP or UserGroup.超级VIP or UserGroup.大魔王VIP or UserGroup.管理员;
+            => group is UserGroup.vip1 or UserGroup.vip2 or UserGroup.vip3 or UserGroup.mz;
 
         /// <summary>
         /// Expiry state is re-evaluated on user changes, on the timer, on app activation and on
@@ -280,7 +280,7 @@ namespace ValraLor.Client.ViewModels {
             }
 
             _ = RunStartupTaskAsync("runtime-resources",
-                () => RoomEntryGuard.PrepareRuntimeResourcesAfterLoginAsync(dialogService),
+                () => RoomEntryGuard.PrepareRuntimeResourcesAfterLoginAsync(dialogService, false),
                 TimeSpan.FromMilliseconds(100));
         }
 
@@ -1085,7 +1085,7 @@ namespace ValraLor.Client.ViewModels {
                                 try {
                                     var result = await DataManage.Hub.InvokeAsync<MapUpdateFeedbackSubmitResultDto>(
                                         "SubmitMapUpdateFeedback",
-                                        new MapUpdateFeedbackSubmitPayload(0, string.Empty, string.Empty, feedbackResult.Parameters.GetValue<string>("reason"), MapUpdateFeedbackType.Suggestion));
+                                        new Models.MapUpdateFeedbackSubmitDto { reason = feedbackResult.Parameters.GetValue<string>("reason"), feedbackType = MapUpdateFeedbackType.Suggestion });
                                     if (!result.success) {
                                         dialogService.ShowDialog("MyDialog", new DialogParameters {
                                             { "data", result.message },
@@ -1416,7 +1416,7 @@ namespace ValraLor.Client.ViewModels {
                     Application.Current.MainWindow.Show();
                     Application.Current.MainWindow.Activate();
 
-                    MyDialogViewModel.UpdateRestoreDialog(title, message, showFolderButton: true);
+                    MyDialogViewModel.UpdateRestoreDialog(title, message, completed: true);
                 });
             });
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ValraLor.Client.Diagnostics;
-using ValraLor.Client.Models;
 using ValraLor.Client.Utils;
 using Microsoft.Win32;
 using Prism.Commands;
@@ -23,6 +22,7 @@ using ValraLor.Client.Views;
 using System.Windows;
 namespace ValraLor.Client.ViewModels
 {
+    using ValraLor.Client.Models;
     class SetViewModel : BindableBase, IDialogAware
     {
         /// <summary>

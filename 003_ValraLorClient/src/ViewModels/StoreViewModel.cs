@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using ValraLor.Client.Diagnostics;
-using ValraLor.Client.Models;
 using ValraLor.Client.Utils;
 using ValraLor.Client.Views;
 using ValraLor.ServerCommon;
@@ -20,6 +19,7 @@ using System.Windows.Threading;
 
 namespace ValraLor.Client.ViewModels
 {
+    using ValraLor.Client.Models;
     class StoreViewModel : BaseGameViewModel, INavigationAware
     {
         private const string AllCategory = "全部道具";
@@ -760,7 +760,7 @@ namespace ValraLor.Client.ViewModels
             DateTime serverNow = hasStoreSnapshot ? discountServerTime + discountClock.Elapsed : DateTime.Now;
             return user != null
                 && (user.groupExpired == null || user.groupExpired > serverNow)
-                && user.group is UserGroup.游戏会员 or UserGroup.爱心捐助者 or UserGroup.社区捐助者 or UserGroup.管理;
+                && user.group is UserGroup.vip1 or UserGroup.vip2 or UserGroup.vip3 or UserGroup.mz;
         }
 
         private async Task ShowVipFreePurchaseConfirmationAsync(Store store)

@@ -1,7 +1,6 @@
 using ValraLor.Client.Controls;
 using ValraLor.Client.Utils;
 using ValraLor.Client.ViewModels;
-using ValraLor.Client.Controls.PopupEx;
 using ValraLor.ServerCommon;
 using Notification.Wpf;
 using Prism.Ioc;
@@ -19,7 +18,6 @@ using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using ValraLor.Client.Models;
 using ValraLor.Client.Diagnostics;
 using ValraLor.Shared;
 using System.Threading;
@@ -29,6 +27,7 @@ using System.Collections.Generic;
 
 namespace ValraLor.Client.Views
 {
+    using ValraLor.Client.Models;
     /// <summary>
     /// Room.xaml的交互逻辑
     /// </summary>
@@ -243,7 +242,7 @@ namespace ValraLor.Client.Views
             if (!preparingInitialRoom && (roomHostWindow is not { IsLoaded: true, IsVisible: true, WindowState: WindowState.Normal } || !IsLoaded)) return;
             DialogWindowPositionHelper.ApplyResponsiveDialogBounds(roomHostWindow, this,
                 DefaultRoomWidth, DefaultRoomHeight, 760, 520, 8, true,
-                platformWindow: roomPlatformWindow, platformCenter: RoomPlatformCenter());
+                positioningWindow: roomPlatformWindow, center: RoomPlatformCenter());
             // Caps the maximum size at the default room size so the window cannot stay at skin
             // dimensions.
             roomHostWindow.MaxWidth = Math.Min(roomHostWindow.MaxWidth, DefaultRoomWidth);
@@ -1087,8 +1086,8 @@ namespace ValraLor.Client.Views
             var platformWidth = DisplayedSkinId == "lanpo" ? DefaultRoomWidth : FullRoomSkinWidth;
             var topMargin = headerRatio > 0 ? Math.Max(50, platformWidth * headerRatio) : 140;
             DialogWindowPositionHelper.ApplyResponsiveDialogBounds(skinWindow, this,
-                FullRoomSkinWidth, FullRoomSkinHeight, 760, 520, 8, true, platformWindow: roomPlatformWindow,
-                platformCenter: RoomPlatformCenter());
+                FullRoomSkinWidth, FullRoomSkinHeight, 760, 520, 8, true, positioningWindow: roomPlatformWindow,
+                center: RoomPlatformCenter());
             var frameMargin = new Thickness(80, topMargin, 80, DisplayedSkinId == "huxiao" ? 24 : 40);
             skinFrameHasMotionSpace = true;
             RoomSurface.Margin = frameMargin;
@@ -1132,8 +1131,8 @@ namespace ValraLor.Client.Views
             if (ownsWindow && (preparingInitialRoom || skinWindow is { IsVisible: true, WindowState: WindowState.Normal }))
             {
                 DialogWindowPositionHelper.ApplyResponsiveDialogBounds(skinWindow!, this,
-                    DefaultRoomWidth, DefaultRoomHeight, 760, 520, 8, true, platformWindow: skinWindow,
-                    platformCenter: windowCenter);
+                    DefaultRoomWidth, DefaultRoomHeight, 760, 520, 8, true, positioningWindow: skinWindow,
+                    center: windowCenter);
                 skinWindow!.MaxWidth = Math.Min(skinWindow.MaxWidth, DefaultRoomWidth);
                 skinWindow.MaxHeight = Math.Min(skinWindow.MaxHeight, DefaultRoomHeight);
                 RoomSurface.MinWidth = Math.Min(RoomSurface.MinWidth, Width);
@@ -1716,7 +1715,7 @@ namespace ValraLor.Client.Views
 
             if (row.DataContext is not Player player ||
                 player.uid != 0 ||
-                player.slot is not { mapKind: Shared.GameMapKind.Room, kind: Shared.RoomSlotKind.Open })
+                player.slot is not { mapKind: GameHostSlotKind.Player, kind: GameHostSlotKind.Empty })
             {
                 return;
             }
