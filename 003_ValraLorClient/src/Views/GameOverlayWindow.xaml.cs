@@ -203,7 +203,7 @@ public partial class GameOverlayWindow : Window
         {
             ClientDebugLog.WriteError(
                 "client-game-overlay-window-owner-unexpected",
-                error: $"owner=0x{owner.ToInt64():X}");
+                state: $"owner=0x{owner.ToInt64():X}");
             Close();
             return;
         }
