@@ -762,13 +762,24 @@ public static partial class DataManage
     /// </summary>
     public static Task<HttpResponseMessage> GetAsync(string path)
     {
-        return WC.SendAsync(CreatePlatformRequest(HttpMethod.Get, path, null));
+        return SendPlatformAsync(CreatePlatformRequest(HttpMethod.Get, path, null));
     }
 
     public static Task<HttpResponseMessage> PostAsync(string path, object body)
     {
-        return WC.SendAsync(CreatePlatformRequest(HttpMethod.Post, path,
+        return SendPlatformAsync(CreatePlatformRequest(HttpMethod.Post, path,
             JsonContent.Create(body, body?.GetType() ?? typeof(object))));
+    }
+
+    /// <summary>
+    /// Every platform response also calibrates the server clock from its Date header.
+    /// </summary>
+    private static async Task<HttpResponseMessage> SendPlatformAsync(HttpRequestMessage request)
+    {
+        var started = DateTimeOffset.UtcNow;
+        var response = await WC.SendAsync(request);
+        ServerClockCalibrator.Observe(response, started);
+        return response;
     }
 
     /// <summary>
