@@ -1260,7 +1260,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
             GameSessionEventKind.ProcessExited,
             GameSessionEventSource.Client,
             DataManage.User.uid,
-            RosterUids: null!,
+            RosterUids: [],
             Sequence: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             OccurredAt: DateTimeOffset.UtcNow,
             FailureReason: reason,
@@ -1349,7 +1349,8 @@ internal class RoomViewModel : BindableBase, IDialogAware
         try
         {
             CancelGameStartTransition(failure.Session);
-            DataManage.EndCurrentGameSessionLocally(failure.Session, failure.FailureDetail);
+            DataManage.EndCurrentGameSessionLocally(failure.Session, failure.FailureDetail,
+                preserveNativeHook: true);
             MarkCurrentPlayerReturned();
             await ReportGameExitAsync(failure.Session, GameEndReason.LaunchFailed,
                 "LocalGameNetworkInitializationFailed:" + failure.FailureDetail);
@@ -1510,7 +1511,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
             GameSessionEventKind.ProcessObserved,
             GameSessionEventSource.Client,
             DataManage.User.uid,
-            RosterUids: null!,
+            RosterUids: [],
             Sequence: observedAt.ToUnixTimeMilliseconds(),
             OccurredAt: observedAt));
     }
