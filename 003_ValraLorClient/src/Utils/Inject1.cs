@@ -117,7 +117,7 @@ internal static class Inject1
         }
     }
 
-    public static War3StartResult StartPrepared(War3LaunchRequest request, GameSessionRef session)
+    public static War3LaunchResult StartPrepared(War3LaunchRequest request, GameSessionRef session)
     {
         var injector = Path.Combine(AppContext.BaseDirectory, InjectorFileName);
         if (!File.Exists(injector))
@@ -155,7 +155,7 @@ internal static class Inject1
         if (code == 0 && processId > 1)
         {
             ClientDebugLog.UpdateGameEvidence(session.SessionId, gamePid: processId);
-            return new War3StartResult(true, processId, War3LaunchError.None, 0, string.Empty);
+            return War3LaunchResult.Ok(processId);
         }
 
         var error = code >= 1 && code <= NativeSteps.Length ? NativeSteps[code - 1] : War3LaunchError.NativeUnknownFailure;
@@ -165,7 +165,7 @@ internal static class Inject1
                 : $"魔兽启动组件初始化失败（{error}，系统错误 {nativeError}），请关闭安全软件拦截后重试。");
     }
 
-    private static War3StartResult Fail(GameSessionRef session, War3LaunchError error, int nativeCode, string message)
+    private static War3LaunchResult Fail(GameSessionRef session, War3LaunchError error, int nativeCode, string message)
     {
         ClientDebugLog.WriteGameProcessEvent(
             "client-war3-start-failed",
@@ -178,7 +178,7 @@ internal static class Inject1
             "failed",
             $"native={nativeCode}",
             isError: true);
-        return new War3StartResult(false, 0, error, nativeCode, message);
+        return War3LaunchResult.Fail(error, message, nativeCode);
     }
 
     private static (int Width, int Height) ParseResolution(string? value)
@@ -189,6 +189,3 @@ internal static class Inject1
             : (0, 0);
     }
 }
-
-/// <summary>ProcessId is set only on success; NativeCode is the Win32 error of the failed step.</summary>
-internal sealed record War3StartResult(bool Success, int ProcessId, War3LaunchError Error, int NativeCode, string Message);
