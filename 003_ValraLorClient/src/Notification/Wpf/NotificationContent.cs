@@ -1,4 +1,4 @@
-// Stand-in for the Notification.Wpf package (not served here): the content and text settings of a notification card.
+// Stand-in for the Notification.Wpf package: the content and text settings of a notification card.
 using System;
 using System.Windows.Media;
 
