@@ -117,11 +117,5 @@ namespace Prism.Commands
         protected override void Execute(object? parameter) => Execute((T)parameter!);
 
         protected override bool CanExecute(object? parameter) => CanExecute((T)parameter!);
-
-        public DelegateCommand<T> ObservesProperty<TType>(Expression<Func<TType>> propertyExpression)
-        {
-            ObservesPropertyInternal(propertyExpression);
-            return this;
-        }
     }
 }

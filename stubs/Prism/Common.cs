@@ -11,10 +11,6 @@ namespace Prism.Common
 
         public object? this[string key] => entries.FirstOrDefault(x => x.Key == key).Value;
 
-        public int Count => entries.Count;
-
-        public IEnumerable<string> Keys => entries.Select(x => x.Key);
-
         public void Add(string key, object? value) => entries.Add(new KeyValuePair<string, object?>(key, value));
 
         public bool ContainsKey(string key) => entries.Any(x => x.Key == key);
@@ -25,8 +21,6 @@ namespace Prism.Common
             TryGetValue(key, out T? value);
             return value!;
         }
-
-        public IEnumerable<T> GetValues<T>(string key) => entries.Where(x => x.Key == key).Select(x => Convert<T>(x.Value));
 
         public bool TryGetValue<T>(string key, [MaybeNullWhen(false)] out T value)
         {

@@ -13,7 +13,6 @@ namespace Prism.Services.Dialogs
         None = 0,
         OK = 1,
         Cancel = 2,
-        Abort = 3,
         Retry = 4,
         Ignore = 5,
         Yes = 6,
@@ -22,17 +21,11 @@ namespace Prism.Services.Dialogs
 
     public interface IDialogParameters
     {
-        int Count { get; }
-
-        IEnumerable<string> Keys { get; }
-
         void Add(string key, object? value);
 
         bool ContainsKey(string key);
 
         T GetValue<T>(string key);
-
-        IEnumerable<T> GetValues<T>(string key);
 
         bool TryGetValue<T>(string key, [System.Diagnostics.CodeAnalysis.MaybeNullWhen(false)] out T value);
     }
@@ -120,17 +113,6 @@ namespace Prism.Services.Dialogs
         public IDialogResult Result { get; set; } = null!;
     }
 
-    /// <summary>Attached settings that a dialog view gives its host window.</summary>
-    public static class Dialog
-    {
-        public static readonly DependencyProperty WindowStyleProperty = DependencyProperty.RegisterAttached(
-            "WindowStyle", typeof(Style), typeof(Dialog), new PropertyMetadata(null));
-
-        public static Style? GetWindowStyle(DependencyObject obj) => (Style?)obj.GetValue(WindowStyleProperty);
-
-        public static void SetWindowStyle(DependencyObject obj, Style? value) => obj.SetValue(WindowStyleProperty, value);
-    }
-
     public interface IDialogService
     {
         void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback);
@@ -144,14 +126,6 @@ namespace Prism.Services.Dialogs
 
     public static class IDialogServiceExtensions
     {
-        public static void Show(this IDialogService dialogService, string name) => dialogService.Show(name, new DialogParameters(), null!);
-
-        public static void Show(this IDialogService dialogService, string name, Action<IDialogResult> callback) => dialogService.Show(name, new DialogParameters(), callback);
-
-        public static void ShowDialog(this IDialogService dialogService, string name) => dialogService.ShowDialog(name, new DialogParameters(), null!);
-
-        public static void ShowDialog(this IDialogService dialogService, string name, Action<IDialogResult> callback) => dialogService.ShowDialog(name, new DialogParameters(), callback);
-
         public static void ShowDialog(this IDialogService dialogService, string name, IDialogParameters parameters) => dialogService.ShowDialog(name, parameters, null!);
     }
 
@@ -205,10 +179,6 @@ namespace Prism.Services.Dialogs
             if (content.DataContext is not IDialogAware viewModel)
             {
                 throw new InvalidOperationException($"The view model of dialog '{name}' must implement IDialogAware.");
-            }
-            if (Dialog.GetWindowStyle(content) is { } style)
-            {
-                window.Style = style;
             }
             window.Content = content;
             window.DataContext = viewModel;

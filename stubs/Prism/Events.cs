@@ -7,7 +7,6 @@ namespace Prism.Events
     {
         PublisherThread,
         UIThread,
-        BackgroundThread,
     }
 
     public interface IEventAggregator
@@ -92,9 +91,6 @@ namespace Prism.Events
                     case ThreadOption.UIThread when SynchronizationContext != null && SynchronizationContext != SynchronizationContext.Current:
                         SynchronizationContext.Post(_ => invoke(action), null);
                         break;
-                    case ThreadOption.BackgroundThread:
-                        Task.Run(() => invoke(action));
-                        break;
                     default:
                         invoke(action);
                         break;
@@ -107,14 +103,6 @@ namespace Prism.Events
             lock (subscriptions)
             {
                 subscriptions.RemoveAll(x => x.Token == token);
-            }
-        }
-
-        public virtual bool Contains(SubscriptionToken token)
-        {
-            lock (subscriptions)
-            {
-                return subscriptions.Any(x => x.Token == token);
             }
         }
 

@@ -14,8 +14,6 @@ namespace Prism.Ioc
 
     public interface IContainerRegistry
     {
-        IContainerRegistry RegisterInstance(Type type, object instance);
-
         IContainerRegistry RegisterSingleton(Type from, Type to);
 
         IContainerRegistry RegisterSingleton(Type type, Func<IContainerProvider, object> factoryMethod);
@@ -23,12 +21,6 @@ namespace Prism.Ioc
         IContainerRegistry Register(Type from, Type to);
 
         IContainerRegistry Register(Type from, Type to, string name);
-
-        IContainerRegistry Register(Type type, Func<IContainerProvider, object> factoryMethod);
-
-        bool IsRegistered(Type type);
-
-        bool IsRegistered(Type type, string name);
     }
 
     public interface IContainerExtension : IContainerProvider, IContainerRegistry
@@ -48,12 +40,6 @@ namespace Prism.Ioc
         {
             ContainerLocator.factory = factory;
         }
-
-        public static void ResetContainer()
-        {
-            current = null;
-            factory = null;
-        }
     }
 
     /// <summary>
@@ -63,8 +49,6 @@ namespace Prism.Ioc
     public sealed class ContainerExtension : IContainerExtension
     {
         private readonly Dictionary<(Type, string), Func<object>> registrations = new();
-
-        public IContainerRegistry RegisterInstance(Type type, object instance) => Add(type, "", () => instance);
 
         public IContainerRegistry RegisterSingleton(Type from, Type to)
         {
@@ -81,18 +65,6 @@ namespace Prism.Ioc
         public IContainerRegistry Register(Type from, Type to) => Add(from, "", () => Create(to));
 
         public IContainerRegistry Register(Type from, Type to, string name) => Add(from, name, () => Create(to));
-
-        public IContainerRegistry Register(Type type, Func<IContainerProvider, object> factoryMethod) => Add(type, "", () => factoryMethod(this));
-
-        public bool IsRegistered(Type type) => IsRegistered(type, "");
-
-        public bool IsRegistered(Type type, string name)
-        {
-            lock (registrations)
-            {
-                return registrations.ContainsKey((type, name));
-            }
-        }
 
         public object Resolve(Type type) => Resolve(type, "");
 
@@ -141,7 +113,14 @@ namespace Prism.Ioc
 
         private bool IsResolvable(Type type)
         {
-            return IsRegistered(type) || !(type.IsAbstract || type.IsInterface || type.IsPrimitive || type == typeof(string));
+            lock (registrations)
+            {
+                if (registrations.ContainsKey((type, "")))
+                {
+                    return true;
+                }
+            }
+            return !(type.IsAbstract || type.IsInterface || type.IsPrimitive || type == typeof(string));
         }
     }
 
@@ -154,31 +133,14 @@ namespace Prism.Ioc
 
     public static class IContainerRegistryExtensions
     {
-        public static IContainerRegistry RegisterInstance<TInterface>(this IContainerRegistry registry, TInterface instance)
-            => registry.RegisterInstance(typeof(TInterface), instance!);
-
-        public static IContainerRegistry RegisterSingleton<T>(this IContainerRegistry registry)
-            => registry.RegisterSingleton(typeof(T), typeof(T));
-
         public static IContainerRegistry RegisterSingleton<TFrom, TTo>(this IContainerRegistry registry) where TTo : TFrom
             => registry.RegisterSingleton(typeof(TFrom), typeof(TTo));
 
         public static IContainerRegistry RegisterSingleton<T>(this IContainerRegistry registry, Func<IContainerProvider, object> factoryMethod)
             => registry.RegisterSingleton(typeof(T), factoryMethod);
 
-        public static IContainerRegistry Register<T>(this IContainerRegistry registry)
-            => registry.Register(typeof(T), typeof(T));
-
         public static IContainerRegistry Register<TFrom, TTo>(this IContainerRegistry registry) where TTo : TFrom
             => registry.Register(typeof(TFrom), typeof(TTo));
-
-        public static IContainerRegistry Register<TFrom, TTo>(this IContainerRegistry registry, string name) where TTo : TFrom
-            => registry.Register(typeof(TFrom), typeof(TTo), name);
-
-        public static IContainerRegistry Register<T>(this IContainerRegistry registry, Func<IContainerProvider, object> factoryMethod)
-            => registry.Register(typeof(T), factoryMethod);
-
-        public static bool IsRegistered<T>(this IContainerRegistry registry) => registry.IsRegistered(typeof(T));
 
         /// <summary>Registers a view that regions navigate to by name (the type name unless given).</summary>
         public static void RegisterForNavigation<TView>(this IContainerRegistry registry, string? name = null)
@@ -194,18 +156,11 @@ namespace Prism.Ioc
             registry.RegisterForNavigation<TView>(name);
         }
 
-        public static void RegisterDialog<TView>(this IContainerRegistry registry, string? name = null)
-            => registry.Register(typeof(object), typeof(TView), name ?? typeof(TView).Name);
-
         public static void RegisterDialog<TView, TViewModel>(this IContainerRegistry registry, string? name = null) where TViewModel : IDialogAware
         {
             ViewModelLocator.Register(typeof(TView), typeof(TViewModel));
-            registry.RegisterDialog<TView>(name);
+            registry.Register(typeof(object), typeof(TView), name ?? typeof(TView).Name);
         }
-
-        /// <summary>Replaces the default host window of dialogs.</summary>
-        public static void RegisterDialogWindow<TWindow>(this IContainerRegistry registry) where TWindow : IDialogWindow
-            => registry.Register(typeof(IDialogWindow), typeof(TWindow));
 
         /// <summary>A host window that a dialog asks for by windowName.</summary>
         public static void RegisterDialogWindow<TWindow>(this IContainerRegistry registry, string name) where TWindow : IDialogWindow

@@ -7,7 +7,6 @@ using Prism.Ioc;
 
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Mvvm")]
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Regions")]
-[assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Services.Dialogs")]
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.DryIoc")]
 
 namespace Prism.Mvvm
@@ -27,24 +26,9 @@ namespace Prism.Mvvm
             return true;
         }
 
-        protected virtual bool SetProperty<T>(ref T storage, T value, Action? onChanged, [CallerMemberName] string? propertyName = null)
-        {
-            if (!SetProperty(ref storage, value, propertyName))
-            {
-                return false;
-            }
-            onChanged?.Invoke();
-            return true;
-        }
-
         protected void RaisePropertyChanged([CallerMemberName] string? propertyName = null)
         {
-            OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
-        }
-
-        protected virtual void OnPropertyChanged(PropertyChangedEventArgs args)
-        {
-            PropertyChanged?.Invoke(this, args);
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 

@@ -25,16 +25,15 @@ namespace Prism
         {
             ContainerLocator.SetContainerExtension(CreateContainerExtension);
             containerExtension = ContainerLocator.Current;
-            containerExtension.RegisterInstance(typeof(IContainerExtension), containerExtension);
             RegisterRequiredTypes(containerExtension);
             RegisterTypes(containerExtension);
             var shell = CreateShell();
             if (shell != null)
             {
                 ViewModelLocator.AutowireIfNeeded(shell);
-                InitializeShell(shell);
+                MainWindow = shell;
+                shell.Show();
             }
-            OnInitialized();
         }
 
         protected abstract IContainerExtension CreateContainerExtension();
@@ -50,16 +49,6 @@ namespace Prism
         protected abstract void RegisterTypes(IContainerRegistry containerRegistry);
 
         protected abstract Window CreateShell();
-
-        protected virtual void InitializeShell(Window shell)
-        {
-            MainWindow = shell;
-        }
-
-        protected virtual void OnInitialized()
-        {
-            MainWindow?.Show();
-        }
     }
 }
 

@@ -15,16 +15,13 @@ namespace Prism.Regions
 
     public class NavigationContext
     {
-        public NavigationContext(IRegionNavigationService navigationService, Uri uri, NavigationParameters? navigationParameters)
+        public NavigationContext(IRegionNavigationService navigationService, NavigationParameters? navigationParameters)
         {
             NavigationService = navigationService;
-            Uri = uri;
             Parameters = navigationParameters ?? new NavigationParameters();
         }
 
         public IRegionNavigationService NavigationService { get; }
-
-        public Uri Uri { get; }
 
         public NavigationParameters Parameters { get; }
     }
@@ -54,7 +51,7 @@ namespace Prism.Regions
 
     public interface IRegionNavigationJournalEntry
     {
-        Uri Uri { get; set; }
+        Uri Uri { get; }
 
         NavigationParameters? Parameters { get; set; }
     }
@@ -63,21 +60,13 @@ namespace Prism.Regions
     {
         bool CanGoBack { get; }
 
-        bool CanGoForward { get; }
-
         IRegionNavigationJournalEntry? CurrentEntry { get; }
 
         void GoBack();
-
-        void GoForward();
-
-        void Clear();
     }
 
     public interface IRegionNavigationService : INavigateAsync
     {
-        IRegion Region { get; }
-
         IRegionNavigationJournal Journal { get; }
     }
 
@@ -90,10 +79,6 @@ namespace Prism.Regions
         IEnumerable<object> ActiveViews { get; }
 
         IRegionNavigationService NavigationService { get; }
-
-        void Add(object view);
-
-        void Activate(object view);
     }
 
     public interface IRegionCollection : IEnumerable<IRegion>
@@ -101,10 +86,6 @@ namespace Prism.Regions
         IRegion this[string regionName] { get; }
 
         bool ContainsRegionWithName(string regionName);
-
-        void Add(IRegion region);
-
-        bool Remove(string regionName);
     }
 
     public interface IRegionManager
@@ -150,7 +131,7 @@ namespace Prism.Regions
             }
             if (regions.ContainsRegionWithName(regionName))
             {
-                regions[regionName].Add(CreateView(viewType));
+                ((Region)regions[regionName]).Add(CreateView(viewType));
             }
             return this;
         }
@@ -299,7 +280,7 @@ namespace Prism.Regions
             journal = new RegionNavigationJournal(this);
         }
 
-        public IRegion Region { get; }
+        private Region Region { get; }
 
         public IRegionNavigationJournal Journal => journal;
 
@@ -322,7 +303,7 @@ namespace Prism.Regions
         /// </summary>
         internal void Navigate(Uri target, NavigationParameters? navigationParameters, bool record)
         {
-            var context = new NavigationContext(this, target, navigationParameters);
+            var context = new NavigationContext(this, navigationParameters);
             var contract = target.OriginalString.Split('?')[0].Trim('/');
             foreach (var active in Region.ActiveViews.ToList())
             {
@@ -378,7 +359,7 @@ namespace Prism.Regions
             Parameters = parameters;
         }
 
-        public Uri Uri { get; set; }
+        public Uri Uri { get; }
 
         public NavigationParameters? Parameters { get; set; }
     }
@@ -387,7 +368,6 @@ namespace Prism.Regions
     {
         private readonly RegionNavigationService navigationService;
         private readonly Stack<IRegionNavigationJournalEntry> back = new();
-        private readonly Stack<IRegionNavigationJournalEntry> forward = new();
 
         public RegionNavigationJournal(RegionNavigationService navigationService)
         {
@@ -395,8 +375,6 @@ namespace Prism.Regions
         }
 
         public bool CanGoBack => back.Count > 0;
-
-        public bool CanGoForward => forward.Count > 0;
 
         public IRegionNavigationJournalEntry? CurrentEntry { get; private set; }
 
@@ -406,45 +384,23 @@ namespace Prism.Regions
             {
                 back.Push(CurrentEntry);
             }
-            forward.Clear();
             CurrentEntry = entry;
         }
 
+        /// <summary>
+        /// The entry left stays current while the views are told, so a view may rewrite it in
+        /// OnNavigatedFrom; it is dropped once the earlier entry is shown.
+        /// </summary>
         public void GoBack()
         {
             if (!CanGoBack)
             {
                 return;
             }
-            var entry = back.Pop();
-            if (CurrentEntry != null)
-            {
-                forward.Push(CurrentEntry);
-            }
-            CurrentEntry = entry;
+            var entry = back.Peek();
             navigationService.Navigate(entry.Uri, entry.Parameters, false);
-        }
-
-        public void GoForward()
-        {
-            if (!CanGoForward)
-            {
-                return;
-            }
-            var entry = forward.Pop();
-            if (CurrentEntry != null)
-            {
-                back.Push(CurrentEntry);
-            }
+            back.Pop();
             CurrentEntry = entry;
-            navigationService.Navigate(entry.Uri, entry.Parameters, false);
-        }
-
-        public void Clear()
-        {
-            back.Clear();
-            forward.Clear();
-            CurrentEntry = null;
         }
     }
 }

@@ -3,7 +3,6 @@ namespace Wpf.Ui.Controls
 {
     public enum SymbolRegular
     {
-        Empty,
         Pause16,
         Play16,
     }
