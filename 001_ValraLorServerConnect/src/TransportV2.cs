@@ -128,9 +128,9 @@ internal static class TransportV2Codec
             return false;
         }
 
-        // A kind byte outside HelloOrHelloAck..Acknowledge makes the whole frame invalid.
+        // A kind byte outside Hello..Control makes the whole frame invalid.
         var decodedKind = (TransportV2Kind)payloadFrame[5];
-        if (decodedKind is < TransportV2Kind.Hello or > TransportV2Kind.Ack)
+        if (decodedKind is < TransportV2Kind.Hello or > TransportV2Kind.Control)
             return false;
 
         kind = decodedKind;

@@ -94,15 +94,17 @@ internal sealed class JobsPeer : IAsyncDisposable
         legacy[2] = type;
         BinaryPrimitives.WriteUInt16LittleEndian(legacy.AsSpan(3), index);
         body.CopyTo(legacy, 5);
-        await _send.WaitAsync();
-        try
-        {
-            await _stream.WriteAsync(V2Frame(Data, NextSequence++, legacy));
-        }
-        finally
-        {
-            _send.Release();
-        }
+        await SendReliableAsync(Data, legacy);
+    }
+
+    /// <summary>The forwarder's word that War3 opened its game socket on the seat.</summary>
+    public Task SendGameSocketOpenedAsync(ushort seat, uint generation)
+    {
+        var control = new byte[14];
+        control[0] = 1;
+        BinaryPrimitives.WriteUInt16LittleEndian(control.AsSpan(2), seat);
+        BinaryPrimitives.WriteUInt32LittleEndian(control.AsSpan(4), generation);
+        return SendReliableAsync(Control, control);
     }
 
     public Task SendW3gsAsync(byte type, byte op, byte[] rest)
@@ -145,6 +147,19 @@ internal sealed class JobsPeer : IAsyncDisposable
     }
 
     private Task SendV2Async(byte kind, ulong sequence, byte[] payload) => WriteAsync(V2Frame(kind, sequence, payload));
+
+    private async Task SendReliableAsync(byte kind, byte[] payload)
+    {
+        await _send.WaitAsync();
+        try
+        {
+            await _stream.WriteAsync(V2Frame(kind, NextSequence++, payload));
+        }
+        finally
+        {
+            _send.Release();
+        }
+    }
 
     private async Task WriteAsync(byte[] frame)
     {

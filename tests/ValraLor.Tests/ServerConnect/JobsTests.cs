@@ -101,6 +101,19 @@ public class JobsGameTests
     }
 
     [Fact]
+    public async Task Game_socket_opened_by_the_forwarder_reaches_the_hub()
+    {
+        var node = await JobsNode.GetAsync();
+        var user = JobsNode.NewGame(1)[0];
+        await using var peer = await ConnectAsync(node.Port);
+        await peer.JoinTransportAsync(user);
+
+        await peer.SendGameSocketOpenedAsync(seat: 1, generation: 1);
+
+        await node.EventAsync(user, GameSessionEventKind.GameSocketOpened, user.uid);
+    }
+
+    [Fact]
     public async Task Oversize_action_ends_its_sender()
     {
         var node = await JobsNode.GetAsync();
