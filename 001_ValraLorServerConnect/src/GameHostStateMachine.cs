@@ -22,8 +22,7 @@ public enum GameHostPhase {
     Loading,
     Running,
     Aborted,
-    Invalidated,
-    GameEnded
+    Invalidated
 }
 
 internal enum GameHostClockState {

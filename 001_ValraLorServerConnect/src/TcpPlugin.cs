@@ -697,7 +697,7 @@ namespace ValraLor.ServerConnect
 
         private static bool IsTombstonedTerminal(GameHostRegistryDiagnostics registry)
             => string.Equals(registry.State, "tombstone", StringComparison.Ordinal) &&
-                registry.Phase is GameHostPhase.Aborted or GameHostPhase.GameEnded;
+                registry.Phase is GameHostPhase.Aborted or GameHostPhase.Invalidated;
 
         /// <summary>
         /// True when the reason is unknown or outside the listed ends, which are treated as routine
