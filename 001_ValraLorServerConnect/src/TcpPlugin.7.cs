@@ -13,11 +13,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using TouchSocket.Core;
 using TouchSocket.Sockets;
-using static ValraLor.ServerCommon.GameReportCodes;
-using static ValraLor.ServerCommon.GameReportCodes.MapNoCode;
-using static ValraLor.ServerCommon.GameReportCodes.RowType;
-using static ValraLor.ServerCommon.GameReportCodes.RundomType;
-using static ValraLor.ServerCommon.GameReportCodes.SendType;
 
 
 namespace ValraLor.ServerConnect
