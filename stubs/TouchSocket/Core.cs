@@ -9,9 +9,7 @@ namespace TouchSocket.Core
     {
         Default,
         Success,
-        Error,
         Exception,
-        Canceled,
     }
 
     public readonly struct Result
@@ -29,8 +27,6 @@ namespace TouchSocket.Core
         public bool IsSuccess => ResultCode == ResultCode.Success;
 
         public static Result FromException(Exception exception) => new(ResultCode.Exception, exception.Message);
-        public static Result FromError(string message) => new(ResultCode.Error, message);
-        public override string ToString() => $"{ResultCode} {Message}";
     }
 
     /// <summary>
@@ -38,13 +34,8 @@ namespace TouchSocket.Core
     /// </summary>
     public sealed class DependencyProperty<TValue>
     {
-        public DependencyProperty(string name, TValue defaultValue)
-        {
-            Name = name;
-            DefaultValue = defaultValue;
-        }
+        public DependencyProperty(string name, TValue defaultValue) => DefaultValue = defaultValue;
 
-        public string Name { get; }
         public TValue DefaultValue { get; }
     }
 

@@ -41,21 +41,16 @@ namespace TouchSocket.Sockets
         public ReceivedDataEventArgs(IRequestInfo requestInfo) => RequestInfo = requestInfo;
 
         public IRequestInfo RequestInfo { get; }
-        /// <summary>Set by a plugin to keep the request from the plugins after it.</summary>
-        public bool Handled { get; set; }
     }
 
     public class ClosedEventArgs : EventArgs
     {
-        public ClosedEventArgs(bool manual, string? message, Exception? exception = null)
+        public ClosedEventArgs(string? message, Exception? exception = null)
         {
-            Manual = manual;
             Message = message;
             Exception = exception;
         }
 
-        /// <summary>True when this side closed the session.</summary>
-        public bool Manual { get; }
         public string? Message { get; }
         public Exception? Exception { get; }
     }

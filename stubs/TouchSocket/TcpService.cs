@@ -142,8 +142,6 @@ namespace TouchSocket.Sockets
                         {
                             Trace.TraceError($"tcp received plugin failed: {exception}");
                         }
-                        if (args.Handled)
-                            break;
                     }
                 }
             }
@@ -157,7 +155,7 @@ namespace TouchSocket.Sockets
 
             client.Shutdown();
             _clients.TryRemove(new KeyValuePair<string, TcpSessionClient>(client.Id, client));
-            var closed = new ClosedEventArgs(client.CloseMessage is not null, client.CloseMessage ?? TouchSocketResource.RemoteClosed, failure);
+            var closed = new ClosedEventArgs(client.CloseMessage ?? TouchSocketResource.RemoteClosed, failure);
             foreach (var plugin in _plugins.OfType<ITcpClosedPlugin>())
             {
                 try
