@@ -18,8 +18,11 @@ public sealed class ConnectNodeHub(ConnectNodeDirectory nodes, ILogger<ConnectNo
         return true;
     }
 
-    public void ReportGameSessionEvent(GameSessionEventDto sessionEvent)
-        => logger.LogInformation("session event {Event}", JsonSerializer.Serialize(sessionEvent));
+    public bool ReportGameSessionEvent(GameSessionEventDto sessionEvent)
+    {
+        logger.LogInformation("session event {Event}", JsonSerializer.Serialize(sessionEvent));
+        return true;
+    }
 
     public void ReportGameNetworkQuality(GameNetworkQualityDto quality)
         => logger.LogInformation("network quality {Quality}", JsonSerializer.Serialize(quality));
