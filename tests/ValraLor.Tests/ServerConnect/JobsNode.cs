@@ -96,26 +96,9 @@ internal sealed class JobsNode
         var hubUrl = hub.Urls.First() + "/";
         node._hubHttp = new HttpClient { BaseAddress = new Uri(hubUrl) };
 
-        using (var probe = new TcpListener(IPAddress.Loopback, 0))
-        {
-            probe.Start();
-            node.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        }
-        // The program runs from its own build output, beside the deps it was built with.
-        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var program = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName,
-            "001_ValraLorServerConnect", "bin", output.Parent.Name, output.Name, "ValraLor.ServerConnect.dll");
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            ArgumentList = { program, "--MainServerBaseUrl", hubUrl, "--ConnectNode:Port", node.Port.ToString(), "--ConnectNode:NodeId", NodeId },
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        var process = Process.Start(start)!;
-        process.OutputDataReceived += (_, e) => { lock (node._nodeLog) node._nodeLog.AppendLine(e.Data); };
-        process.ErrorDataReceived += (_, e) => { lock (node._nodeLog) node._nodeLog.AppendLine(e.Data); };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
+        node.Port = FreePort();
+        var process = StartProgram(node._nodeLog, null,
+            "--MainServerBaseUrl", hubUrl, "--ConnectNode:Port", node.Port.ToString(), "--ConnectNode:NodeId", NodeId);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(); } catch (InvalidOperationException) { } };
 
         var directory = hub.Services.GetRequiredService<ConnectNodeDirectory>();
@@ -127,6 +110,41 @@ internal sealed class JobsNode
         }
         node.ProbeToken = directory.Registrations[NodeId].candidates[0].probeToken;
         return node;
+    }
+
+    /// <summary>
+    /// Starts the node program from its own build output, beside the deps it was built with; what
+    /// it writes goes to the log.
+    /// </summary>
+    internal static Process StartProgram(StringBuilder log, string? loginToken, params string[] args)
+    {
+        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var program = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName,
+            "001_ValraLorServerConnect", "bin", output.Parent.Name, output.Name, "ValraLor.ServerConnect.dll");
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        start.ArgumentList.Add(program);
+        foreach (var arg in args)
+            start.ArgumentList.Add(arg);
+        if (loginToken != null)
+            start.Environment["SELVARIO_PLAYER_LOGIN_TOKEN"] = loginToken;
+        var process = Process.Start(start)!;
+        process.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    /// <summary>A shared node needs a port of its own; this one was free a moment ago.</summary>
+    internal static int FreePort()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 
     /// <summary>Reads back what the hub stand-in logs: each report it received, as JSON.</summary>

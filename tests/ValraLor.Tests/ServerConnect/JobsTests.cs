@@ -228,6 +228,18 @@ public class JobsControlTests
         await peer.ExpectAsync(r => r.Kind == Control && r.Body[0] == 4, "invalidate control");
         await peer.Closed.WaitAsync(TimeSpan.FromSeconds(5));
     }
+
+    [Fact]
+    public async Task Command_for_a_session_the_node_lacks_counts_as_applied_only_when_it_destroys()
+    {
+        var node = await JobsNode.GetAsync();
+        var session = new GameSessionRef(Guid.NewGuid(), 7, 1700000000);
+
+        Assert.True(await node.CommandAsync(new GameSessionControlCommandDto(Guid.NewGuid(), session,
+            GameSessionControlKind.Destroy, null, GameEndReason.Unknown, DateTimeOffset.UtcNow)));
+        Assert.False(await node.CommandAsync(new GameSessionControlCommandDto(Guid.NewGuid(), session,
+            GameSessionControlKind.AbortSession, null, GameEndReason.Unknown, DateTimeOffset.UtcNow)));
+    }
 }
 
 public class JobsQualityTests
