@@ -101,6 +101,19 @@ public class JobsGameTests
     }
 
     [Fact]
+    public async Task Game_socket_opened_by_the_forwarder_reaches_the_hub()
+    {
+        var node = await JobsNode.GetAsync();
+        var user = JobsNode.NewGame(1)[0];
+        await using var peer = await ConnectAsync(node.Port);
+        await peer.JoinTransportAsync(user);
+
+        await peer.SendGameSocketOpenedAsync(seat: 1, generation: 1);
+
+        await node.EventAsync(user, GameSessionEventKind.GameSocketOpened, user.uid);
+    }
+
+    [Fact]
     public async Task Oversize_action_ends_its_sender()
     {
         var node = await JobsNode.GetAsync();
@@ -214,6 +227,18 @@ public class JobsControlTests
         await peer.ExpectAsync(r => r.Kind == Control && r.Body[0] == 3, "abort control");
         await peer.ExpectAsync(r => r.Kind == Control && r.Body[0] == 4, "invalidate control");
         await peer.Closed.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task Command_for_a_session_the_node_lacks_counts_as_applied_only_when_it_destroys()
+    {
+        var node = await JobsNode.GetAsync();
+        var session = new GameSessionRef(Guid.NewGuid(), 7, 1700000000);
+
+        Assert.True(await node.CommandAsync(new GameSessionControlCommandDto(Guid.NewGuid(), session,
+            GameSessionControlKind.Destroy, null, GameEndReason.Unknown, DateTimeOffset.UtcNow)));
+        Assert.False(await node.CommandAsync(new GameSessionControlCommandDto(Guid.NewGuid(), session,
+            GameSessionControlKind.AbortSession, null, GameEndReason.Unknown, DateTimeOffset.UtcNow)));
     }
 }
 
