@@ -8,7 +8,7 @@ using FreeSql;
 using FreeSql.DataAnnotations;
 using Microsoft.Data.Sqlite;
 
-public interface IFreeSql : IDisposable
+public interface IFreeSql
 {
     IAdo Ado { get; }
 
@@ -69,13 +69,11 @@ namespace FreeSql
 
         List<T1> ToList();
 
-        Task<List<T1>> ToListAsync(bool includeNestedMembers = false, CancellationToken cancellationToken = default);
+        Task<List<T1>> ToListAsync(CancellationToken cancellationToken = default);
 
         T1 First();
 
         Task<T1> FirstAsync(CancellationToken cancellationToken = default);
-
-        long Count();
 
         Task<long> CountAsync(CancellationToken cancellationToken = default);
     }
@@ -179,10 +177,6 @@ namespace FreeSql
             {
                 current = null;
             }
-        }
-
-        public void Dispose()
-        {
         }
 
         internal TResult Run<TResult>(Table table, Func<SqliteCommand, TResult> action)
@@ -529,7 +523,7 @@ namespace FreeSql
             return (limit is { } count ? rows.Take(count) : rows).ToList();
         }
 
-        public Task<List<T1>> ToListAsync(bool includeNestedMembers = false, CancellationToken cancellationToken = default) => Task.FromResult(ToList());
+        public Task<List<T1>> ToListAsync(CancellationToken cancellationToken = default) => Task.FromResult(ToList());
 
         public T1 First()
         {
@@ -539,9 +533,7 @@ namespace FreeSql
 
         public Task<T1> FirstAsync(CancellationToken cancellationToken = default) => Task.FromResult(First());
 
-        public long Count() => ToList().Count;
-
-        public Task<long> CountAsync(CancellationToken cancellationToken = default) => Task.FromResult(Count());
+        public Task<long> CountAsync(CancellationToken cancellationToken = default) => Task.FromResult((long)ToList().Count);
     }
 
     /// <summary>Insert, or with upsert an insert-or-replace by key (a row whose identity is unset is inserted).</summary>
