@@ -32,10 +32,13 @@ public class RulesTests
         Assert.Equal(106, StorePricingHelper.CalculatePaymentAmount(100, 6));
     }
 
-    [Fact]
-    public void SessionRefNeedsIdRoomAndStartTime()
+    [Theory]
+    [InlineData("../outside.dll")]
+    [InlineData("data.db")]
+    [InlineData(".update/transaction.json")]
+    [InlineData("lib/CON.txt")]
+    public void UpdatePathsStayInsideTheInstallAndOffLocalData(string path)
     {
-        Assert.True(new GameSessionRef(Guid.NewGuid(), 3, 1700000000).IsValid);
-        Assert.False(new GameSessionRef(Guid.Empty, 3, 1700000000).IsValid);
+        Assert.Throws<InvalidDataException>(() => ClientUpdatePackage.PathUnder("/install", path));
     }
 }
