@@ -15,7 +15,7 @@ namespace Prism.Common
 
         public bool ContainsKey(string key) => entries.Any(x => x.Key == key);
 
-        /// <summary>The first value under the key, converted to T; default when the key is absent.</summary>
+        /// <summary>The first value under the key, converted to T; default when the key is absent or its value cannot be given as T.</summary>
         public T GetValue<T>(string key)
         {
             TryGetValue(key, out T? value);
@@ -28,8 +28,15 @@ namespace Prism.Common
             {
                 if (entry.Key == key)
                 {
-                    value = Convert<T>(entry.Value);
-                    return true;
+                    try
+                    {
+                        value = Convert<T>(entry.Value);
+                        return true;
+                    }
+                    catch (Exception ex) when (ex is InvalidCastException or FormatException or OverflowException or ArgumentException)
+                    {
+                        break;
+                    }
                 }
             }
             value = default;

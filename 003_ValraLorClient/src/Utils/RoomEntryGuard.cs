@@ -75,7 +75,7 @@ internal static class RoomEntryGuard
             { "bs", Tuple.Create("继续等待", "取消准备") }
         }, result =>
         {
-            if (result.Result == ButtonResult.No)
+            if (result.Result == ButtonResult.Cancel)
             {
                 // This only requests cancellation. The slot is freed when the owner disposes the
                 // preparation.
@@ -222,7 +222,7 @@ internal static class RoomEntryGuard
             }, result =>
             {
                 Interlocked.Exchange(ref componentDialogVisible, 0);
-                if (result.Result != ButtonResult.Yes)
+                if (result.Result != ButtonResult.OK)
                 {
                     return;
                 }
@@ -255,7 +255,7 @@ internal static class RoomEntryGuard
             }, result =>
             {
                 Interlocked.Exchange(ref retryDialogVisible, 0);
-                if (result.Result == ButtonResult.Yes)
+                if (result.Result == ButtonResult.OK)
                 {
                     PrepareRuntimeResourcesAfterLoginAsync(dialogService, true);
                 }

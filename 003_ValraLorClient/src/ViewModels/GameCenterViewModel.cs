@@ -234,7 +234,7 @@ class GameCenterViewModel : BindableBase, INavigationAware
                     MapName = result.Parameters.GetValue<string>("mapName"),
                     Version = result.Parameters.GetValue<string>("version"),
                     Reason = result.Parameters.GetValue<string>("reason"),
-                    Type = MapUpdateFeedbackType.AddMap
+                    FeedbackType = MapUpdateFeedbackType.AddMap
                 });
                 if (!submitResult.success)
                 {

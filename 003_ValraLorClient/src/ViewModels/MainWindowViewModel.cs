@@ -1138,7 +1138,7 @@ namespace ValraLor.Client.ViewModels {
                     { "data", "成为平台会员即可享受同时登录多个8H账号的特权" },
                     { "bs", Tuple.Create("立即升级", "取消") }
                 }, result => {
-                    if (result.Result == ButtonResult.Yes) {
+                    if (result.Result == ButtonResult.OK) {
                         OpenPlatformStore();
                     }
                 });
@@ -1187,7 +1187,7 @@ namespace ValraLor.Client.ViewModels {
                         { "data", $"昵称：{s.Item2.nickName}\r\nUID：{s.Item2.uid}\r\n确认删除此好友？" }
 
                     }, async r => {
-                        if (r.Result == ButtonResult.Yes) {
+                        if (r.Result == ButtonResult.OK) {
                             // Deleting a friend closes its chats, sends DenyAdd, and then clears
                             // the local history in both directions.
                             CloseMessageWindowsForUser(s.Item2.uid);
@@ -2106,8 +2106,8 @@ namespace ValraLor.Client.ViewModels {
                                 {"bs",new Tuple<string,string>("立即关闭","最小化") },
                                 {"autoClose", true}
                             }, r => {
-                                if (r.Result == ButtonResult.Yes) { Application.Current.Shutdown(); }
-                                else if (r.Result == ButtonResult.No) { StaticCommand.Hide.Execute(); }
+                                if (r.Result == ButtonResult.OK) { Application.Current.Shutdown(); }
+                                else if (r.Result == ButtonResult.Cancel) { StaticCommand.Hide.Execute(); }
                             });
                     } else if (DataManage.Setting.exist == 1) {
                         StaticCommand.Hide.Execute();

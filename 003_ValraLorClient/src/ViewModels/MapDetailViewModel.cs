@@ -403,7 +403,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
                         { "version", Map.version }
                     }, async result =>
                     {
-                        if (result.Result != ButtonResult.OK)
+                        if (result.Result != ButtonResult.Yes)
                         {
                             return;
                         }
@@ -646,7 +646,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
 
             var confirmResult = await RoomEntryGuard.AskCreateRoomAsync(dialogService, preparation.TargetMapName);
             preparation.CheckCurrent();
-            if (confirmResult.Result != ButtonResult.OK)
+            if (confirmResult.Result != ButtonResult.Yes)
             {
                 return;
             }
@@ -845,7 +845,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
 
             var passwordResult = await RoomEntryGuard.AskRoomPasswordAsync(dialogService);
             preparation.CheckCurrent();
-            if (passwordResult.Result == ButtonResult.OK)
+            if (passwordResult.Result == ButtonResult.Retry)
             {
                 await JoinRoomAsync(id, passwordResult.Parameters.GetValue<string>("pass"), "加入房间", preparation);
             }

@@ -470,9 +470,9 @@ namespace ValraLor.Client.ViewModels
                     "确认申请本月充值返利吗？\n\n以本月截至领取时的实付充值金额为准，1 元按 100 U币折算。每月仅可领取一次，领取后继续充值不再补领。",
                     "返利提醒");
 
-                // Only Yes continues; closing the dialog or any other button aborts without
+                // Only OK continues; closing the dialog or any other button aborts without
                 // calling the server.
-                if (confirmResult != ButtonResult.Yes)
+                if (confirmResult != ButtonResult.OK)
                 {
                     return;
                 }

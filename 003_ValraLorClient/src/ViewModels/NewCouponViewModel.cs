@@ -723,7 +723,7 @@ namespace ValraLor.Client.ViewModels
                     ? $"确认花费 {cost} U币兑换 {number} 个{currencyName}吗？"
                     : $"核对上次兑换 {number} 个{currencyName}的结果吗？";
                 var confirmResult = await ShowConfirmDialogAsync(prompt, "确认兑换");
-                if (confirmResult != ButtonResult.Yes)
+                if (confirmResult != ButtonResult.OK)
                 {
                     return;
                 }

@@ -453,9 +453,9 @@ namespace ValraLor.Client.ViewModels
                 { "bs", Tuple.Create("确定购买", "取消") }
             }, result => completion.TrySetResult(result.Result));
             // The confirmation is awaited inside RunAsync, so the page stays busy and store
-            // changes are deferred while the dialog is open. Closing it any other way than Yes
+            // changes are deferred while the dialog is open. Closing it any other way than OK
             // cancels.
-            if (await completion.Task != ButtonResult.Yes) return null;
+            if (await completion.Task != ButtonResult.OK) return null;
             var result = await PlatformStoreClient.BuyAsync(plan.Id, plan.PriceUb);
             if (!result.Success)
             {

@@ -384,8 +384,8 @@ namespace ValraLor.Client.ViewModels
 
                 IDialogResult result = await RoomEntryGuard.AskRoomPasswordAsync(dialogService);
                 preparation.CheckCurrent();
-                // Only Yes continues. Any other answer ends the attempt without a message.
-                if (result.Result == ButtonResult.Yes)
+                // Only Retry continues. Any other answer ends the attempt without a message.
+                if (result.Result == ButtonResult.Retry)
                 {
                     await JoinRoomAsync(id, result.Parameters.GetValue<string>("pass"), preparation);
                 }

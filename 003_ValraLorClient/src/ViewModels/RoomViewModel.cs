@@ -2173,7 +2173,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
                         // A confirmed result triggers ExitRoomAndCloseAsync,
                         // whose finally clears this pending flag after its room
                         // exit settles.
-                        if (result.Result == ButtonResult.Yes)
+                        if (result.Result == ButtonResult.OK)
                         {
                             _ = ExitRoomAndCloseAsync();
                             return;

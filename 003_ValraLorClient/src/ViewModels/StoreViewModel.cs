@@ -419,9 +419,9 @@ namespace ValraLor.Client.ViewModels
                 { "mapId", purchaseMapId },
                 { "money", Money }
             });
-            // Ignore means the dialog asked to top up instead of buying. No purchase is made in
+            // Retry means the dialog asked to top up instead of buying. No purchase is made in
             // that case.
-            if (result.Result == ButtonResult.Ignore)
+            if (result.Result == ButtonResult.Retry)
             {
                 decimal rechargeBalance = result.Parameters.ContainsKey("balance")
                     ? result.Parameters.GetValue<int>("balance")
@@ -774,7 +774,7 @@ namespace ValraLor.Client.ViewModels
                 { "danger", true },
                 { "bs", Tuple.Create("继续购买", "取消") }
             });
-            if (result.Result == ButtonResult.Yes)
+            if (result.Result == ButtonResult.OK)
             {
                 await ShowStoreBuyDialogAsync(store);
             }
@@ -809,7 +809,7 @@ namespace ValraLor.Client.ViewModels
                 { "isGiftMode", isGiftPurchase },
                 { "giftTargets", giftTargets }
             });
-            if (result.Result == ButtonResult.Ignore)
+            if (result.Result == ButtonResult.Retry)
             {
                 decimal rechargeBalance = result.Parameters.ContainsKey("balance")
                     ? result.Parameters.GetValue<int>("balance")
@@ -1048,7 +1048,7 @@ namespace ValraLor.Client.ViewModels
                 }
 
                 // VIP items for a current member go through the confirmation dialog, and only a
-                // Yes there opens the buy dialog.
+                // OK there opens the buy dialog.
                 if (!IsGiftMode && RequiresVipFreePurchaseConfirmation(latestStore))
                 {
                     await ShowVipFreePurchaseConfirmationAsync(latestStore);

@@ -373,7 +373,7 @@ public sealed class TaskRewardViewModel : BindableBase, INavigationAware
                                     && SelectedActivity.tasks.Any(x =>
                                         x.id != task.id && x.conditionType == TaskConditionType.MapActivityConsume);
         if (needExclusiveConfirm
-            && await ShowExclusiveTierConfirmAsync(task) != ButtonResult.Yes)
+            && await ShowExclusiveTierConfirmAsync(task) != ButtonResult.OK)
         {
             return;
         }

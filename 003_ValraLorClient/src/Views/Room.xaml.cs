@@ -896,7 +896,7 @@ namespace ValraLor.Client.Views
                 var answer = new TaskCompletionSource<IDialogResult>(TaskCreationOptions.RunContinuationsAsynchronously);
                 dialogs.ShowDialog("MyDialog", parameters, result => answer.TrySetResult(result));
                 var result = await answer.Task;
-                if (!Current() || !ShouldActivateInitialRoom || result.Result != Prism.Services.Dialogs.ButtonResult.Yes || target.IsEmpty) return;
+                if (!Current() || !ShouldActivateInitialRoom || result.Result != Prism.Services.Dialogs.ButtonResult.OK || target.IsEmpty) return;
                 GetRoomPlatformArea();
                 // The skin or screen may have changed while the dialog was open. Resize only for
                 // the pair that was offered.
