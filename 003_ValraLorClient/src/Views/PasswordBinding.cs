@@ -11,7 +11,7 @@ public static class PasswordBinding
 {
     public static readonly DependencyProperty PasswordProperty =
         DependencyProperty.RegisterAttached("Password", typeof(string), typeof(PasswordBinding),
-            new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnPasswordChanged));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnPasswordChanged));
 
     public static string GetPassword(DependencyObject obj) => (string)obj.GetValue(PasswordProperty);
 
