@@ -185,7 +185,6 @@ public class JobsResumeTests
         var missed = await second.ExpectAsync(r => r.Kind == Data, "replayed frame");
 
         Assert.Equal(0, helloAck.Flags);
-        Assert.True(missed.IsW3gs(0x30));
         Assert.Equal(first.LastServerSequence + 1, missed.Sequence);
         await node.EventAsync(user, GameSessionEventKind.TransportRecovered);
     }
@@ -218,6 +217,7 @@ public class JobsControlTests
         var user = JobsNode.NewGame(1)[0];
         await using var peer = await ConnectAsync(node.Port);
         await peer.JoinTransportAsync(user);
+        await peer.ExpectW3gsAsync(0x30, "game info");
 
         var applied = await node.CommandAsync(new GameSessionControlCommandDto(Guid.NewGuid(),
             new GameSessionRef(Guid.Parse(user.gameSessionId), user.roomId, user.startTimeStamp),
