@@ -126,7 +126,7 @@ internal static class PlatformInstance
         info.ArgumentList.Add(IndependentLoginArgument);
         info.ArgumentList.Add(SourceUidArgument);
         info.ArgumentList.Add((user?.uid ?? 0).ToString());
-        if (replaceCurrentAccount)
+        if (replaceCurrentAccount && primaryMutex is not null)
         {
             info.ArgumentList.Add(ReplacePidArgument);
             info.ArgumentList.Add(Environment.ProcessId.ToString());

@@ -358,6 +358,9 @@ namespace ValraLor.Client.ViewModels {
                     .OrderByDescending(x => x.lastTime)
                     .Take(6)
                     .ToList();
+                foreach (var entry in visibleHistory) {
+                    entry.mapName = DataManage.Maps.First(m => m.mapId == entry.mapId).name;
+                }
                 Application.Current.Dispatcher.Invoke(() => MapHistory = visibleHistory);
             } catch (Exception ex) {
                 ClientDebugLog.WriteError("client-map-history-refresh-failed", ex);
@@ -1453,19 +1456,14 @@ namespace ValraLor.Client.ViewModels {
             });
             //更新联系人
             DataManage.Hub.On<int, ClientUserDto?>("UpdateContact", (uid, user) => {
-                // A null user means the contact was removed. Chat dialogs are found by the title
-                // format "nickName:uid".
+                // A null user means the contact was removed. Chat dialogs are found by the uid
+                // among their active chats.
                 if (user == null) {
                     Application.Current.Dispatcher.Invoke(() => {
                         // Removal is stamped too, so a snapshot load already in flight does not
                         // bring the removed contact back.
                         contactUpdateVersions[uid] = ++contactUpdateVersion;
-                        foreach (var window in Application.Current.Windows) {
-                            if (window is DialogWindow dw) {
-                                var chat = contact.FirstOrDefault(x => x.uid == uid);
-                                if (chat != null && dw.Title == $"{chat.nickName}:{uid}") dw.Close();
-                            }
-                        }
+                        CloseMessageWindowsForUser(uid);
                         LastMessage.Remove(uid);
                         var currentContact = contact.FirstOrDefault(x => x.uid == uid);
                         if (currentContact is not null) {
