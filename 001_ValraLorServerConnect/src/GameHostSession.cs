@@ -2028,7 +2028,7 @@ public sealed partial class GameHostSession
         var mapPath = _mapPathBytes;
         // Layout: header (4), a 32-bit field, the map path with its NUL, size, info, CRC, then the
         // SHA-1 bytes.
-        var payloadLength = checked((ushort)(8 + mapPath.Length + 1 + 4 + 4 + 4 + _mapSha1.Length));
+        var payloadLength = checked((ushort)(8 + mapPath.Length + 1 + 4 + 4 + 4 + Math.Max(20, _mapSha1.Length)));
         var payload = new byte[payloadLength];
         payload[0] = 0xF7;
         payload[1] = 0x3D;
