@@ -357,6 +357,7 @@ internal static class TransportV2Registry
                     // TryApplyOutboundAckLocked then sees nothing newer and changes nothing.
                     peer.LastAcknowledgedServerSequence = hello.Ack;
                     peer.ResumeImpossible = false;
+                    peer.GraceExpired = false;
                 }
 
                 if (!TryApplyOutboundAckLocked(peer, hello.Ack))
