@@ -314,7 +314,18 @@ namespace ValraLor.Client
             };
             // 发布目录包含独立更新器；真正启动平台本体时晋升其最新版本。
             PromoteBundledUpdater();
-            base.OnStartup(e);
+            try
+            {
+                base.OnStartup(e);
+            }
+            catch (Exception ex)
+            {
+                // Startup cannot go on without a shell, so the reason is shown and the process
+                // exits instead of staying alive without a window.
+                ClientDebugLog.WriteError("client-shell-start-failed", ex);
+                NativeMessageBox(IntPtr.Zero, ex.Message, "平台启动", MessageBoxIconInformation);
+                Shutdown();
+            }
         }
 
         private static bool TryStartUpdateRecovery()
