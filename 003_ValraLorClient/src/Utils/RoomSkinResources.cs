@@ -437,11 +437,11 @@ namespace ValraLor.Client.Utils
                 gameStateSubscription ??= ContainerLocator.Container.Resolve<IEventAggregator>()
                     .GetEvent<GameSessionStateChangedEvent>()
                     .Subscribe(_ => dispatcher.BeginInvoke(() =>
-                        SetGameBusy(DataManage.HasActiveGameSession)));
+                        SetGameBusy(DataManage.HasActiveGameSession)), keepSubscriberReferenceAlive: true);
                 gameReturnSubscription ??= ContainerLocator.Container.Resolve<IEventAggregator>()
                     .GetEvent<GameReturnStateChangedEvent>()
                     .Subscribe(() => dispatcher.BeginInvoke(() =>
-                        SetGameBusy(DataManage.HasActiveGameSession)));
+                        SetGameBusy(DataManage.HasActiveGameSession)), keepSubscriberReferenceAlive: true);
                 RefreshPriority();
             });
             string id = PlatformStoreClient.LocalRoomSkinResourceKey;
