@@ -234,9 +234,17 @@ namespace ValraLor.Client.ViewModels
                             if (map != null)
                             {
                                 var gp = DataManage.Setting.path127 + "maps\\8h\\";
-                                foreach (var file in GetRelatedMapFiles(gp, map))
+                                try
                                 {
-                                    DeleteFileIfExists(file);
+                                    foreach (var file in GetRelatedMapFiles(gp, map))
+                                    {
+                                        DeleteFileIfExists(file);
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    ClientDebugLog.WriteError("client-download-map-delete-failed", ex);
+                                    continue;
                                 }
                                 try
                                 {
@@ -280,11 +288,18 @@ namespace ValraLor.Client.ViewModels
                     // Removing from the shared queue raises CollectionChanged. In compact mode
                     // this can close the dialog.
                     downloads.Remove(data);
-                    var map = DataManage.Maps.First(x => x.mapId == data.mapId);
-                    // Only older versions named by the server are deleted here.
-                    foreach (var item in await MySignalr.Invoke<IEnumerable<string>>(DataManage.Hub, "OldMd5", map.mapId))
+                    try
                     {
-                        DeleteMapFileInDirectory(DataManage.Setting.path127 + "maps\\8h\\", item);
+                        var map = DataManage.Maps.First(x => x.mapId == data.mapId);
+                        // Only older versions named by the server are deleted here.
+                        foreach (var item in await MySignalr.Invoke<IEnumerable<string>>(DataManage.Hub, "OldMd5", map.mapId))
+                        {
+                            DeleteMapFileInDirectory(DataManage.Setting.path127 + "maps\\8h\\", item);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ClientDebugLog.WriteError("client-download-old-map-delete-failed", ex);
                     }
                 }
             }
