@@ -663,11 +663,13 @@ namespace ValraLor.Client.ViewModels {
                                         areaName: "contactarea");
                                 });
                             } catch (Exception ex) {
-                                dialogService.ShowDialog("MyDialog", new DialogParameters {
-                                { "data", ex.Message },
-                                { "autoClose", false },
-                                { "bs", Tuple.Create("确定") }
-                            }, null);
+                                Application.Current.Dispatcher.Invoke(() => {
+                                    dialogService.ShowDialog("MyDialog", new DialogParameters {
+                                    { "data", ex.Message },
+                                    { "autoClose", false },
+                                    { "bs", Tuple.Create("确定") }
+                                }, null);
+                                });
                             }
                         });
                     });
