@@ -484,9 +484,18 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
             case "like":
                 // The toggle happens locally before the server call. MapFavoriteChangedEvent is
                 // then published so other views can refresh favourites.
-                Like = !Like;
-                await DataManage.Hub.InvokeAsync("LikeMap", Map.mapId, Like);
-                eventAggregator.GetEvent<MapFavoriteChangedEvent>().Publish();
+                var previousLike = Like;
+                Like = !previousLike;
+                try
+                {
+                    await DataManage.Hub.InvokeAsync("LikeMap", Map.mapId, Like);
+                    eventAggregator.GetEvent<MapFavoriteChangedEvent>().Publish();
+                }
+                catch (Exception ex)
+                {
+                    Like = previousLike;
+                    notificationManager.Show($"收藏失败：{ex.Message}", NotificationType.Error, "mapdetail", new TimeSpan(0, 0, 4));
+                }
                 break;
             case "open-vip-purchase":
                 MainWindowViewModel.Current?.OpenPlatformStore("member");
