@@ -283,7 +283,10 @@ namespace ValraLor.Client.ViewModels
                 myMessage.id = result.Item1; // 赋值给本地对象
 
                 // 更新 UI
-                Messages.Add(myMessage);
+                if (myMessage.to == to)
+                {
+                    Messages.Add(myMessage);
+                }
                 SendText = "";
 
                 // 插入时带上 ID
@@ -519,6 +522,10 @@ namespace ValraLor.Client.ViewModels
                 // This runs even when a call throws, so the button text always matches the final
                 // HasMoreHistory.
                 LoadMoreText = HasMoreHistory ? "查看更多消息" : "没有更多消息了";
+                if (currentChatUid != to)
+                {
+                    _ = LoadMessagesAsync();
+                }
             }
         }
 
@@ -559,6 +566,7 @@ namespace ValraLor.Client.ViewModels
                 return;
             }
 
+            var pageChatUid = to;
             isLoadingMessages = true;
             LoadMoreText = "加载中...";
 
@@ -570,6 +578,11 @@ namespace ValraLor.Client.ViewModels
                     to, // 目标用户的 uid
                     oldestMessageId, // 目前界面最上面那条消息的 id
                     MessagePageSize);
+
+                if (pageChatUid != to)
+                {
+                    return;
+                }
 
                 var olderMessages = (olderMessagesFromServer ?? [])
                     .Select(ToFriendMessage)
@@ -585,6 +598,11 @@ namespace ValraLor.Client.ViewModels
                 await db.InsertOrUpdate<FriendMessage>()
                     .SetSource(olderMessages)
                     .ExecuteAffrowsAsync();
+
+                if (pageChatUid != to)
+                {
+                    return;
+                }
 
                 // Rows are inserted at index 0 newest first, which keeps ascending order. For
                 // example, 40, 39, 38 inserted in turn end up as 38, 39, 40 above the existing
@@ -604,6 +622,10 @@ namespace ValraLor.Client.ViewModels
             {
                 isLoadingMessages = false;
                 LoadMoreText = HasMoreHistory ? "查看更多消息" : "没有更多消息了";
+                if (pageChatUid != to)
+                {
+                    _ = LoadMessagesAsync();
+                }
             }
         }
         /// <summary>
