@@ -234,7 +234,7 @@ namespace ValraLor.Client.ViewModels
 
         public decimal ResolvedAmount => ResolveSelectedAmount();
 
-        private bool IsAmountInRange => ResolvedAmount >= MinAmount && ResolvedAmount <= MaxAmount;
+        private bool IsAmountInRange => ResolvedAmount >= MinAmount && (MaxAmount <= 0 || ResolvedAmount <= MaxAmount);
 
         /// <summary>
         /// Submit requires loaded options, no submit in progress, and a positive whole amount
