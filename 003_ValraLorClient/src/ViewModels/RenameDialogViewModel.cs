@@ -171,7 +171,14 @@ namespace ValraLor.Client.ViewModels
                     RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel));
                     break;
                 case "submit":
-                    await SubmitAsync();
+                    try
+                    {
+                        await SubmitAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        SetValidationState(false, ex.Message);
+                    }
                     break;
             }
         }
