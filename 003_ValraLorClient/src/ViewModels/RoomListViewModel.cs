@@ -21,6 +21,7 @@ namespace ValraLor.Client.ViewModels
         private readonly IDialogService dialogService;
         private Models.Map? Map;
         private RoomEntryPreparation? roomPreparation;
+        private int updateVersion;
         public bool IsFlashing => false;
 
         public Tuple<int, int> PageIndex
@@ -52,11 +53,17 @@ namespace ValraLor.Client.ViewModels
         private async System.Threading.Tasks.Task Update(int page = 1)
         {
             RaisePropertyChanged(nameof(LimitTextVis));
+            int version = ++updateVersion;
+            bool unfiltered = Map == null && string.IsNullOrEmpty(Input);
             var Result = await MySignalr.Invoke<Tuple<int, IEnumerable<GameRoom>>>(DataManage.Hub, "SearchRoom", page, Input);
+            if (version != updateVersion)
+            {
+                return;
+            }
             int maxGameCount = Result.Item1;
             // Only the unfiltered list (no map and no search text) is capped at 500 rooms.
             // LimitTextVis shows a notice in the same case.
-            if (Map == null && string.IsNullOrEmpty(Input) && maxGameCount > 500)
+            if (unfiltered && maxGameCount > 500)
             {
                 maxGameCount = 500;
             }
