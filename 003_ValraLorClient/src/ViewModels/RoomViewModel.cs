@@ -682,30 +682,39 @@ internal class RoomViewModel : BindableBase, IDialogAware
         }
         else
         {
-            if (room.players.First(x => x.uid == DataManage.User.uid).status == PlayerStatus.未准备)
+            try
             {
-                if (!await EnsureMachineInfoReadyAsync())
-                    return;
-                if (!await DataManage.Hub.InvokeAsync<bool>("ChangeRoomPlayerState",
-                        PlayerStatus.已准备))
+                if (room.players.First(x => x.uid == DataManage.User.uid).status == PlayerStatus.未准备)
                 {
-                    AddLocalSelfOnlySystemMessage("ready-not-accepted",
-                        "房间尚未就绪，准备操作未生效，请稍后重试",
-                        RoomSystemMessageLevel.Error);
+                    if (!await EnsureMachineInfoReadyAsync())
+                        return;
+                    if (!await DataManage.Hub.InvokeAsync<bool>("ChangeRoomPlayerState",
+                            PlayerStatus.已准备))
+                    {
+                        AddLocalSelfOnlySystemMessage("ready-not-accepted",
+                            "房间尚未就绪，准备操作未生效，请稍后重试",
+                            RoomSystemMessageLevel.Error);
+                    }
+                }
+                else
+                {
+                    // Cancelling readiness is a voluntary settled-room membership
+                    // operation and must not wait for machine metadata. Preparation
+                    // above remains fully gated because it grants room control.
+                    if (!await DataManage.Hub.InvokeAsync<bool>("ChangeRoomPlayerState",
+                            PlayerStatus.未准备))
+                    {
+                        AddLocalSelfOnlySystemMessage("ready-not-accepted",
+                            "房间尚未就绪，取消准备未生效，请稍后重试",
+                            RoomSystemMessageLevel.Error);
+                    }
                 }
             }
-            else
+            catch (Exception ex)
             {
-                // Cancelling readiness is a voluntary settled-room membership
-                // operation and must not wait for machine metadata. Preparation
-                // above remains fully gated because it grants room control.
-                if (!await DataManage.Hub.InvokeAsync<bool>("ChangeRoomPlayerState",
-                        PlayerStatus.未准备))
-                {
-                    AddLocalSelfOnlySystemMessage("ready-not-accepted",
-                        "房间尚未就绪，取消准备未生效，请稍后重试",
-                        RoomSystemMessageLevel.Error);
-                }
+                ClientDebugLog.WriteError("client-room-ready-change-failed", ex);
+                AddLocalSelfOnlySystemMessage("ready-request-failed",
+                    "准备状态请求失败，请检查网络后重试", RoomSystemMessageLevel.Error);
             }
         }
     }
