@@ -400,7 +400,10 @@ namespace ValraLor.Client.ViewModels
                     var resp = await DataManage.WC.GetAsync("http://p.warcraft-hub.example/moshouxiazai.txt");
                     if (resp.IsSuccessStatusCode)
                     {
-                        StaticCommand.OpenUrl.Execute(await resp.Content.ReadAsStringAsync());
+                        var text = await resp.Content.ReadAsStringAsync();
+                        if (Uri.TryCreate(text.Trim(), UriKind.Absolute, out var target)
+                            && (target.Scheme == Uri.UriSchemeHttps || target.Scheme == Uri.UriSchemeHttp))
+                            StaticCommand.OpenUrl.Execute(target.AbsoluteUri);
                     }
                 }
                 catch (Exception)
