@@ -783,9 +783,19 @@ namespace ValraLor.Client.ViewModels
             quoteToken = string.Empty;
             quoteExpiresAtTimestamp = 0;
             quoteError = string.Empty;
-            Money = parameters.ContainsKey("money")
-                ? parameters.GetValue<int>("money")
-                : await MySignalr.Invoke<int>(DataManage.Hub, "Money");
+            try
+            {
+                Money = parameters.ContainsKey("money")
+                    ? parameters.GetValue<int>("money")
+                    : await MySignalr.Invoke<int>(DataManage.Hub, "Money");
+            }
+            catch (Exception exception)
+            {
+                ClientDebugLog.WriteError("client-store-money-failed", exception);
+                quoteError = "余额获取失败，请稍后重新打开购买窗口";
+                UpdateStates();
+                return;
+            }
             if (isDialogClosed)
                 return;
 
