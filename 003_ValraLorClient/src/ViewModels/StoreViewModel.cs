@@ -940,7 +940,18 @@ namespace ValraLor.Client.ViewModels
                 return;
             }
 
-            await EnsureGiftTargetsLoadedAsync(forceRefresh: true);
+            try
+            {
+                await EnsureGiftTargetsLoadedAsync(forceRefresh: true);
+            }
+            catch (Exception ex)
+            {
+                ClientDebugLog.WriteError("client-store-gift-targets-load-failed", ex);
+                notificationManager.Show("赠送提醒", "好友列表加载失败，请稍后再试。",
+                    type: NotificationType.Warning, areaName: "storearea",
+                    expirationTime: TimeSpan.FromSeconds(5));
+                return;
+            }
             if (giftTargets.Count == 0)
             {
                 dialogService.ShowDialog("MyDialog", new DialogParameters
