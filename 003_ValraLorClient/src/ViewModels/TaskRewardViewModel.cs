@@ -263,6 +263,8 @@ public sealed class TaskRewardViewModel : BindableBase, INavigationAware
         _lastTaskSnapshotLoadedAtUtc = DateTime.MinValue;
         _inFlightMapId = 0;
         _inFlightLoadTask = null;
+        IsLoading = false;
+        ActionCommand.RaiseCanExecuteChanged();
     }
 
     private static async Task<BitmapImage> ResolveRewardImageAsync(ActivityTaskItem task)
