@@ -20,6 +20,18 @@ namespace ValraLor.Client.Views
             "<\\s*(script|iframe|object|embed|link|meta)[\\s\\S]*?</\\s*\\1\\s*>|<\\s*(script|iframe|object|embed|link|meta)[^>]*>",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
+        private static readonly Regex EventHandlerAttributeRegex = new Regex(
+            "(?<=[\\s/\"'])on\\w+\\s*=\\s*(?:\"[^\"]*\"|'[^']*'|[^\\s>]*)",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+        private static readonly Regex UrlAttributeRegex = new Regex(
+            "(?<=[\\s/\"'])(?:href|src|action|formaction|background|data|poster|dynsrc|lowsrc|xlink:href)\\s*=\\s*(?:\"(?<v>[^\"]*)\"|'(?<v>[^']*)'|(?<v>[^\\s>]*))",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+        private static readonly Regex SafeUrlRegex = new Regex(
+            "^\\s*(?:https?:|mailto:|data:image/|#|/|[^:&]*$)",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
         private static readonly Regex HtmlTagRegex = new Regex(
             "<[^>]+>",
             RegexOptions.Compiled);
@@ -320,6 +332,10 @@ img, video {
             }
 
             normalized = UnsafeHtmlRegex.Replace(normalized, string.Empty);
+            normalized = EventHandlerAttributeRegex.Replace(normalized, string.Empty);
+            normalized = UrlAttributeRegex.Replace(
+                normalized,
+                m => SafeUrlRegex.IsMatch(m.Groups["v"].Value) ? m.Value : string.Empty);
 
             if (HtmlTagRegex.IsMatch(normalized))
             {
