@@ -54,8 +54,8 @@ namespace ValraLor.ServerCommon
         public static int CalTimeStamp10(int days)
         {
             var dateTimeOffset = DateTimeOffset.Now;
-            dateTimeOffset = dateTimeOffset.AddDays((double)days);
-            return (int)((DateTimeOffset)dateTimeOffset).ToUnixTimeSeconds();
+            dateTimeOffset = dateTimeOffset.AddDays(days);
+            return (int)dateTimeOffset.ToUnixTimeSeconds();
         }
 
         /// <summary>整数的十进制位数；`0` 返回 1。</summary>
