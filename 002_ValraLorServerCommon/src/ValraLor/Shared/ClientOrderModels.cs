@@ -14,7 +14,7 @@ public sealed class ClientOrderQuery
     public DateTimeOffset? StartTime { get; set; }
     public DateTimeOffset? EndTime { get; set; }
     public int Page { get; set; } = 1;
-    public int PageSize { get; set; } = 16;
+    public int PageSize { get; set; } = DefaultPageSize;
     public string Shop { get; set; } = "";
     public string Search { get; set; } = "";
     public string Status { get; set; } = "";

@@ -18,7 +18,7 @@ public sealed class UbLedgerQuery
     /// <summary>
     /// Starts at the same value as DefaultPageSize, so keep the two equal.
     /// </summary>
-    public int PageSize { get; set; } = 16;
+    public int PageSize { get; set; } = DefaultPageSize;
     public string Direction { get; set; } = "";
     public int Days { get; set; } = 30;
     public string Search { get; set; } = "";
