@@ -469,7 +469,7 @@ public static class MySignalr
             : DefaultTimeoutSeconds;
     }
 }
-public static class MoreExtension
+public static class UserGroupExtensions
 {
     /// <summary>
     /// Groups without a case, including the default group, show the ordinary-user label.
