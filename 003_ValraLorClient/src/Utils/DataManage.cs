@@ -261,14 +261,14 @@ public static partial class DataManage
         Hub.On<List<ConnectServerNodeDto>, List<ConnectServerNodeProbeDto>>(
             "ProbeConnectServerNodes",
             ProbeConnectServerNodesAsync);
-        Hub.Reconnecting += _ =>
+        Hub.Reconnecting += exception =>
         {
             // While shutdown is in progress, reconnect errors are not logged.
             if (!AllowAppShutdown)
             {
-                if (_ != null)
+                if (exception != null)
                 {
-                    ClientDebugLog.WriteError("client-platform-hub-reconnecting", _);
+                    ClientDebugLog.WriteError("client-platform-hub-reconnecting", exception);
                 }
             }
 
@@ -294,22 +294,22 @@ public static partial class DataManage
         // The checks run in order: shutdown in progress ends silently, then the muted prompt, then
         // rejected authentication exits, then an active or ending game keeps reconnecting instead
         // of quitting. Only when all of these fail does the user see the disconnect dialog.
-        Hub.Closed += (s) =>
+        Hub.Closed += (exception) =>
         {
             if (AllowAppShutdown)
             {
                 return Task.CompletedTask;
             }
-            if (s != null)
+            if (exception != null)
             {
-                ClientDebugLog.WriteError("client-platform-hub-closed", s);
+                ClientDebugLog.WriteError("client-platform-hub-closed", exception);
             }
             if (SuppressHubClosedPrompt)
             {
                 return Task.CompletedTask;
             }
 
-            if (IsAuthenticationRejected(s))
+            if (IsAuthenticationRejected(exception))
             {
                 ExitAfterAuthenticationRejected();
                 return Task.CompletedTask;
@@ -317,7 +317,7 @@ public static partial class DataManage
 
             if (HasActiveGameSession || IsGameEnding)
             {
-                if (s == null)
+                if (exception == null)
                 {
                     ClientDebugLog.WriteError("client-platform-hub-closed", null, "active-game-reconnect");
                 }
