@@ -58,10 +58,10 @@ namespace ValraLor.Client
         {
             // Relative to the current directory, which OnStartup has already set to the app base
             // directory.
-            string? output = Path.GetDirectoryName("./resource/");
-            if (!Directory.Exists(output))
+            string? resourceDirectory = Path.GetDirectoryName("./resource/");
+            if (!Directory.Exists(resourceDirectory))
             {
-                Directory.CreateDirectory(output);
+                Directory.CreateDirectory(resourceDirectory);
             }
             if (!IsRunAsAdmin())
             {
@@ -272,21 +272,21 @@ namespace ValraLor.Client
                 Shutdown();
                 return;
             }
-            DispatcherUnhandledException += delegate(object _, DispatcherUnhandledExceptionEventArgs EventArgs)
+            DispatcherUnhandledException += delegate(object _, DispatcherUnhandledExceptionEventArgs eventArgs)
             {
                 // SignalR_Error exceptions get a network log tag; every dispatcher exception is
                 // marked handled so the app keeps running.
                 if (
-                    EventArgs.Exception is ApplicationException exception
+                    eventArgs.Exception is ApplicationException exception
                     && exception.Message.StartsWith("SignalR_Error")
                 )
                 {
                     ClientDebugLog.WriteError("client-network-request-unhandled", exception, "dispatcher-handled");
-                    EventArgs.Handled = true;
+                    eventArgs.Handled = true;
                     return;
                 }
-                ClientDebugLog.WriteError("client-dispatcher-unhandled", EventArgs.Exception, "dispatcher-handled");
-                EventArgs.Handled = true;
+                ClientDebugLog.WriteError("client-dispatcher-unhandled", eventArgs.Exception, "dispatcher-handled");
+                eventArgs.Handled = true;
             };
             // Logging only; this event cannot stop a terminating process.
             AppDomain.CurrentDomain.UnhandledException += (_, eventArgs) =>
@@ -296,21 +296,21 @@ namespace ValraLor.Client
                     eventArgs.ExceptionObject as Exception,
                     eventArgs.IsTerminating ? "process-terminating" : "process-continuing");
             };
-            TaskScheduler.UnobservedTaskException += delegate(object? _, UnobservedTaskExceptionEventArgs EventArgs)
+            TaskScheduler.UnobservedTaskException += delegate(object? _, UnobservedTaskExceptionEventArgs eventArgs)
             {
                 // Task exceptions arrive wrapped in an AggregateException, hence the
                 // InnerException check.
                 if (
-                    EventArgs.Exception?.InnerException is ApplicationException exception
+                    eventArgs.Exception?.InnerException is ApplicationException exception
                     && exception.Message.StartsWith("SignalR_Error")
                 )
                 {
                     ClientDebugLog.WriteError("client-network-task-unobserved", exception, "task-observed");
-                    EventArgs.SetObserved();
+                    eventArgs.SetObserved();
                     return;
                 }
-                ClientDebugLog.WriteError("client-task-unobserved", EventArgs.Exception, "task-observed");
-                EventArgs.SetObserved();
+                ClientDebugLog.WriteError("client-task-unobserved", eventArgs.Exception, "task-observed");
+                eventArgs.SetObserved();
             };
             // 发布目录包含独立更新器；真正启动平台本体时晋升其最新版本。
             PromoteBundledUpdater();
