@@ -71,7 +71,7 @@ private readonly object sync = new();
 		try
 		{
 			var info = new FileInfo(path);
-			var maximum = IsLegacy(resource) ? 20 * 1024 * 1024 : 3 * 1024 * 1024;
+			var maximum = IsLegacy(resource) ? PlatformAvatarMediaSpec.MaximumSourceBytes : PlatformAvatarMediaSpec.MaximumBytes;
 			if (!info.Exists || info.Length <= 0 || info.Length > maximum) return null;
 			using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
 			// Rechecked on the open stream, as the file may change after FileInfo reads it.
@@ -139,7 +139,7 @@ private readonly object sync = new();
 			using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, timeout.Token)
 				.ConfigureAwait(false);
 			response.EnsureSuccessStatusCode();
-			var maximum = IsLegacy(resource) ? 20 * 1024 * 1024 : 3 * 1024 * 1024;
+			var maximum = IsLegacy(resource) ? PlatformAvatarMediaSpec.MaximumSourceBytes : PlatformAvatarMediaSpec.MaximumBytes;
 			// A missing Content-Length passes here; the loop below enforces the cap.
 			if (response.Content.Headers.ContentLength > maximum)
 				throw new InvalidDataException("头像资源超过大小限制");
@@ -182,7 +182,7 @@ private readonly object sync = new();
 
 	private static void Validate(string resource, byte[] bytes)
 	{
-		var maximum = IsLegacy(resource) ? 20 * 1024 * 1024 : 3 * 1024 * 1024;
+		var maximum = IsLegacy(resource) ? PlatformAvatarMediaSpec.MaximumSourceBytes : PlatformAvatarMediaSpec.MaximumBytes;
 		if (bytes.Length == 0 || bytes.Length > maximum) throw new InvalidDataException("头像资源大小无效");
 		// && binds tighter than ||; GetPath rejects identifiers of neither kind earlier.
 		if (IsLegacy(resource) && !PlatformAvatarMediaSpec.MatchesLegacy(resource[..^4], bytes) ||

@@ -470,7 +470,7 @@ internal static class ClientResourceHelper
         {
             var fileInfo = new FileInfo(filePath);
             return fileInfo.Exists &&
-                   fileInfo.Length is > 0 and <= 20971520 &&
+                   fileInfo.Length is > 0 and <= PlatformAvatarMediaSpec.MaximumSourceBytes &&
                    PlatformAvatarMediaSpec.MatchesLegacy(avatarMd5, File.ReadAllBytes(filePath));
         }
         catch (IOException error)

@@ -21,10 +21,9 @@ internal static class PlatformAvatarImages
 {
     private const int Side = 192; //平台用户头像渲染位图边长
     /// <summary>
-    /// One 192×192 BGRA frame is 147,456 bytes. This value repeats 192, so it must change together
-    /// with Side.
+    /// One 192×192 BGRA frame is 147,456 bytes.
     /// </summary>
-    private const int FrameBytes = 192 * 192 * 4;
+    private const int FrameBytes = Side * Side * 4;
     private static readonly SemaphoreSlim LoadGate = new(2, 2);
     /// <summary>
     /// A single decode gate serialises frame decoding, animation setup and frame advance, so one
@@ -301,7 +300,7 @@ internal static class PlatformAvatarImages
             throw new InvalidDataException("头像尺寸超过客户端限制");
         FrameDimension dimension = image.FrameDimensionsList.Contains(FrameDimension.Time.Guid)
             ? FrameDimension.Time : FrameDimension.Page;
-        if (image.GetFrameCount(dimension) > 120)
+        if (image.GetFrameCount(dimension) > PlatformAvatarMediaSpec.MaximumFrames)
             throw new InvalidDataException("动态头像不能超过120帧");
         // Only the first frame is rasterized here; animation frames come from AnimationSource.
         return [Rasterize(image, gray, 100)];
@@ -450,7 +449,7 @@ internal static class PlatformAvatarImages
                 image = System.Drawing.Image.FromStream(input, false, true);
                 int count = image.FrameDimensionsList.Contains(FrameDimension.Time.Guid)
                     ? image.GetFrameCount(FrameDimension.Time) : 1;
-                if (image.Width is < 1 or > 512 || image.Height is < 1 or > 512 || count > 120)
+                if (image.Width is < 1 or > 512 || image.Height is < 1 or > 512 || count > PlatformAvatarMediaSpec.MaximumFrames)
                     throw new InvalidDataException("头像尺寸或帧数超过客户端限制");
                 byte[]? delays = image.PropertyIdList.Contains(0x5100)
                     ? image.GetPropertyItem(0x5100)?.Value : null;
