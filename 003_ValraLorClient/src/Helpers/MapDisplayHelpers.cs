@@ -9,8 +9,7 @@ public static class MapLevelHelper
         var normalizedExp = Math.Max(0L, totalExp);
         // Level is 1 plus floor(sqrt(exp / 60)). For example, 240 exp gives sqrt(4) = 2, so level
         // 3. Negative exp is clamped and yields level 1.
-        var result = 1 + (int)Math.Sqrt(normalizedExp / 60d);
-        return result;
+        return 1 + (int)Math.Sqrt(normalizedExp / 60d);
     }
 }
 

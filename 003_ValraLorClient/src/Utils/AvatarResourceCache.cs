@@ -133,9 +133,8 @@ private readonly object sync = new();
 			// waited.
 			bytes = TryRead(resource);
 			if (bytes is not null) return bytes;
-			var objectName = resource;
 			var signature = await getSignature(resource, timeout.Token).ConfigureAwait(false);
-			var url = $"{StorageBaseUrl}/{objectName}?sign={signature}";
+			var url = $"{StorageBaseUrl}/{resource}?sign={signature}";
 			using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, timeout.Token)
 				.ConfigureAwait(false);
 			response.EnsureSuccessStatusCode();

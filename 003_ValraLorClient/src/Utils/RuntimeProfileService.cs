@@ -162,8 +162,7 @@ internal static class RuntimeProfileService
         catch (Exception exception)
         {
             ClientDebugLog.WriteError("client-war3-patch-prepare-failed", exception);
-            const string runtimeFailureMessage = "War3Patch.mpq 准备失败，请重试；仍失败请联系平台客服反馈。";
-            error = runtimeFailureMessage;
+            error = "War3Patch.mpq 准备失败，请重试；仍失败请联系平台客服反馈。";
         }
 
         // The outcome is recorded under the lock. A null or empty error means Ready; anything else
@@ -498,9 +497,8 @@ internal static class RuntimeProfileService
         }
         catch (Exception exception)
         {
-            const string runtimeFailureMessage = "本机运行环境校验失败，请重试；仍失败请联系平台客服反馈。";
             ClientDebugLog.WriteError("client-runtime-profile-failed", exception, challenge.ExpectedProfileHash);
-            return Fail(challenge, "LocalRuntimeFailure", runtimeFailureMessage);
+            return Fail(challenge, "LocalRuntimeFailure", "本机运行环境校验失败，请重试；仍失败请联系平台客服反馈。");
         }
         finally
         {

@@ -316,8 +316,7 @@ namespace ValraLor.Client.Services.Overlay
                 {
                     if (expectedSession != null)
                     {
-                        var session = expectedSession;
-                        if (_session != session) return;
+                        if (_session != expectedSession) return;
                     }
 
                     CloseCore();
