@@ -184,7 +184,7 @@ internal static class MapDownloadService
     {
         // An unknown or zero total reports 0. For example, 512 of 2048 bytes gives 25.
         var progress = totalBytes <= 0 ? 0d :
-            Math.Clamp((double)receivedBytes * 100d / totalBytes, 0d, 100d);
+            Math.Clamp(receivedBytes * 100d / totalBytes, 0d, 100d);
         UpdateDownloadItemProgress(downloadId, progress, receivedBytes, totalBytes, bytesPerSecond);
     }
 

@@ -176,8 +176,8 @@ internal sealed partial class GameHudSharedMemory : IDisposable
             || view.ReadUInt16(6) != 4800
             || view.ReadInt32(8) != gameProcessId
             || !geometryIsExact
-            || (long)frameStride != expectedFrame
-            || (long)maxPayload != expectedMapping
+            || frameStride != expectedFrame
+            || maxPayload != expectedMapping
             || view.Capacity < expectedMapping)
         {
             throw new InvalidDataException("Existing Game HUD mapping has an incompatible protocol header.");
