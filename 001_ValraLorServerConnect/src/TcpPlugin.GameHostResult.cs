@@ -77,7 +77,7 @@ namespace ValraLor.ServerConnect
                 && ShouldWriteSuppressedLog(
                     DeliveryProbeLogStates,
                     $"{user.GameSessionKey}:{user.uid}:{failureReason}:{failureFact?.Kind}:abnormal_result",
-                    10000,
+                    DeliveryProbeLogIntervalMs,
                     out var suppressedCount))
             {
                 var transport = TransportV2Registry.GetDiagnostics(user, user.uid);
@@ -252,7 +252,7 @@ namespace ValraLor.ServerConnect
                         && ShouldWriteSuppressedLog(
                             DeliveryProbeLogStates,
                             $"{user.GameSessionKey}:{targetUid}:{kind}:{envelope.ClientInstanceLow}:{envelope.ClientInstanceHigh}:{envelope.ConnectionEpoch}:control_queued",
-                            10000,
+                            DeliveryProbeLogIntervalMs,
                             out var queuedSuppressedCount))
                     {
                         Logger?.LogWarning(
@@ -295,7 +295,7 @@ namespace ValraLor.ServerConnect
                         if (shouldLog && ShouldWriteSuppressedLog(
                             DeliveryProbeLogStates,
                             $"{user.GameSessionKey}:{targetUid}:{kind}:not_queued",
-                            10000,
+                            DeliveryProbeLogIntervalMs,
                             out var notQueuedSuppressedCount))
                         {
                             var transport = TransportV2Registry.GetDiagnostics(user, targetUid);
@@ -375,7 +375,7 @@ namespace ValraLor.ServerConnect
                         if (!IsTombstonedTerminal(registry) && ShouldWriteSuppressedLog(
                             DeliveryProbeLogStates,
                             $"{user.GameSessionKey}:{targetUid}:{kind}:send_not_enqueued",
-                            10000,
+                            DeliveryProbeLogIntervalMs,
                             out var sendSuppressedCount))
                         {
                             var transport = TransportV2Registry.GetDiagnostics(user, targetUid);

@@ -21,12 +21,12 @@ public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugi
                 // any is waiting. With 10 priority and 3 ordered queued, the order is 8 priority,
                 // 1 ordered, then priority again.
                 if (_priorityQueue.Count > 0 &&
-                    (_priorityBurst < 8 || _orderedQueue.Count == 0) &&
+                    (_priorityBurst < MaxPriorityBurst || _orderedQueue.Count == 0) &&
                     _priorityQueue.TryDequeue(out item))
                 {
                     // Capped at 8 so the counter cannot keep growing while ordered frames are
                     // absent.
-                    _priorityBurst = Math.Min(8, _priorityBurst + 1);
+                    _priorityBurst = Math.Min(MaxPriorityBurst, _priorityBurst + 1);
                     // The frame leaving the queue stops being referenced as the pending ack.
                     if (ReferenceEquals(_pendingAck, item))
                     {
@@ -139,7 +139,7 @@ public partial class TcpPlugin : PluginBase, ITcpReceivedPlugin, ITcpClosedPlugi
             var now = Stopwatch.GetTimestamp();
             // At most one warning per 30 s. Skipped ones are counted and reported with the next
             // warning. The first slow send always logs because the timestamp starts at 0.
-            if (_lastSlowSendLogTimestamp != 0 && ElapsedMilliseconds(_lastSlowSendLogTimestamp, now) < 30000)
+            if (_lastSlowSendLogTimestamp != 0 && ElapsedMilliseconds(_lastSlowSendLogTimestamp, now) < SlowSendLogIntervalMs)
             {
                 _slowSendSuppressed++;
                 return;

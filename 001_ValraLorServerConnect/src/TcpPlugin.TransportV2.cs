@@ -309,7 +309,7 @@ namespace ValraLor.ServerConnect
                 user.GameSessionKey,
                 envelope.Kind,
                 status,
-                envelope.Payload.Length + 5 + 60);
+                envelope.Payload.Length + 5 + TransportV2Codec.HeaderLength);
             if (firstInbound)
             {
                 RecordTransportStage("transport_inbound", user, envelope.ConnectionEpoch, envelope.Sequence, envelope.Ack,
@@ -392,7 +392,7 @@ namespace ValraLor.ServerConnect
                         if (ShouldWriteSuppressedLog(
                                 DeliveryProbeLogStates,
                                 $"{user.GameSessionKey}:{user.uid}:{status}:{envelope.ConnectionEpoch}:inbound_deferred",
-                                10000,
+                                DeliveryProbeLogIntervalMs,
                                 out int suppressedInbound))
                         {
                             ulong currentEpoch = TransportV2Registry.GetDiagnostics(user, user.uid).ConnectionEpoch;
