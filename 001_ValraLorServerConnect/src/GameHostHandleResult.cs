@@ -4,23 +4,23 @@ using System.Runtime.CompilerServices;
 namespace ValraLor.ServerConnect;
 
 /// <summary>
-/// Every field has its own backing store, so `with` copies all of them, including fo, which the
-/// constructor never sets.
+/// Every field has its own backing store, so `with` copies all of them, including
+/// _terminalReason, which the constructor never sets.
 /// </summary>
 public sealed record GameHostHandleResult
 {
-    private readonly bool fh;
-    private readonly System.Collections.Generic.IReadOnlyList<GameHostOutboundFrame> fi;
-    private readonly string fj;
-    private readonly System.Collections.Generic.IReadOnlyList<GameHostControlCommand> fk;
-    private readonly System.Collections.Generic.IReadOnlyList<GameHostEventFact> fl;
-    private readonly GameHostActionBatch fm;
-    private readonly long? fn;
+    private readonly bool _handled;
+    private readonly System.Collections.Generic.IReadOnlyList<GameHostOutboundFrame> _outboundFrames;
+    private readonly string _reason;
+    private readonly System.Collections.Generic.IReadOnlyList<GameHostControlCommand> _controlCommands;
+    private readonly System.Collections.Generic.IReadOnlyList<GameHostEventFact> _eventFacts;
+    private readonly GameHostActionBatch _actionBatch;
+    private readonly long? _dispatchSequence;
     /// <summary>
     /// This is set only through the TerminalReason initializer, so it stays null unless a caller
     /// sets it explicitly.
     /// </summary>
-    private readonly GameEndReason? fo;
+    private readonly GameEndReason? _terminalReason;
     /// <summary>初始化处理结果。</summary>
     /// <param name="Handled">是否由 Host 处理生命周期帧。</param>
     /// <param name="OutboundFrames">Host 产生的下行帧。</param>
@@ -33,35 +33,35 @@ public sealed record GameHostHandleResult
     {
         // The lists are stored as passed in. The optional lists may stay null, and Controls and
         // Facts read null as empty.
-        fh = Handled;
-        fi = OutboundFrames;
-        fj = Reason;
-        fk = ControlCommands;
-        fl = EventFacts;
-        fm = ActionBatch;
-        fn = DispatchSequence;
+        _handled = Handled;
+        _outboundFrames = OutboundFrames;
+        _reason = Reason;
+        _controlCommands = ControlCommands;
+        _eventFacts = EventFacts;
+        _actionBatch = ActionBatch;
+        _dispatchSequence = DispatchSequence;
     }
 
     /// <summary>是否已由 GameHost 消费。</summary>
-    public bool Handled { get => fh; init => fh = value; }
+    public bool Handled { get => _handled; init => _handled = value; }
 
     /// <summary>Host 产生的下行帧。</summary>
-    public System.Collections.Generic.IReadOnlyList<GameHostOutboundFrame> OutboundFrames { get => fi; init => fi = value; }
+    public System.Collections.Generic.IReadOnlyList<GameHostOutboundFrame> OutboundFrames { get => _outboundFrames; init => _outboundFrames = value; }
 
     /// <summary>人类可读原因。</summary>
-    public string Reason { get => fj; init => fj = value; }
+    public string Reason { get => _reason; init => _reason = value; }
 
     /// <summary>Host 请求 Game 执行的控制命令。</summary>
-    public System.Collections.Generic.IReadOnlyList<GameHostControlCommand>? ControlCommands { get => fk; init => fk = value; }
+    public System.Collections.Generic.IReadOnlyList<GameHostControlCommand>? ControlCommands { get => _controlCommands; init => _controlCommands = value; }
 
     /// <summary>Host 生成的 typed 观测事实。</summary>
-    public System.Collections.Generic.IReadOnlyList<GameHostEventFact>? EventFacts { get => fl; init => fl = value; }
+    public System.Collections.Generic.IReadOnlyList<GameHostEventFact>? EventFacts { get => _eventFacts; init => _eventFacts = value; }
 
     /// <summary>Host 产出的 typed 本 Cell action batch。</summary>
-    public GameHostActionBatch? ActionBatch { get => fm; init => fm = value; }
+    public GameHostActionBatch? ActionBatch { get => _actionBatch; init => _actionBatch = value; }
 
     /// <summary>Node 记录的 Cell dispatch sequence。</summary>
-    public long? DispatchSequence { get => fn; init => fn = value; }
+    public long? DispatchSequence { get => _dispatchSequence; init => _dispatchSequence = value; }
 
     /// <summary>控制命令只读视图。</summary>
     public System.Collections.Generic.IReadOnlyList<GameHostControlCommand> Controls => ControlCommands ?? [];
@@ -70,7 +70,7 @@ public sealed record GameHostHandleResult
     public System.Collections.Generic.IReadOnlyList<GameHostEventFact> Facts => EventFacts ?? [];
 
     /// <summary>Host 观测到的 typed 终局。</summary>
-    public GameEndReason? TerminalReason { get => fo; init => fo = value; }
+    public GameEndReason? TerminalReason { get => _terminalReason; init => _terminalReason = value; }
 
     /// <summary>追加 typed 观测事实。</summary>
     public GameHostHandleResult WithFacts(params GameHostEventFact[] facts)
