@@ -1184,7 +1184,7 @@ public sealed partial class GameHostSession
     {
         var relay = payload.ToArray();
         // Relayed chat goes out as the from-host chat command.
-        relay[1] = 0x0F;
+        relay[1] = W3gsChatFromHost;
         return relay;
     }
 
@@ -1447,8 +1447,8 @@ public sealed partial class GameHostSession
         // throws if the total passes 65535.
         var payloadLength = checked((ushort)(20 + gameNameBytes.Length + 1 + 1 + statstring.Length + 1 + 4 + 4 + 4 + 4 + 4 + 2));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x30;
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsGameInfo;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         var offset = 4;
         payload[offset++] = (byte)'P';
@@ -2030,8 +2030,8 @@ public sealed partial class GameHostSession
         // SHA-1 bytes.
         var payloadLength = checked((ushort)(8 + mapPath.Length + 1 + 4 + 4 + 4 + Math.Max(20, _mapSha1.Length)));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x3D;
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsMapCheck;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         var offset = 4;
         BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(offset, 4), 1);
@@ -2061,8 +2061,8 @@ public sealed partial class GameHostSession
         var nameBytes = Encoding.UTF8.GetBytes(playerName);
         var payloadLength = checked((ushort)(9 + nameBytes.Length + 1 + 2 + 16 + 16));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x06;
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsPlayerInfo;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         var offset = 4;
         BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(offset, 4), 2);
@@ -2233,8 +2233,8 @@ public sealed partial class GameHostSession
         var slotInfo = BuildSlotInfo();
         var payloadLength = checked((ushort)(6 + slotInfo.Length + 1 + 2 + 2 + 4 + 4 + 4));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x04; // W3GS_SLOTINFOJOIN
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsSlotInfoJoin; // W3GS_SLOTINFOJOIN
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), (ushort)slotInfo.Length);
         slotInfo.CopyTo(payload.AsSpan(6));
@@ -2263,8 +2263,8 @@ public sealed partial class GameHostSession
         var slotInfo = BuildSlotInfo();
         var payloadLength = checked((ushort)(6 + slotInfo.Length));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x09;
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsSlotInfo;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), (ushort)slotInfo.Length);
         slotInfo.CopyTo(payload.AsSpan(6));
@@ -2416,7 +2416,7 @@ public sealed partial class GameHostSession
         var actionSection = actions.Sum(action => 3 + action.Data.Length);
         var payloadLength = checked((ushort)(8 + actionSection));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = packetType;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), intervalMs);
@@ -2439,7 +2439,7 @@ public sealed partial class GameHostSession
     {
         // The empty tick is 6 bytes: header, length and interval, with no checksum field.
         var payload = new byte[0x06];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = W3gsIncomingAction;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)payload.Length);
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), (ushort)_tickIntervalMs);
@@ -2449,7 +2449,7 @@ public sealed partial class GameHostSession
     private static byte[] BuildPingFromHostPayload(uint token)
     {
         var payload = new byte[8];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = W3gsPingFromHost;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)payload.Length);
         BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(4, 4), token);
@@ -2458,13 +2458,13 @@ public sealed partial class GameHostSession
 
     private static byte[] BuildCountdownPayload(byte type)
     {
-        return new byte[] { 0xF7, type, 0x04, 0x00 };
+        return new byte[] { W3gsHeader, type, 0x04, 0x00 };
     }
 
     private static byte[] BuildRejectJoinPayload(uint reason)
     {
         var payload = new byte[8];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = W3gsRejectJoin;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)payload.Length);
         BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(4, 4), reason);
@@ -2473,13 +2473,13 @@ public sealed partial class GameHostSession
 
     private static byte[] BuildPlayerLoadedPayload(byte playerId)
     {
-        return new byte[] { 0xF7, W3gsPlayerLoaded, 0x05, 0x00, playerId };
+        return new byte[] { W3gsHeader, W3gsPlayerLoaded, 0x05, 0x00, playerId };
     }
 
     private static byte[] BuildPlayerLeavePayload(byte playerId, uint leftCode)
     {
         var payload = new byte[9];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = W3gsPlayerLeave;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)payload.Length);
         payload[4] = playerId;
@@ -2573,7 +2573,7 @@ public sealed partial class GameHostSession
             if (_count < 4) return false;
             // A bad header or a declared length under 4 discards everything buffered and reports
             // the error once.
-            if (_buffer[0] != 0xF7)
+            if (_buffer[0] != W3gsHeader)
             {
                 error = $"w3gs_invalid_header actual=0x{_buffer[0]:X2}";
                 _count = 0;
@@ -2668,7 +2668,7 @@ public sealed partial class GameHostSession
         // Forward header: 0xF7, 0xFA and the little-endian target index, followed by the W3GS
         // packet.
         var payload = new byte[4 + w3gsPayload.Length];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = War3ForwardServerToClientOp;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)targetIndex);
         w3gsPayload.CopyTo(payload.AsSpan(4));
