@@ -2400,7 +2400,7 @@ public sealed partial class GameHostSession
             var isLast = index == batches.Count - 1;
             output.Add(BuildActionTickPayload(
                 isLast ? W3gsIncomingAction : W3gsIncomingAction2,
-                isLast ? (ushort)_tickIntervalMs : (ushort)0,
+                isLast ? _tickIntervalMs : (ushort)0,
                 batches[index]));
         }
         actionBatch = new GameHostActionBatch(++_nextActionBatchId, queuedCount, now);
@@ -2442,7 +2442,7 @@ public sealed partial class GameHostSession
         payload[0] = W3gsHeader;
         payload[1] = W3gsIncomingAction;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)payload.Length);
-        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), (ushort)_tickIntervalMs);
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), _tickIntervalMs);
         return payload;
     }
 
@@ -2670,7 +2670,7 @@ public sealed partial class GameHostSession
         var payload = new byte[4 + w3gsPayload.Length];
         payload[0] = W3gsHeader;
         payload[1] = War3ForwardServerToClientOp;
-        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)targetIndex);
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), targetIndex);
         w3gsPayload.CopyTo(payload.AsSpan(4));
         return payload;
     }
