@@ -1243,7 +1243,7 @@ public sealed partial class GameHostSession
 
         var recipients = recipientIds.ToHashSet();
         var relay = BuildChatFromHostPayload(payload);
-        var samePlayerId = new List<GameHostOutboundFrame>(recipients.Count);
+        var relayFrames = new List<GameHostOutboundFrame>(recipients.Count);
         // The relay reaches only listed players who are online and joined, including the sender if
         // listed. The virtual host id has no uid and so gets no frame.
         foreach (var targetUid in _onlineUids)
@@ -1253,10 +1253,10 @@ public sealed partial class GameHostSession
                 || !recipients.Contains(ProtocolPlayerId(targetSlot)))
                 continue;
             var targetIndex = (ushort)targetSlot.war3SlotIndex;
-            samePlayerId.Add(BuildOutboundFrame(targetUid, targetIndex, relay));
+            relayFrames.Add(BuildOutboundFrame(targetUid, targetIndex, relay));
         }
 
-        return GameHostHandleResult.HandledWithFrames("server_host_chat_broadcast", samePlayerId);
+        return GameHostHandleResult.HandledWithFrames("server_host_chat_broadcast", relayFrames);
     }
 
     private GameHostHandleResult HandlePlayerTerminationLocked(int uid, uint generation, string reason,
