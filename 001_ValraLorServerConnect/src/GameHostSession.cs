@@ -1231,14 +1231,14 @@ public sealed partial class GameHostSession
         // Flag 0x10 needs a non-empty, NUL-terminated message. Flags 0x11–0x14 need exactly one
         // byte after the flag. Flag 0x20 needs at least five bytes ending in NUL. Any other flag
         // is rejected.
-        var requestedAudience = flags switch
+        var validFlagLayout = flags switch
         {
             0x10 => payload.Length > messageOffset && payload[payload.Length - 1] == 0,
             >= 0x11 and <= 0x14 => payload.Length == messageOffset + 1,
             0x20 => payload.Length >= messageOffset + 5 && payload[payload.Length - 1] == 0,
             _ => false,
         };
-        if (!requestedAudience)
+        if (!validFlagLayout)
             return HandleProtocolErrorLocked(sourceUid, $"chat_to_host_invalid_flag_0x{flags:X2}");
 
         var recipients = recipientIds.ToHashSet();
