@@ -119,13 +119,13 @@ internal static class Program
 
         try
         {
-            var serviceFault = host.Services.GetRequiredService<ServerConnectHostedService>();
+            var hostedService = host.Services.GetRequiredService<ServerConnectHostedService>();
             await host.RunAsync();
 
             // RunAsync returns normally after StopApplication, so a control-plane fault would
             // otherwise be lost. Capture keeps the original stack trace.
-            if (serviceFault.FatalException is not null)
-                ExceptionDispatchInfo.Capture(serviceFault.FatalException).Throw();
+            if (hostedService.FatalException is not null)
+                ExceptionDispatchInfo.Capture(hostedService.FatalException).Throw();
         }
         catch (Exception exception)
         {
