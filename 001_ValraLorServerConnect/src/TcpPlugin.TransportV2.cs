@@ -723,7 +723,7 @@ namespace ValraLor.ServerConnect
             if (TransportV2Registry.BeginDisconnect(
                 client,
                 HandleTransportExpiredAsync,
-                out bool currentDisconnect))
+                out bool staleConnection))
             {
                 GameHostRegistry.MarkTransportRecovering(user);
                 GameHostControlClient.Report(
