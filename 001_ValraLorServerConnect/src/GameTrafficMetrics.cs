@@ -58,10 +58,10 @@ internal static class GameTrafficMetrics
         System.Threading.Interlocked.Add(ref entry.InboundBytes, byteCount);
         System.Threading.Interlocked.Increment(ref entry.InboundFrames);
         TransportV2Kind kind;
-        ulong connectionId;
-        ulong frameSequence;
+        ulong sequence;
+        ulong ack;
         // If the metadata cannot be read, the frame is counted under Other.
-        var hasMetadata = TransportV2Codec.TryReadMetadata(frame.Span, out kind, out connectionId, out frameSequence);
+        var hasMetadata = TransportV2Codec.TryReadMetadata(frame.Span, out kind, out sequence, out ack);
         entry.InboundKinds.Record(byteCount, hasMetadata ? kind : null);
     }
 
