@@ -261,7 +261,7 @@ internal static class GameTrafficMetrics
             if (index != 4 && byteCount >= 65)
             {
                 System.Threading.Interlocked.Add(ref _envelopeBytes, 65);
-                System.Threading.Interlocked.Add(ref _payloadBytes, byteCount - 5 - 60);
+                System.Threading.Interlocked.Add(ref _payloadBytes, byteCount - 5 - TransportV2Codec.HeaderLength);
             }
         }
 

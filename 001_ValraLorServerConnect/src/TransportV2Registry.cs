@@ -480,7 +480,7 @@ internal static class TransportV2Registry
 
         var ack = TransportV2Codec.Encode(new TransportV2Envelope(
             TransportV2Kind.HelloAck,
-            1,
+            TransportV2Flags.ResumeImpossible,
             peer.ClientInstanceLow,
             peer.ClientInstanceHigh,
             peer.ConnectionEpoch,
