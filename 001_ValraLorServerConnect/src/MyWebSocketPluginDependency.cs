@@ -16,10 +16,10 @@ namespace ValraLor.ServerConnect
         /// <summary>
         /// 设置属性
         /// </summary>
-        /// <param name="token"></param>
-        public static void SetUser(this ITcpSession client, ArchiveUserLocal token)
+        /// <param name="user"></param>
+        public static void SetUser(this ITcpSession client, ArchiveUserLocal user)
         {
-            client.SetValue(UserProperty, token);
+            client.SetValue(UserProperty, user);
         }
         /// <summary>
         /// 获取属性
