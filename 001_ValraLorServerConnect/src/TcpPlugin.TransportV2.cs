@@ -187,7 +187,7 @@ namespace ValraLor.ServerConnect
                 }
                 if (user.IsServerHostGame)
                 {
-                    long helloAckStarted = traceHello ? Stopwatch.GetTimestamp() : 0;
+                    long reconcileStarted = traceHello ? Stopwatch.GetTimestamp() : 0;
                     if (traceHello)
                     {
                         RecordTransportStage("hello_reconcile_begin", user, envelope.ConnectionEpoch, 0, 0, null, 0, false);
@@ -197,7 +197,7 @@ namespace ValraLor.ServerConnect
                     var reconciled = await GameHostControlClient.ReconcileSessionAsync(user);
                     if (traceHello)
                     {
-                        RecordTransportStage("hello_reconcile_end", user, envelope.ConnectionEpoch, 0, 0, $"applied={reconciled}", helloAckStarted, !reconciled);
+                        RecordTransportStage("hello_reconcile_end", user, envelope.ConnectionEpoch, 0, 0, $"applied={reconciled}", reconcileStarted, !reconciled);
                     }
                     if (!reconciled)
                     {
