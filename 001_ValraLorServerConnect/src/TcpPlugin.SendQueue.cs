@@ -187,9 +187,7 @@ namespace ValraLor.ServerConnect
                     && BinaryPrimitives.ReadUInt16LittleEndian(data.Span.Slice(11, 2)) == 0
                     && BinaryPrimitives.ReadUInt64LittleEndian(data.Span.Slice(53, 8)) == 0;
                 bool accepted = false;
-                bool queued = false;
                 bool shouldClose = false;
-                bool isPriorityAccepted = false;
                 bool canSignal = false;
                 int closeFrames = 0;
                 int closeBytes = 0;
@@ -246,7 +244,6 @@ namespace ValraLor.ServerConnect
                         if (isLatestProgress)
                             _pendingAck = queuedSend;
                         accepted = true;
-                        queued = true;
                         canSignal = true;
                     }
                 }
