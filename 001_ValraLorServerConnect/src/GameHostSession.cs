@@ -423,9 +423,9 @@ public sealed partial class GameHostSession
             {
                 // The batch covers the first ActionCount pending actions. They stay queued until
                 // commit, and actions that arrive meanwhile are appended after them.
-                var ackPayloads = BuildQueuedActionTickPayloads(now, out actionBatch);
-                foreach (var ack in ackPayloads)
-                    AppendJoinedFramesLocked(frames, ack, isActionFrame: actionBatch is not null);
+                var tickPayloads = BuildQueuedActionTickPayloads(now, out actionBatch);
+                foreach (var tickPayload in tickPayloads)
+                    AppendJoinedFramesLocked(frames, tickPayload, isActionFrame: actionBatch is not null);
                 reason = "server_host_action_clock";
             }
             return FinalizeResultLocked(new GameHostHandleResult(
