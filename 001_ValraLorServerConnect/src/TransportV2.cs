@@ -102,10 +102,10 @@ internal static class TransportV2Codec
         if (serverConnectFrame.Length < 2 + 3 + HeaderLength)
             return false;
 
-        var control = BinaryPrimitives.ReadUInt16LittleEndian(
+        var length = BinaryPrimitives.ReadUInt16LittleEndian(
             serverConnectFrame.Slice(0, 2));
         // The prefix counts everything after itself, so it must equal the span length minus 2.
-        if (control + 2 != serverConnectFrame.Length ||
+        if (length + 2 != serverConnectFrame.Length ||
             serverConnectFrame[2] != PackageTypeValue)
         {
             return false;
