@@ -423,9 +423,9 @@ public sealed partial class GameHostSession
             {
                 // The batch covers the first ActionCount pending actions. They stay queued until
                 // commit, and actions that arrive meanwhile are appended after them.
-                var ackPayloads = BuildQueuedActionTickPayloads(now, out actionBatch);
-                foreach (var ack in ackPayloads)
-                    AppendJoinedFramesLocked(frames, ack, isActionFrame: actionBatch is not null);
+                var tickPayloads = BuildQueuedActionTickPayloads(now, out actionBatch);
+                foreach (var tickPayload in tickPayloads)
+                    AppendJoinedFramesLocked(frames, tickPayload, isActionFrame: actionBatch is not null);
                 reason = "server_host_action_clock";
             }
             return FinalizeResultLocked(new GameHostHandleResult(
@@ -1184,7 +1184,7 @@ public sealed partial class GameHostSession
     {
         var relay = payload.ToArray();
         // Relayed chat goes out as the from-host chat command.
-        relay[1] = 0x0F;
+        relay[1] = W3gsChatFromHost;
         return relay;
     }
 
@@ -1231,19 +1231,19 @@ public sealed partial class GameHostSession
         // Flag 0x10 needs a non-empty, NUL-terminated message. Flags 0x11–0x14 need exactly one
         // byte after the flag. Flag 0x20 needs at least five bytes ending in NUL. Any other flag
         // is rejected.
-        var requestedAudience = flags switch
+        var validFlagLayout = flags switch
         {
             0x10 => payload.Length > messageOffset && payload[payload.Length - 1] == 0,
             >= 0x11 and <= 0x14 => payload.Length == messageOffset + 1,
             0x20 => payload.Length >= messageOffset + 5 && payload[payload.Length - 1] == 0,
             _ => false,
         };
-        if (!requestedAudience)
+        if (!validFlagLayout)
             return HandleProtocolErrorLocked(sourceUid, $"chat_to_host_invalid_flag_0x{flags:X2}");
 
         var recipients = recipientIds.ToHashSet();
         var relay = BuildChatFromHostPayload(payload);
-        var samePlayerId = new List<GameHostOutboundFrame>(recipients.Count);
+        var relayFrames = new List<GameHostOutboundFrame>(recipients.Count);
         // The relay reaches only listed players who are online and joined, including the sender if
         // listed. The virtual host id has no uid and so gets no frame.
         foreach (var targetUid in _onlineUids)
@@ -1253,10 +1253,10 @@ public sealed partial class GameHostSession
                 || !recipients.Contains(ProtocolPlayerId(targetSlot)))
                 continue;
             var targetIndex = (ushort)targetSlot.war3SlotIndex;
-            samePlayerId.Add(BuildOutboundFrame(targetUid, targetIndex, relay));
+            relayFrames.Add(BuildOutboundFrame(targetUid, targetIndex, relay));
         }
 
-        return GameHostHandleResult.HandledWithFrames("server_host_chat_broadcast", samePlayerId);
+        return GameHostHandleResult.HandledWithFrames("server_host_chat_broadcast", relayFrames);
     }
 
     private GameHostHandleResult HandlePlayerTerminationLocked(int uid, uint generation, string reason,
@@ -1447,8 +1447,8 @@ public sealed partial class GameHostSession
         // throws if the total passes 65535.
         var payloadLength = checked((ushort)(20 + gameNameBytes.Length + 1 + 1 + statstring.Length + 1 + 4 + 4 + 4 + 4 + 4 + 2));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x30;
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsGameInfo;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         var offset = 4;
         payload[offset++] = (byte)'P';
@@ -2030,8 +2030,8 @@ public sealed partial class GameHostSession
         // SHA-1 bytes.
         var payloadLength = checked((ushort)(8 + mapPath.Length + 1 + 4 + 4 + 4 + Math.Max(20, _mapSha1.Length)));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x3D;
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsMapCheck;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         var offset = 4;
         BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(offset, 4), 1);
@@ -2061,8 +2061,8 @@ public sealed partial class GameHostSession
         var nameBytes = Encoding.UTF8.GetBytes(playerName);
         var payloadLength = checked((ushort)(9 + nameBytes.Length + 1 + 2 + 16 + 16));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x06;
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsPlayerInfo;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         var offset = 4;
         BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(offset, 4), 2);
@@ -2233,8 +2233,8 @@ public sealed partial class GameHostSession
         var slotInfo = BuildSlotInfo();
         var payloadLength = checked((ushort)(6 + slotInfo.Length + 1 + 2 + 2 + 4 + 4 + 4));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x04; // W3GS_SLOTINFOJOIN
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsSlotInfoJoin; // W3GS_SLOTINFOJOIN
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), (ushort)slotInfo.Length);
         slotInfo.CopyTo(payload.AsSpan(6));
@@ -2263,8 +2263,8 @@ public sealed partial class GameHostSession
         var slotInfo = BuildSlotInfo();
         var payloadLength = checked((ushort)(6 + slotInfo.Length));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
-        payload[1] = 0x09;
+        payload[0] = W3gsHeader;
+        payload[1] = W3gsSlotInfo;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), (ushort)slotInfo.Length);
         slotInfo.CopyTo(payload.AsSpan(6));
@@ -2400,7 +2400,7 @@ public sealed partial class GameHostSession
             var isLast = index == batches.Count - 1;
             output.Add(BuildActionTickPayload(
                 isLast ? W3gsIncomingAction : W3gsIncomingAction2,
-                isLast ? (ushort)_tickIntervalMs : (ushort)0,
+                isLast ? _tickIntervalMs : (ushort)0,
                 batches[index]));
         }
         actionBatch = new GameHostActionBatch(++_nextActionBatchId, queuedCount, now);
@@ -2416,7 +2416,7 @@ public sealed partial class GameHostSession
         var actionSection = actions.Sum(action => 3 + action.Data.Length);
         var payloadLength = checked((ushort)(8 + actionSection));
         var payload = new byte[payloadLength];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = packetType;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), payloadLength);
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), intervalMs);
@@ -2439,17 +2439,17 @@ public sealed partial class GameHostSession
     {
         // The empty tick is 6 bytes: header, length and interval, with no checksum field.
         var payload = new byte[0x06];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = W3gsIncomingAction;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)payload.Length);
-        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), (ushort)_tickIntervalMs);
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(4, 2), _tickIntervalMs);
         return payload;
     }
 
     private static byte[] BuildPingFromHostPayload(uint token)
     {
         var payload = new byte[8];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = W3gsPingFromHost;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)payload.Length);
         BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(4, 4), token);
@@ -2458,13 +2458,13 @@ public sealed partial class GameHostSession
 
     private static byte[] BuildCountdownPayload(byte type)
     {
-        return new byte[] { 0xF7, type, 0x04, 0x00 };
+        return new byte[] { W3gsHeader, type, 0x04, 0x00 };
     }
 
     private static byte[] BuildRejectJoinPayload(uint reason)
     {
         var payload = new byte[8];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = W3gsRejectJoin;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)payload.Length);
         BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(4, 4), reason);
@@ -2473,13 +2473,13 @@ public sealed partial class GameHostSession
 
     private static byte[] BuildPlayerLoadedPayload(byte playerId)
     {
-        return new byte[] { 0xF7, W3gsPlayerLoaded, 0x05, 0x00, playerId };
+        return new byte[] { W3gsHeader, W3gsPlayerLoaded, 0x05, 0x00, playerId };
     }
 
     private static byte[] BuildPlayerLeavePayload(byte playerId, uint leftCode)
     {
         var payload = new byte[9];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = W3gsPlayerLeave;
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)payload.Length);
         payload[4] = playerId;
@@ -2573,7 +2573,7 @@ public sealed partial class GameHostSession
             if (_count < 4) return false;
             // A bad header or a declared length under 4 discards everything buffered and reports
             // the error once.
-            if (_buffer[0] != 0xF7)
+            if (_buffer[0] != W3gsHeader)
             {
                 error = $"w3gs_invalid_header actual=0x{_buffer[0]:X2}";
                 _count = 0;
@@ -2668,9 +2668,9 @@ public sealed partial class GameHostSession
         // Forward header: 0xF7, 0xFA and the little-endian target index, followed by the W3GS
         // packet.
         var payload = new byte[4 + w3gsPayload.Length];
-        payload[0] = 0xF7;
+        payload[0] = W3gsHeader;
         payload[1] = War3ForwardServerToClientOp;
-        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), (ushort)targetIndex);
+        BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(2, 2), targetIndex);
         w3gsPayload.CopyTo(payload.AsSpan(4));
         return payload;
     }

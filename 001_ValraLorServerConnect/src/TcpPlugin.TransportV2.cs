@@ -187,7 +187,7 @@ namespace ValraLor.ServerConnect
                 }
                 if (user.IsServerHostGame)
                 {
-                    long helloAckStarted = traceHello ? Stopwatch.GetTimestamp() : 0;
+                    long reconcileStarted = traceHello ? Stopwatch.GetTimestamp() : 0;
                     if (traceHello)
                     {
                         RecordTransportStage("hello_reconcile_begin", user, envelope.ConnectionEpoch, 0, 0, null, 0, false);
@@ -197,7 +197,7 @@ namespace ValraLor.ServerConnect
                     var reconciled = await GameHostControlClient.ReconcileSessionAsync(user);
                     if (traceHello)
                     {
-                        RecordTransportStage("hello_reconcile_end", user, envelope.ConnectionEpoch, 0, 0, $"applied={reconciled}", helloAckStarted, !reconciled);
+                        RecordTransportStage("hello_reconcile_end", user, envelope.ConnectionEpoch, 0, 0, $"applied={reconciled}", reconcileStarted, !reconciled);
                     }
                     if (!reconciled)
                     {
@@ -309,7 +309,7 @@ namespace ValraLor.ServerConnect
                 user.GameSessionKey,
                 envelope.Kind,
                 status,
-                envelope.Payload.Length + 5 + 60);
+                envelope.Payload.Length + 5 + TransportV2Codec.HeaderLength);
             if (firstInbound)
             {
                 RecordTransportStage("transport_inbound", user, envelope.ConnectionEpoch, envelope.Sequence, envelope.Ack,
@@ -392,7 +392,7 @@ namespace ValraLor.ServerConnect
                         if (ShouldWriteSuppressedLog(
                                 DeliveryProbeLogStates,
                                 $"{user.GameSessionKey}:{user.uid}:{status}:{envelope.ConnectionEpoch}:inbound_deferred",
-                                10000,
+                                DeliveryProbeLogIntervalMs,
                                 out int suppressedInbound))
                         {
                             ulong currentEpoch = TransportV2Registry.GetDiagnostics(user, user.uid).ConnectionEpoch;
@@ -723,7 +723,7 @@ namespace ValraLor.ServerConnect
             if (TransportV2Registry.BeginDisconnect(
                 client,
                 HandleTransportExpiredAsync,
-                out bool currentDisconnect))
+                out bool staleConnection))
             {
                 GameHostRegistry.MarkTransportRecovering(user);
                 GameHostControlClient.Report(
