@@ -21,7 +21,7 @@ namespace ValraLor.Client.ViewModels
 {
     internal class DownloadViewModel : BindableBase, IDialogAware
     {
-        private IDialogService all;
+        private IDialogService dialogService;
         private bool isCompactMode = false;
         private int selectedTab = 0; // 0: 下载中, 1: 已安装
         private ObservableCollection<DownloadM> installedGames = new ObservableCollection<DownloadM>();
@@ -32,7 +32,7 @@ namespace ValraLor.Client.ViewModels
 
         public DownloadViewModel(IDialogService dialogService)
         {
-            all = dialogService;
+            this.dialogService = dialogService;
         }
         //地图列表
         public ObservableCollection<DownloadM> Downloads
@@ -222,7 +222,7 @@ namespace ValraLor.Client.ViewModels
                 {
                     return;
                 }
-                all.ShowDialog("MyDialog", new DialogParameters { { "data", "确定要删除已勾选的地图吗？" }, { "autoClose", false } }, async result =>
+                dialogService.ShowDialog("MyDialog", new DialogParameters { { "data", "确定要删除已勾选的地图吗？" }, { "autoClose", false } }, async result =>
                 {
                     if (result.Result == ButtonResult.OK)
                     {
@@ -281,7 +281,7 @@ namespace ValraLor.Client.ViewModels
                     var i = (int)o;
                     if (MapDownloadService.DownloadingMapIds.ContainsKey(i))
                     {
-                        all.ShowDialog("MyDialog", new DialogParameters { { "data", "等待下载更新完成后再删除" } });
+                        dialogService.ShowDialog("MyDialog", new DialogParameters { { "data", "等待下载更新完成后再删除" } });
                         return;
                     }
                     var data = downloads.First(x => x.mapId == i);
@@ -403,7 +403,7 @@ namespace ValraLor.Client.ViewModels
         public DelegateCommand OpenCompactDetail => new(() =>
         {
             RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel));
-            all.Show("Download", new DialogParameters { { "data", "Download" } }, null);
+            dialogService.Show("Download", new DialogParameters { { "data", "Download" } }, null);
         });
 
         // -------- 关键：全选绑定 ---------
