@@ -11,16 +11,16 @@ namespace ValraLor.Client.ViewModels;
 /// </summary>
 internal class CreateRoomViewModel : BindableBase, IDialogAware
 {
-    private INotificationManager ali;
+    private INotificationManager notificationManager;
     private string roomName;
-    private string roompPass;
+    private string roomPass;
     private string mapName;
 
     public CreateRoomViewModel(INotificationManager notification)
     {
-        ali = notification;
+        notificationManager = notification;
         roomName = string.Empty;
-        roompPass = "";
+        roomPass = "";
         mapName = string.Empty;
     }
 
@@ -32,8 +32,8 @@ internal class CreateRoomViewModel : BindableBase, IDialogAware
 
     public string RoomPass
     {
-        get => roompPass;
-        set => SetProperty(ref roompPass, value);
+        get => roomPass;
+        set => SetProperty(ref roomPass, value);
     }
 
     public string MapName
@@ -54,7 +54,7 @@ internal class CreateRoomViewModel : BindableBase, IDialogAware
         if (RoomName.Length < 1)
         {
             // Shown in the notification area registered as "createarea".
-            ali.Show("房间名不能为空", NotificationType.Error, areaName: "createarea");
+            notificationManager.Show("房间名不能为空", NotificationType.Error, areaName: "createarea");
             return;
         }
 
@@ -62,7 +62,7 @@ internal class CreateRoomViewModel : BindableBase, IDialogAware
         // characters are allowed.
         if (Regex.IsMatch(RoomName, @"^\d+$"))
         {
-            ali.Show("房间名不能是纯数字", NotificationType.Error, areaName: "createarea");
+            notificationManager.Show("房间名不能是纯数字", NotificationType.Error, areaName: "createarea");
             return;
         }
 
