@@ -19,7 +19,7 @@ namespace ValraLor.Client.ViewModels
         private IEnumerable<GameRoom> rooms = Array.Empty<GameRoom>();
         private string input = "";
         private readonly IDialogService dialogService;
-        private Models.Map? Map;
+        private Models.Map? map;
         private RoomEntryPreparation? roomPreparation;
         private int updateVersion;
         public bool IsFlashing => false;
@@ -54,13 +54,13 @@ namespace ValraLor.Client.ViewModels
         {
             RaisePropertyChanged(nameof(LimitTextVis));
             int version = ++updateVersion;
-            bool unfiltered = Map == null && string.IsNullOrEmpty(Input);
-            var Result = await MySignalr.Invoke<Tuple<int, IEnumerable<GameRoom>>>(DataManage.Hub, "SearchRoom", page, Input);
+            bool unfiltered = map == null && string.IsNullOrEmpty(Input);
+            var searchResult = await MySignalr.Invoke<Tuple<int, IEnumerable<GameRoom>>>(DataManage.Hub, "SearchRoom", page, Input);
             if (version != updateVersion)
             {
                 return;
             }
-            int maxGameCount = Result.Item1;
+            int maxGameCount = searchResult.Item1;
             // Only the unfiltered list (no map and no search text) is capped at 500 rooms.
             // LimitTextVis shows a notice in the same case.
             if (unfiltered && maxGameCount > 500)
@@ -102,7 +102,7 @@ namespace ValraLor.Client.ViewModels
             // The "..." entries never match a page number and never parse as one, so GotoPage
             // ignores them.
             PageList = list.Select(x => new PageItem() { Display = x, IsActive = x == page.ToString() }).ToList();
-            Rooms = Result.Item2;
+            Rooms = searchResult.Item2;
         }
 
         public void OnNavigatedTo(NavigationContext navigationContext)
@@ -113,14 +113,14 @@ namespace ValraLor.Client.ViewModels
             if (navigationContext.Parameters.TryGetValue<Models.Map>("data", out Models.Map m))
             {
                 Input = m.name;
-                Map = m;
+                map = m;
                 RaisePropertyChanged(nameof(CreateButtonVis));
                 RaisePropertyChanged(nameof(LimitTextVis));
                 Update().ConfigureAwait(false);
             }
             else
             {
-                Map = null;
+                map = null;
                 Input = "";
                 RaisePropertyChanged(nameof(CreateButtonVis));
                 RaisePropertyChanged(nameof(LimitTextVis));
@@ -133,8 +133,8 @@ namespace ValraLor.Client.ViewModels
             roomPreparation?.Cancel();
         }
 
-        public Visibility CreateButtonVis => Map == null ? Visibility.Collapsed : Visibility.Visible;
-        public Visibility LimitTextVis => (Map == null && string.IsNullOrEmpty(Input)) ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility CreateButtonVis => map == null ? Visibility.Collapsed : Visibility.Visible;
+        public Visibility LimitTextVis => (map == null && string.IsNullOrEmpty(Input)) ? Visibility.Visible : Visibility.Collapsed;
 
         /// <summary>
         /// Returning false makes Prism create a new instance for each navigation instead of reusing
@@ -155,15 +155,15 @@ namespace ValraLor.Client.ViewModels
         {
             roomPreparation?.Cancel();
             Input = "";
-            Map = null;
+            map = null;
             RaisePropertyChanged(nameof(CreateButtonVis));
             Update().ConfigureAwait(false);
         });
         public DelegateCommand Create => new(async () =>
         {
-            // The map is captured before any await, so a refresh that clears Map cannot change
+            // The map is captured before any await, so a refresh that clears map cannot change
             // which map the room is created for.
-            Models.Map? selectedMap = Map;
+            Models.Map? selectedMap = map;
             if (selectedMap == null
                 || !RoomEntryGuard.EnsureNotInGame(dialogService, "创建房间")
                 || !RoomEntryGuard.EnsureRuntimeResourcesReady(dialogService))
