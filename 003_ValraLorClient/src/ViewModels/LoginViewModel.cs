@@ -35,7 +35,7 @@ namespace ValraLor.Client.ViewModels
         private const int MaxRememberedAccountCount = 5;
         private readonly IFreeSql db;
         private readonly INotificationManager notificationManager;
-        private readonly Setting set;
+        private readonly Setting setting;
         private readonly IDialogService dialogService;
         private readonly DispatcherTimer _timer;
         private bool _isCheckingMaintenance;
@@ -54,14 +54,14 @@ namespace ValraLor.Client.ViewModels
             this.db = db;
             this.notificationManager = manager;
             this.dialogService = dialog;
-            set = db.Select<Setting>().First();
-            if (set == null)
+            setting = db.Select<Setting>().First();
+            if (setting == null)
             {
-                set = new Setting();
-                db.Insert(set).ExecuteAffrows();
+                setting = new Setting();
+                db.Insert(setting).ExecuteAffrows();
             }
-            save = set.save;
-            auto = set.auto && save;
+            save = setting.save;
+            auto = setting.auto && save;
             LoadRememberedAccounts();
             if (!PlatformInstance.IndependentLogin && save)
             {
@@ -445,13 +445,13 @@ namespace ValraLor.Client.ViewModels
 
         private void SaveLoginPreferences()
         {
-            set.save = Save;
-            set.auto = Save && Auto;
+            setting.save = Save;
+            setting.auto = Save && Auto;
 
             db.Update<Setting>()
-                .Where(x => x.id == set.id)
-                .Set(x => x.save, set.save)
-                .Set(x => x.auto, set.auto)
+                .Where(x => x.id == setting.id)
+                .Set(x => x.save, setting.save)
+                .Set(x => x.auto, setting.auto)
                 .ExecuteAffrows();
         }
 
