@@ -34,7 +34,7 @@ namespace ValraLor.Client.ViewModels
         private static readonly TimeSpan StoreSnapshotFreshness = TimeSpan.FromSeconds(10);
 
         private IEnumerable<Store> stores = Array.Empty<Store>();
-        private IEnumerable<Store> temp = Array.Empty<Store>();
+        private IEnumerable<Store> visibleStores = Array.Empty<Store>();
         private string search = string.Empty;
         private string pendingSearchText = string.Empty;
         private int saving;
@@ -74,8 +74,8 @@ namespace ValraLor.Client.ViewModels
         private int mapId;
         public IEnumerable<Store> Stores
         {
-            get => temp;
-            set => SetProperty(ref temp, value);
+            get => visibleStores;
+            set => SetProperty(ref visibleStores, value);
         }
         /// <summary>
         /// A non-empty search switches to the all-items category first. The flag stops the
