@@ -49,7 +49,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
     private readonly IFreeSql db;
     private int signTimes;
     private bool canSign;
-    private BitmapImage im = new BitmapImage();
+    private BitmapImage image = new BitmapImage();
     private Map map = new Map();
     private bool hasWar3Metadata = true;
     private string war3MetadataMessage = "";
@@ -60,8 +60,8 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
     public DelegateCommand RefreshCommand { get; private set; }
     public BitmapImage Image
     {
-        get => im;
-        set => SetProperty(ref im, value);
+        get => image;
+        set => SetProperty(ref image, value);
     }
 
     public Map Map
@@ -132,8 +132,8 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
             // The assigned value is ignored. The percentage comes from Exp and LV, so both must be
             // set first, as in LoadDataAsync. Example: Exp 300 and LV 3 give a limit of 3²×60 =
             // 540 and a progress of 55 (55.5 truncated).
-            int Limit = (int)(Math.Pow(LV, 2) * 60);
-            SetProperty(ref progress, (int)((double)Exp / Limit * 100));
+            int limit = (int)(Math.Pow(LV, 2) * 60);
+            SetProperty(ref progress, (int)((double)Exp / limit * 100));
         }
     }
 
@@ -176,7 +176,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
     /// <summary>
     /// Indicators appear only for 2 to 7 images. With more, only the arrows are used.
     /// </summary>
-    public bool ShowCarouselIndicators => _imagePaths.Count > 1 && _imagePaths.Count <= MaxVisibleCarouselIndicators;
+    public bool ShowCarouselIndicators => _carouselImages.Count > 1 && _carouselImages.Count <= MaxVisibleCarouselIndicators;
 
     public ObservableCollection<CarouselIndicatorItem> CarouselIndicators { get; } = [];
 
@@ -237,7 +237,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
     public bool IsDetailContentVisible => !IsTaskView;
     public bool IsTaskContentVisible => IsTaskView;
 
-    private readonly List<BitmapImage> _imagePaths = [];
+    private readonly List<BitmapImage> _carouselImages = [];
 
     public MapDetailViewModel(IDialogService service, IRegionManager manager, IFreeSql db, IEventAggregator eventAggregator, INotificationManager notificationManager)
     {
@@ -247,7 +247,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
         this.eventAggregator = eventAggregator;
         this.notificationManager = notificationManager;
         eventAggregator.GetEvent<MapUpdatedEvent>().Subscribe(OnMapUpdated);
-        Command = new DelegateCommand<string>(Commands);
+        Command = new DelegateCommand<string>(ExecuteCommand);
         SelectCarouselImageCommand = new DelegateCommand<CarouselIndicatorItem>(item =>
         {
             if (item != null)
@@ -276,18 +276,18 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
         Rooms = await MySignalr.Invoke<IEnumerable<GameRoom>>(DataManage.Hub, "GetMapRooms", Map.mapId);
     }
 
-    private async void Commands(string? s)
+    private async void ExecuteCommand(string? s)
     {
         switch (s)
         {
             // The guard needs more than one image. With zero images the modulo would divide by
             // zero.
-            case "l" when _imagePaths.Count > 1:
+            case "l" when _carouselImages.Count > 1:
                 // Wraps around: with 5 images, going left from 0 selects 4.
-                ShowCarouselImage((_currentIndex - 1 + _imagePaths.Count) % _imagePaths.Count);
+                ShowCarouselImage((_currentIndex - 1 + _carouselImages.Count) % _carouselImages.Count);
                 break;
-            case "r" when _imagePaths.Count > 1:
-                ShowCarouselImage((_currentIndex + 1) % _imagePaths.Count);
+            case "r" when _carouselImages.Count > 1:
+                ShowCarouselImage((_currentIndex + 1) % _carouselImages.Count);
                 break;
             case "create":
                 if (!RoomEntryGuard.EnsureNotInGame(dialogService, "创建房间"))
@@ -532,7 +532,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
         IsTaskView = false;
         HasMapStore = false;
         HasMapTreasure = false;
-        _imagePaths.Clear();
+        _carouselImages.Clear();
         _currentIndex = 0;
         Image = new BitmapImage();
         HasMultipleImages = false;
@@ -562,7 +562,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
                 return;
             }
 
-            _imagePaths.AddRange(carouselTask.Result);
+            _carouselImages.AddRange(carouselTask.Result);
 
             var init = initTask.Result;
             Rooms = init.Rooms;
@@ -590,9 +590,9 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
                 dialogService.ShowDialog("MyDialog", new DialogParameters { { "data", War3MetadataMessage } }, null);
             }
 
-            HasMultipleImages = _imagePaths.Count > 1;
+            HasMultipleImages = _carouselImages.Count > 1;
             RebuildCarouselIndicators();
-            if (_imagePaths.Count > 0)
+            if (_carouselImages.Count > 0)
             {
                 ShowCarouselImage(0);
             }
@@ -604,7 +604,7 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
         CarouselIndicators.Clear();
         if (ShowCarouselIndicators)
         {
-            for (var index = 0; index < _imagePaths.Count; index++)
+            for (var index = 0; index < _carouselImages.Count; index++)
             {
                 CarouselIndicators.Add(new CarouselIndicatorItem(index));
             }
@@ -619,13 +619,13 @@ class MapDetailViewModel : BaseGameViewModel, INavigationAware
     /// </summary>
     private void ShowCarouselImage(int index)
     {
-        if (index < 0 || index >= _imagePaths.Count)
+        if (index < 0 || index >= _carouselImages.Count)
         {
             return;
         }
 
         _currentIndex = index;
-        Image = _imagePaths[index];
+        Image = _carouselImages[index];
         foreach (var indicators in CarouselIndicators)
         {
             indicators.IsActive = indicators.Index == index;
