@@ -50,7 +50,7 @@ class GameCenterViewModel : BindableBase, INavigationAware
     
     public DelegateCommand SearchCommand => new DelegateCommand(() =>
     {
-        ChangeM();
+        RebuildMapInfos();
     });
     /// <summary>
     /// Every entry other than "全部" and "测试" must be a MapTag member name. FilterMaps passes it to
@@ -194,7 +194,7 @@ class GameCenterViewModel : BindableBase, INavigationAware
     {
         ApplyMapInfos(false);
     }
-    private void ChangeM()
+    private void RebuildMapInfos()
     {
         ApplyMapInfos(false);
     }
@@ -205,7 +205,7 @@ class GameCenterViewModel : BindableBase, INavigationAware
             // A tag change clears the search, so the new tag starts from all of its maps.
             MapSearch = string.Empty;
             selectedTag = btn.DataContext.ToString()!;
-            ChangeM();
+            RebuildMapInfos();
         }
     });
     public DelegateCommand ApplyAddMapCommand => new DelegateCommand(() =>
@@ -281,7 +281,7 @@ class GameCenterViewModel : BindableBase, INavigationAware
         {
             orderByRate = false;
         }
-        ChangeM();
+        RebuildMapInfos();
     });
     private bool orderByRate = true;
     /// <summary>
@@ -310,7 +310,7 @@ class GameCenterViewModel : BindableBase, INavigationAware
             : currentLobbyTab;
         navigationContext.Parameters.TryGetValue<Map>("data", out var map);
         NavigateToLobbyTab(tab, map);
-        ChangeM();
+        RebuildMapInfos();
     }
     public void OnNavigatedFrom(NavigationContext navigationContext)
     {
