@@ -2482,19 +2482,19 @@ internal class RoomViewModel : BindableBase, IDialogAware
         {
             activePlayer.IsPreviousGameNetworkQuality = false;
             var playerKey = (resolvedSession.SessionId, activePlayer.uid);
-            var room2PlayerQuality = activePlayer.networkQuality;
-            if (room2PlayerQuality is not null
-                && room2PlayerQuality.Session == resolvedSession
+            var incomingQuality = activePlayer.networkQuality;
+            if (incomingQuality is not null
+                && incomingQuality.Session == resolvedSession
                 && (!latestNetworkQualityByPlayer.TryGetValue(playerKey, out var latestObservedQuality)
-                    || (room2PlayerQuality.QualityRevision > 0
-                        && room2PlayerQuality.QualityRevision > latestObservedQuality.QualityRevision)))
+                    || (incomingQuality.QualityRevision > 0
+                        && incomingQuality.QualityRevision > latestObservedQuality.QualityRevision)))
             {
-                latestNetworkQualityByPlayer[playerKey] = room2PlayerQuality;
+                latestNetworkQualityByPlayer[playerKey] = incomingQuality;
             }
             if (!latestNetworkQualityByPlayer.TryGetValue(playerKey, out var latestQuality))
             {
                 // Drop only another session's row; keep a still-valid row.
-                if (room2PlayerQuality is not null && room2PlayerQuality.Session != resolvedSession)
+                if (incomingQuality is not null && incomingQuality.Session != resolvedSession)
                     activePlayer.networkQuality = null;
                 continue;
             }
@@ -2517,14 +2517,14 @@ internal class RoomViewModel : BindableBase, IDialogAware
         foreach (var activePlayer in incomingRoom.players.Where(x => x.uid > 0))
         {
             var playerKey = (previousSession.SessionId, activePlayer.uid);
-            var room2PlayerQuality = activePlayer.networkQuality;
-            if (room2PlayerQuality is not null
-                && room2PlayerQuality.Session == previousSession
+            var incomingQuality = activePlayer.networkQuality;
+            if (incomingQuality is not null
+                && incomingQuality.Session == previousSession
                 && (!latestNetworkQualityByPlayer.TryGetValue(playerKey, out var observedQuality)
-                    || (room2PlayerQuality.QualityRevision > 0
-                        && room2PlayerQuality.QualityRevision > observedQuality.QualityRevision)))
+                    || (incomingQuality.QualityRevision > 0
+                        && incomingQuality.QualityRevision > observedQuality.QualityRevision)))
             {
-                latestNetworkQualityByPlayer[playerKey] = room2PlayerQuality;
+                latestNetworkQualityByPlayer[playerKey] = incomingQuality;
             }
             if (!latestNetworkQualityByPlayer.TryGetValue(playerKey, out var latestQuality)
                 || latestQuality.Session != previousSession)
