@@ -233,10 +233,10 @@ namespace ValraLor.Client.ViewModels
                             var map = DataManage.Maps.FirstOrDefault(x => x.mapId == game.mapId);
                             if (map != null)
                             {
-                                var gp = DataManage.Setting.path127 + "maps\\8h\\";
+                                var mapDirectory = DataManage.Setting.path127 + "maps\\8h\\";
                                 try
                                 {
-                                    foreach (var file in GetRelatedMapFiles(gp, map))
+                                    foreach (var file in GetRelatedMapFiles(mapDirectory, map))
                                     {
                                         DeleteFileIfExists(file);
                                     }
@@ -254,7 +254,7 @@ namespace ValraLor.Client.ViewModels
                                     var oldMd5s = await MySignalr.Invoke<IEnumerable<string>>(DataManage.Hub, "OldMd5", map.mapId);
                                     foreach (var item in oldMd5s)
                                     {
-                                        DeleteMapFileInDirectory(gp, item);
+                                        DeleteMapFileInDirectory(mapDirectory, item);
                                     }
                                 }
                                 catch (Exception ex)
