@@ -9,7 +9,7 @@ public static class Extension
     {
         // OrderBy on a bool puts false first, so uid -10000 leads, then 未添加, then 在线, then
         // statuses above 离线; ties keep input order.
-        return r.OrderBy(x => x.uid != -10000)
+        return r.OrderBy(x => x.uid != SystemMessageConstants.SystemUid)
                 .ThenBy(x => x.status != ClientUserStatus.未添加)
                 .ThenBy(x => x.status != ClientUserStatus.在线)
                 .ThenBy(x => x.status <= ClientUserStatus.离线);

@@ -801,7 +801,7 @@ namespace ValraLor.Client.ViewModels {
                 .ExecuteAffrowsAsync();
 
             message.isRead = true;
-            var systemContact = contact?.FirstOrDefault(x => x.uid == -10000);
+            var systemContact = contact?.FirstOrDefault(x => x.uid == SystemMessageConstants.SystemUid);
             if (systemContact is not null) {
                 var unreadCount = await GetSystemUnreadCountAsync();
                 systemContact.UnreadCount = unreadCount;
@@ -826,7 +826,7 @@ namespace ValraLor.Client.ViewModels {
 
         private async Task<int> GetSystemUnreadCountAsync() {
             return (int)await db.Select<FriendMessage>()
-                .Where(x => x.from == -10000 && x.to == DataManage.User.uid && x.isRead == false)
+                .Where(x => x.from == SystemMessageConstants.SystemUid && x.to == DataManage.User.uid && x.isRead == false)
                 .CountAsync();
         }
 
@@ -1538,11 +1538,11 @@ namespace ValraLor.Client.ViewModels {
 
                     // Messages from uid -10000 are system messages. They become reminders and do
                     // not show a friend toast.
-                    if (id == -10000) {
+                    if (id == SystemMessageConstants.SystemUid) {
                         UpsertReminder(CreateSystemMessageReminder(localMessage));
                     }
 
-                    if (!isOpen && id != -10000) {
+                    if (!isOpen && id != SystemMessageConstants.SystemUid) {
                         notificationManager.Show(new NotificationContent {
                             Title = "好友消息：来自 " + contact.First(x => x.uid == id).nickName,
                             Message = string.Empty,
@@ -1882,7 +1882,7 @@ namespace ValraLor.Client.ViewModels {
                 // These are iterated newest first, but each reminder goes to index 0, so the
                 // oldest ends at the top.
                 var unreadSystemMessages = await db.Select<ValraLor.Client.Models.FriendMessage>()
-                    .Where(x => x.from == -10000 && x.to == DataManage.User.uid && x.isRead == false)
+                    .Where(x => x.from == SystemMessageConstants.SystemUid && x.to == DataManage.User.uid && x.isRead == false)
                     .OrderByDescending(x => x.time)
                     .ToListAsync();
 

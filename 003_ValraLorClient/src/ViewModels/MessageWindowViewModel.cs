@@ -108,7 +108,7 @@ namespace ValraLor.Client.ViewModels
                     MarkConversationAsReadAsync(value.uid);
                     // Opening the system chat clears every reminder whose id has the
                     // system-message prefix.
-                    if (value.uid == -10000)
+                    if (value.uid == SystemMessageConstants.SystemUid)
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -132,7 +132,7 @@ namespace ValraLor.Client.ViewModels
             set { SetProperty(ref sendtext, value); }
         }
 
-        public bool IsSystemChatSelected => SelectedChat?.uid == -10000;
+        public bool IsSystemChatSelected => SelectedChat?.uid == SystemMessageConstants.SystemUid;
 
         public bool CanSendMessage => !IsSystemChatSelected;
         public ObservableCollection<FriendMessage> Messages
@@ -181,8 +181,8 @@ namespace ValraLor.Client.ViewModels
         private static ClientUser CreateFallbackChat(int uid) => new()
         {
             uid = uid,
-            nickName = uid == -10000 ? "系统提醒" : $"用户 {uid}",
-            status = uid == -10000 ? ClientUserStatus.在线 : ClientUserStatus.离线,
+            nickName = uid == SystemMessageConstants.SystemUid ? "系统提醒" : $"用户 {uid}",
+            status = uid == SystemMessageConstants.SystemUid ? ClientUserStatus.在线 : ClientUserStatus.离线,
             avatarMd5 = string.Empty,
             group = UserGroup.普通,
             UnreadCount = 0
