@@ -571,7 +571,7 @@ internal sealed class AgentViewModel : BaseGameViewModel, INavigationAware
 	{
 		// An empty list still counts as one page, so the pager reads "1/1" and not "1/0". With a
 		// page size of 13, a count of 27 gives 3 pages.
-		return ((totalCount > 0) ? ((int)Math.Ceiling((double)totalCount / (double)DefaultPageSize)) : 1);
+		return ((totalCount > 0) ? ((int)Math.Ceiling((double)totalCount / DefaultPageSize)) : 1);
 	}
 
 	private bool TryGetInputPageIndex(out int targetPageIndex)

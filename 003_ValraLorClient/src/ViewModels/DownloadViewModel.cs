@@ -276,9 +276,8 @@ namespace ValraLor.Client.ViewModels
             else // 下载中模式
             {
                 // Here the parameter is the mapId. Anything else is ignored.
-                if (o is int)
+                if (o is int i)
                 {
-                    var i = (int)o;
                     if (MapDownloadService.DownloadingMapIds.ContainsKey(i))
                     {
                         dialogService.ShowDialog("MyDialog", new DialogParameters { { "data", "等待下载更新完成后再删除" } });

@@ -26,7 +26,7 @@ public sealed class ObservableDic : Dictionary<int, FriendMessage>, INotifyColle
     public new void Add(int key, FriendMessage value)
     {
         base.Add(key, value);
-        this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, (object)this.FindPair(key), this._index));
+        this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, this.FindPair(key), this._index));
         this.OnPropertyChanged("Keys");
         this.OnPropertyChanged("Values");
         this.OnPropertyChanged("Count");
@@ -38,7 +38,7 @@ public sealed class ObservableDic : Dictionary<int, FriendMessage>, INotifyColle
         KeyValuePair<int, FriendMessage> pair = this.FindPair(key);
         if (!base.Remove(key))
             return false;
-        this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, (object)pair, this._index));
+        this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, pair, this._index));
         this.OnPropertyChanged("Keys");
         this.OnPropertyChanged("Values");
         this.OnPropertyChanged("Count");
@@ -53,14 +53,14 @@ public sealed class ObservableDic : Dictionary<int, FriendMessage>, INotifyColle
     {
         if (this.CollectionChanged == null)
             return;
-        this.CollectionChanged((object)this, e);
+        this.CollectionChanged(this, e);
     }
 
     private void OnPropertyChanged(string propertyName)
     {
         if (this.PropertyChanged == null)
             return;
-        this.PropertyChanged((object)this, new PropertyChangedEventArgs(propertyName));
+        this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
     }
 
     public new int Count => base.Count;
@@ -80,7 +80,7 @@ public sealed class ObservableDic : Dictionary<int, FriendMessage>, INotifyColle
             int index = this._index;
             base[key] = value;
             KeyValuePair<int, FriendMessage> pair2 = this.FindPair(key);
-            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, (object)pair2, (object)pair, index));
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, pair2, pair, index));
             this.OnPropertyChanged("Values");
             // "Item[]" notifies WPF bindings on the indexer; Count is unchanged by a replace, so
             // it is not raised.

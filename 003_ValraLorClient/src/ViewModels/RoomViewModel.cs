@@ -2238,9 +2238,8 @@ internal class RoomViewModel : BindableBase, IDialogAware
 
     public DelegateCommand<object> Add => new((o) =>
     {
-        if (o is int)
+        if (o is int uid)
         {
-            var uid = (int)o;
             _ = DataManage.Hub.SendAsync("AddContact", uid, DataManage.User.nickName);
             notificationManager.Show("好友请求已发送", "请等待通过", NotificationType.Success, "contactarea");
         }
@@ -2251,9 +2250,8 @@ internal class RoomViewModel : BindableBase, IDialogAware
     /// </summary>
     public DelegateCommand<object> Kick => new((o) =>
     {
-        if (o is int)
+        if (o is int uid)
         {
-            var uid = (int)o;
             _ = DataManage.Hub.SendAsync("Kick", uid);
         }
     });
