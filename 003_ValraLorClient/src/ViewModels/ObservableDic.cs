@@ -95,8 +95,7 @@ public sealed class ObservableDic : Dictionary<int, FriendMessage>, INotifyColle
         this._index = 0;
         foreach (KeyValuePair<int, FriendMessage> keyValuePair in this)
         {
-            int num = keyValuePair.Key;
-            if (num.Equals(key))
+            if (keyValuePair.Key.Equals(key))
                 return keyValuePair;
             ++this._index;
         }
