@@ -75,12 +75,12 @@ public sealed class ObservableDic : Dictionary<int, FriendMessage>, INotifyColle
     {
         if (this.ContainsKey(key))
         {
-            KeyValuePair<int, FriendMessage> pair = this.FindPair(key);
+            KeyValuePair<int, FriendMessage> oldPair = this.FindPair(key);
             // Saved now because the second FindPair below overwrites _index.
             int index = this._index;
             base[key] = value;
-            KeyValuePair<int, FriendMessage> pair2 = this.FindPair(key);
-            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, pair2, pair, index));
+            KeyValuePair<int, FriendMessage> newPair = this.FindPair(key);
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, newPair, oldPair, index));
             this.OnPropertyChanged("Values");
             // "Item[]" notifies WPF bindings on the indexer; Count is unchanged by a replace, so
             // it is not raised.
