@@ -35,25 +35,25 @@ namespace ValraLor.Client.ViewModels
         /// The estimated line count is the larger of newline count + 1 and Length / 40 + 1. An
         /// empty string gives 1, "ab\ncd" gives 2, and 85 characters with no newline give 3.
         /// </summary>
-        public static int CountCR(string s)
+        public static int EstimateLineCount(string s)
         {
-            int c = 1;
-            int l; // 行
-            foreach (var i in s)
+            int newlineLineCount = 1;
+            int lengthLineCount; // 行
+            foreach (var ch in s)
             {
-                if (i == '\n')
+                if (ch == '\n')
                 {
-                    c++;
+                    newlineLineCount++;
                 }
             }
-            l = s.Length / 40 + 1;
-            if (c > l)
+            lengthLineCount = s.Length / 40 + 1;
+            if (newlineLineCount > lengthLineCount)
             {
-                return c;
+                return newlineLineCount;
             }
             else
             {
-                return l;
+                return lengthLineCount;
             }
 
 
@@ -256,7 +256,7 @@ namespace ValraLor.Client.ViewModels
                     dialogService.ShowDialog("MyDialog", parameters, null);
                     return;
                 }
-                else if (CountCR(s) > 19)
+                else if (EstimateLineCount(s) > 19)
                 {
                     DialogParameters parameters = new()
                     {
