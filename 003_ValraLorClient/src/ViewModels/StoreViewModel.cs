@@ -1239,9 +1239,9 @@ namespace ValraLor.Client.ViewModels
                 async () =>
                 {
                     await LoadStoreSnapshotAsync(forceRefresh: true);
-                    Map CurrentMap = DataManage.Maps.First(X => X.mapId == MapId);
-                    Activity = CurrentMap.activity ?? "";
-                    IsCouponEnabled = CurrentMap.enabledCoupon;
+                    Map currentMap = DataManage.Maps.First(x => x.mapId == MapId);
+                    Activity = currentMap.activity ?? "";
+                    IsCouponEnabled = currentMap.enabledCoupon;
 
                 },
                 "正在载入商城...",
