@@ -71,7 +71,7 @@ public sealed class ClientUser : BindableBase
         set => SetProperty(ref _ubMoney, value);
     }
 
-    // 仅供可信 /BAL 余额刷新响应使用；其它路径必须继续经过服务器侧 P0 闸门。
+    // 仅供可信 /BAL 余额刷新响应使用；其它路径必须继续经过服务器侧闸门。
     public void ApplyUbMoneySnapshot(int value)
     {
         // Writes the field directly and always raises ubMoney, even for an equal value, which the
