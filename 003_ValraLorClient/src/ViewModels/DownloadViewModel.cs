@@ -21,7 +21,7 @@ namespace ValraLor.Client.ViewModels
 {
     internal class DownloadViewModel : BindableBase, IDialogAware
     {
-        private IDialogService all;
+        private IDialogService dialogService;
         private bool isCompactMode = false;
         private int selectedTab = 0; // 0: 下载中, 1: 已安装
         private ObservableCollection<DownloadM> installedGames = new ObservableCollection<DownloadM>();
@@ -32,7 +32,7 @@ namespace ValraLor.Client.ViewModels
 
         public DownloadViewModel(IDialogService dialogService)
         {
-            all = dialogService;
+            this.dialogService = dialogService;
         }
         //地图列表
         public ObservableCollection<DownloadM> Downloads
@@ -222,7 +222,7 @@ namespace ValraLor.Client.ViewModels
                 {
                     return;
                 }
-                all.ShowDialog("MyDialog", new DialogParameters { { "data", "确定要删除已勾选的地图吗？" }, { "autoClose", false } }, async result =>
+                dialogService.ShowDialog("MyDialog", new DialogParameters { { "data", "确定要删除已勾选的地图吗？" }, { "autoClose", false } }, async result =>
                 {
                     if (result.Result == ButtonResult.OK)
                     {
@@ -233,10 +233,10 @@ namespace ValraLor.Client.ViewModels
                             var map = DataManage.Maps.FirstOrDefault(x => x.mapId == game.mapId);
                             if (map != null)
                             {
-                                var gp = DataManage.Setting.path127 + "maps\\8h\\";
+                                var mapDirectory = DataManage.Setting.path127 + "maps\\8h\\";
                                 try
                                 {
-                                    foreach (var file in GetRelatedMapFiles(gp, map))
+                                    foreach (var file in GetRelatedMapFiles(mapDirectory, map))
                                     {
                                         DeleteFileIfExists(file);
                                     }
@@ -254,7 +254,7 @@ namespace ValraLor.Client.ViewModels
                                     var oldMd5s = await MySignalr.Invoke<IEnumerable<string>>(DataManage.Hub, "OldMd5", map.mapId);
                                     foreach (var item in oldMd5s)
                                     {
-                                        DeleteMapFileInDirectory(gp, item);
+                                        DeleteMapFileInDirectory(mapDirectory, item);
                                     }
                                 }
                                 catch (Exception ex)
@@ -276,12 +276,11 @@ namespace ValraLor.Client.ViewModels
             else // 下载中模式
             {
                 // Here the parameter is the mapId. Anything else is ignored.
-                if (o is int)
+                if (o is int i)
                 {
-                    var i = (int)o;
                     if (MapDownloadService.DownloadingMapIds.ContainsKey(i))
                     {
-                        all.ShowDialog("MyDialog", new DialogParameters { { "data", "等待下载更新完成后再删除" } });
+                        dialogService.ShowDialog("MyDialog", new DialogParameters { { "data", "等待下载更新完成后再删除" } });
                         return;
                     }
                     var data = downloads.First(x => x.mapId == i);
@@ -403,7 +402,7 @@ namespace ValraLor.Client.ViewModels
         public DelegateCommand OpenCompactDetail => new(() =>
         {
             RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel));
-            all.Show("Download", new DialogParameters { { "data", "Download" } }, null);
+            dialogService.Show("Download", new DialogParameters { { "data", "Download" } }, null);
         });
 
         // -------- 关键：全选绑定 ---------

@@ -35,25 +35,25 @@ namespace ValraLor.Client.ViewModels
         /// The estimated line count is the larger of newline count + 1 and Length / 40 + 1. An
         /// empty string gives 1, "ab\ncd" gives 2, and 85 characters with no newline give 3.
         /// </summary>
-        public static int CountCR(string s)
+        public static int EstimateLineCount(string s)
         {
-            int c = 1;
-            int l; // 行
-            foreach (var i in s)
+            int newlineLineCount = 1;
+            int lengthLineCount; // 行
+            foreach (var ch in s)
             {
-                if (i == '\n')
+                if (ch == '\n')
                 {
-                    c++;
+                    newlineLineCount++;
                 }
             }
-            l = s.Length / 40 + 1;
-            if (c > l)
+            lengthLineCount = s.Length / 40 + 1;
+            if (newlineLineCount > lengthLineCount)
             {
-                return c;
+                return newlineLineCount;
             }
             else
             {
-                return l;
+                return lengthLineCount;
             }
 
 
@@ -108,7 +108,7 @@ namespace ValraLor.Client.ViewModels
                     MarkConversationAsReadAsync(value.uid);
                     // Opening the system chat clears every reminder whose id has the
                     // system-message prefix.
-                    if (value.uid == -10000)
+                    if (value.uid == SystemMessageConstants.SystemUid)
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -132,7 +132,7 @@ namespace ValraLor.Client.ViewModels
             set { SetProperty(ref sendtext, value); }
         }
 
-        public bool IsSystemChatSelected => SelectedChat?.uid == -10000;
+        public bool IsSystemChatSelected => SelectedChat?.uid == SystemMessageConstants.SystemUid;
 
         public bool CanSendMessage => !IsSystemChatSelected;
         public ObservableCollection<FriendMessage> Messages
@@ -181,8 +181,8 @@ namespace ValraLor.Client.ViewModels
         private static ClientUser CreateFallbackChat(int uid) => new()
         {
             uid = uid,
-            nickName = uid == -10000 ? "系统提醒" : $"用户 {uid}",
-            status = uid == -10000 ? ClientUserStatus.在线 : ClientUserStatus.离线,
+            nickName = uid == SystemMessageConstants.SystemUid ? "系统提醒" : $"用户 {uid}",
+            status = uid == SystemMessageConstants.SystemUid ? ClientUserStatus.在线 : ClientUserStatus.离线,
             avatarMd5 = string.Empty,
             group = UserGroup.普通,
             UnreadCount = 0
@@ -256,7 +256,7 @@ namespace ValraLor.Client.ViewModels
                     dialogService.ShowDialog("MyDialog", parameters, null);
                     return;
                 }
-                else if (CountCR(s) > 19)
+                else if (EstimateLineCount(s) > 19)
                 {
                     DialogParameters parameters = new()
                     {
