@@ -1806,7 +1806,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
             DataManage.RestoreRoomWindowIfIdle();
             return;
         }
-        var result = Inject1.StartPrepared(launchRequest, launchSession);
+        var result = War3Launcher.StartPrepared(launchRequest, launchSession);
         if (!IsGameStartTransitionActive(gameStartTransition)
             || !DataManage.IsCurrentGameSession(launchSession))
         {
@@ -2030,7 +2030,7 @@ internal class RoomViewModel : BindableBase, IDialogAware
                 return War3LaunchPreparationResult.Fail(War3LaunchError.PreviousWarcraftStillRunning,
                     "上一次 Warcraft 进程未能完全退出，已停止本次启动。请结束残留的 War3.exe 后重试。");
             }
-            return await Task.Run(() => Inject1.PrepareLaunch(
+            return await Task.Run(() => War3Launcher.PrepareLaunch(
                 b.Item1,
                 DataManage.baseUrl,
                 b.Item3,

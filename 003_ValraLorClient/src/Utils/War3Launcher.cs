@@ -11,7 +11,7 @@ namespace ValraLor.Client.Utils;
 /// Prepares and starts Warcraft III for a platform game. The native injector 8hdll1.dll creates
 /// the game process suspended, loads 8hWar3Plugin.dll into it and resumes it.
 /// </summary>
-internal static class Inject1
+internal static class War3Launcher
 {
     private const string InjectorFileName = "8hdll1.dll";
     private const string PluginFileName = "8hWar3Plugin.dll";
