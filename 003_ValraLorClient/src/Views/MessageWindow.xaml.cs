@@ -52,9 +52,9 @@ namespace ValraLor.Client.Views
             var vm = this.DataContext as MessageWindowViewModel;
             if (vm?.SelectedChat == null) return;
 
-            if (vm.CloseChatCommand.CanExecute(vm.SelectedChat))
+            if (vm.SendMessage.CanExecute(SendTextBox.Text))
             {
-                vm.CloseChatCommand.Execute(vm.SelectedChat);
+                vm.SendMessage.Execute(SendTextBox.Text);
                 e.Handled = true;
             }
         }
